@@ -1,17 +1,14 @@
 /*
- * Nests two private records in the main window: a sign-up result and a gallery entry whose sizing
- * and loading state can change after creation.
+ * Nests a private record in the main window: a gallery entry whose sizing and loading state can
+ * change after creation. (The sign-up result is declared in MainWindow.13.xaml.cs.)
  */
 using System.Windows;
 using System.Windows.Controls;
-using Cabine.Core.Eventos;
 
 namespace Cabine.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record ResultadoCadastro(bool Seguir, RespostaCadastro Resposta, ConfigCadastro Config);
-
     // ============================== Infraestrutura ==============================
 
     private sealed record ItemGaleria(string Sessao, string Digital, Border Moldura, Image Imagem,

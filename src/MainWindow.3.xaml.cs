@@ -31,7 +31,6 @@ using Forms = System.Windows.Forms;
 using Label = System.Windows.Controls.Label;
 using MColor = System.Windows.Media.Color;
 using Path = System.IO.Path;
-using ShellKiosko = Cabine.Core.Infra.Kiosko;
 
 namespace Cabine.App;
 
