@@ -93,17 +93,17 @@ public sealed class ContextoCabine : IDisposable
             if (tipo is null || instalado is null || Config.InstalacaoAplicada == instalado) return;
 
             // Any text other than espelho or totem, compared case-insensitively, falls to Cabine.
-            Config.EquipamentoPadrao = tipo.ToLowerInvariant() switch
+            Config.TipoPadrao = tipo.ToLowerInvariant() switch
             {
                 "espelho" => TipoEquipamento.Espelho,
                 "totem" => TipoEquipamento.Totem,
                 _ => TipoEquipamento.Cabine
             };
-            Config.EspelhoMagico = Config.EquipamentoPadrao == TipoEquipamento.Espelho;
+            Config.EspelhoMagico = Config.TipoPadrao == TipoEquipamento.Espelho;
             Config.InstalacaoAplicada = instalado;
             SalvarConfig();
             Log.Info("Escolha da instalação aplicada: " +
-                     TiposEquipamento.Nome(Config.EquipamentoPadrao.Value) + ".");
+                     TiposEquipamento.Nome(Config.TipoPadrao) + ".");
         }
         catch (Exception ex)
         {

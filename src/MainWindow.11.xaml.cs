@@ -25,15 +25,12 @@ using Cabine.App.Filtros;
 using Cabine.App.Fotos;
 using Cabine.App.Impressao;
 using Cabine.App.Infra;
-using Cabine.App.Infra.Ia;
 using Cabine.App.Operador;
 using Cabine.App.Saida;
 using Cabine.Core;
 using Cabine.Core.Config;
 using Cabine.Core.Infra;
-using Cabine.Core.Sessao;
 using Cabine.Core.Camera;
-using Cabine.Core.Arte;
 using Cabine.Core.Eventos;
 
 namespace Cabine.App;

@@ -150,7 +150,7 @@ public partial class MainWindow
                     // before or after the photos.
                     if (PainelCadastro.Visibility == Visibility.Visible && _fimCadastro != null && !_modoEmail)
                     {
-                        await PreencherCadastroAsync(opcoes, _cadastroAntes ? "01c_cadastro" : "05d_cadastro");
+                        await AutotesteCadastroAsync(opcoes, _cadastroAntes ? "01c_cadastro" : "05d_cadastro");
                         continue;
                     }
 

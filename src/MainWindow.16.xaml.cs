@@ -118,7 +118,7 @@ public partial class MainWindow : Window
                 case TipoPassoCadastro.Nome:
                     PreencherCadastro("Beatriz Lima Rocha");
                     break;
-                case TipoPassoCadastro.Telefone:
+                case TipoPassoCadastro.WhatsApp:
                     PreencherCadastro("11987654321");
                     break;
                 case TipoPassoCadastro.Email:
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                         EscolherOpcaoCadastro(passo.Pergunta?.Tipo == TipoPergunta.SimNao ? 0 : 1);
                     }
                     break;
-                case TipoPassoCadastro.Consentimento:
+                case TipoPassoCadastro.Aceite:
                     EscolherOpcaoCadastro(0);
                     break;
             }

@@ -18,13 +18,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Cabine.App.Pagamento;
 using Cabine.Core;
-using Cabine.Core.Captura;
 using Cabine.Core.Eventos;
-using Cabine.Core.Galeria;
-using Cabine.Core.Impressao;
-using Cabine.Core.Imagens;
 using Cabine.Core.Infra;
-using Cabine.Core.RemoteDisplay;
 using Microsoft.Win32;
 using SkiaSharp;
 using Forms = System.Windows.Forms;
@@ -314,7 +309,7 @@ public partial class MainWindow : Window
     {
         var config2 = CopiarCadastro(config.Cadastro);
         if (!config2.TemCampos) config2 = new ConfigCadastro { Ligado = true, Momento = config2.Momento }; // liga só para montar a amostra
-        PrepararCadastro(config2, config.Textos, antes: config2.Momento == MomentoCadastro.AntesSessao);
+        PrepararCadastro(config2, config.Textos, antes: config2.Momento == MomentoCadastro.Inicio);
         if (_passosCadastro.Count == 0) return;
         var ex = _valoresCadastro;
         ex[0] = _passosCadastro[0].Tipo switch
@@ -418,21 +413,21 @@ public partial class MainWindow : Window
     /// <summary>Linhas do teclado da vez: letras de cada pergunta; o teclado numérico não usa linhas.</summary>
     private static List<(string Letra, double Peso)[]> LinhasDoTeclado(TipoTeclado tipo)
     {
-        var digitos = Var("1 2 3 4 5 6 7 8 9 0");
+        var digitos = LinhaDeTeclas("1 2 3 4 5 6 7 8 9 0");
         var linhas = new List<(string, double)[]>();
         if (tipo == TipoTeclado.Numeros) return linhas;
         if (tipo != TipoTeclado.Nome) linhas.Add(digitos);
-        linhas.Add(Var("q w e r t y u i o p"));
-        linhas.Add(Var("a s d f g h j k l ç"));
+        linhas.Add(LinhaDeTeclas("q w e r t y u i o p"));
+        linhas.Add(LinhaDeTeclas("a s d f g h j k l ç"));
         if (tipo == TipoTeclado.Email)
         {
-            linhas.Add(Var("z x c v b n m").Append((TeclaApagar, 1)).ToArray());
+            linhas.Add(LinhaDeTeclas("z x c v b n m").Append((TeclaApagar, 1)).ToArray());
             linhas.Add(new (string, double)[] { ("@", 1), (".", 1), (".com", SegundosSegurarEngrenagem), (".com.br", 1.8), ("@gmail.com", 2.3), ("@hotmail.com", 2.4) });
         }
         else
         {
             linhas.Add(new (string, double)[] { (TeclaMaiuscula, SegundosSegurarEngrenagem) }
-                .Concat(Var("z x c v b n m")).Append((TeclaApagar, SegundosSegurarEngrenagem)).ToArray());
+                .Concat(LinhaDeTeclas("z x c v b n m")).Append((TeclaApagar, SegundosSegurarEngrenagem)).ToArray());
             linhas.Add(Acentos.Select(a => (a, 1.0)).Append((TeclaEspaco, 4)).Append(("'", 1)).Append(("-", 1)).ToArray());
         }
         return linhas;
@@ -454,7 +449,7 @@ public partial class MainWindow : Window
                 foreach (var celula in fila.Split(' '))
                 {
                     if (celula.Length == 0) { bloco.Children.Add(new Border { Width = lado, Margin = new Thickness(6) }); continue; }
-                    bloco.Children.Add(CriarTecla(celula, lado, altura, tamanhoFonte: 54));
+                    bloco.Children.Add(CriarTecla(celula, lado, altura, fonte: 54));
                 }
                 TecladoCadastro.Children.Add(bloco);
             }
@@ -466,7 +461,7 @@ public partial class MainWindow : Window
             foreach (var (letra, peso) in fila)
             {
                 double largura = peso * _ladoTecla + (peso - 1) * 12;
-                bloco.Children.Add(CriarTecla(letra, largura, _alturaTecla, tamanhoFonte: Acentos.Contains(letra) ? 66 : letra.Length > 2 ? 32 : 42));
+                bloco.Children.Add(CriarTecla(letra, largura, _alturaTecla, fonte: Acentos.Contains(letra) ? 66 : letra.Length > 2 ? 32 : 42));
             }
             TecladoCadastro.Children.Add(bloco);
         }

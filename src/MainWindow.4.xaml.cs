@@ -410,7 +410,7 @@ public partial class MainWindow : Window
                 // or mobile passes.
                 if (preenchido && !CadastroConvidado.EmailValido(valor!)) return Texto(textos.CadastroEmailInvalido, nameof(textos.CadastroEmailInvalido));
                 break;
-            case TipoPassoCadastro.Celular:
+            case TipoPassoCadastro.WhatsApp:
                 if (preenchido && !CadastroConvidado.CelularValido(valor!)) return Texto(textos.CadastroCelularInvalido, nameof(textos.CadastroCelularInvalido));
                 break;
         }
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             {
                 case TipoPassoCadastro.Nome: resposta.Nome = valor; break;
                 // The mobile number is stored as digits only, without the mask.
-                case TipoPassoCadastro.Celular: resposta.WhatsApp = CadastroConvidado.DigitosDoCelular(valor); break;
+                case TipoPassoCadastro.WhatsApp: resposta.WhatsApp = CadastroConvidado.DigitosDoCelular(valor); break;
                 case TipoPassoCadastro.Email: resposta.Email = CadastroConvidado.NormalizarEmail(valor); break;
                 case TipoPassoCadastro.Pergunta:
                     // Out-of-range question indices are skipped.

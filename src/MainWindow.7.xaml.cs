@@ -25,7 +25,6 @@ using System.Windows.Media.Imaging;
 using Cabine.App.Camera;
 using Cabine.App.Infra;
 using Cabine.App.Servicos;
-using Cabine.Core.Uploads;
 
 namespace Cabine.App;
 
@@ -648,7 +647,7 @@ public partial class MainWindow : Window
         // Decoding runs off the UI thread. Only the black-and-white filter is applied here, and
         // other filters show the unfiltered photo.
         ImgRevisao.Source = config.Filtro == Cabine.Core.Layout.FiltroFoto.PretoEBranco
-            ? await Task.Run(() => Decodificador.Abrir(Cabine.Core.Layout.Filtros.Aplicar(foto, config.Filtro), lado))
+            ? await Task.Run(() => FotoComFiltro(foto, config.Filtro, lado))
             : await Task.Run(() => Decodificador.Abrir(foto, lado));
         // A processed preview, when given, takes priority over building one with effects. Both are
         // started without being awaited.

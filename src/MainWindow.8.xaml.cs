@@ -22,7 +22,6 @@ using System.Windows.Media.Imaging;
 using Cabine.App.Configuracao;
 using Cabine.App.Impressao;
 using Cabine.App.Infra;
-using Cabine.Core.CameraDnp;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;

@@ -17,10 +17,8 @@ using Cabine.Core.Camera;
 using Cabine.Core.Config;
 using Cabine.Core.Efeitos;
 using Cabine.Core.Eventos;
-using Cabine.Core.Impressao;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
-using Cabine.Core.Telemetria;
 using System.Linq;
 using System;
 using SkiaSharp;
@@ -534,9 +532,9 @@ public partial class MainWindow
     private async Task<(bool Continuar, string Fundo)> FundoDaSessaoAsync(Evento evento, ArteEvento arte,
         ConfigEvento config, CancellationToken cancelamento)
     {
-        // Only the `Cor` and `Imagem` modes let the guest choose; any other mode continues with no
+        // Only the `TelaVerde` and `Imagem` modes let the guest choose; any other mode continues with no
         // background.
-        var escolhe = evento.Config.Fundo is ModoFundo.Cor or ModoFundo.Imagem;
+        var escolhe = evento.Config.Fundo is ModoFundo.TelaVerde or ModoFundo.Imagem;
         if (!escolhe) return (true, null);
         var fundos = BibliotecaFundos.DoEvento(evento.Config, _contexto.Repositorio.Pasta(evento));
         // With one background it is used directly, and with none `FirstOrDefault` gives null. Both

@@ -92,11 +92,11 @@ public partial class MainWindow : Window
         }
 
         // Cadastro marcado com "No início": a resposta fica pendente até a sessão ter um nome.
-        if (config.Cadastro.Ativo && config.Cadastro.Momento == MomentoCadastro.Inicio)
+        if (config.Cadastro.Ligado && config.Cadastro.Momento == MomentoCadastro.Inicio)
         {
             // Seguir false ends the session. Seguir true with no answer, for example when the form
             // was skipped, leaves nothing pending.
-            var inicio = await PedirCadastroAsync(config, marcaEscolhaDaImagemAntes: true, cancelamento);
+            var inicio = await PedirCadastroAsync(config, antes: true, cancelamento);
             if (!inicio.Seguir)
             {
                 return;
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         }
 
         // O cadastro levado ao topo vale para essa sessão e, por isso, vira o envio dela.
-        string? emailDoCadastro = _cadastroPendente is { } pendente ? EmailDoCadastro(pendente.config, pendente.resposta) : null;
+        string? emailDoCadastro = _cadastroPendente is { } pendente ? EmailDoCadastro(pendente.Config, pendente.Resposta) : null;
         GravarCadastroPendente(sessao);
 
         // One slot per position, indexed by position minus one; a slot stays null until its shot
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
         }
 
         var copiasSessao = 0;
-        if (config.ImprimeSozinho)
+        if (config.UsaImpressao && config.ImprimirAutomaticamente)
         {
             // copiasSessao starts at zero and keeps the number Imprimir reports, which the final
             // screen receives.
@@ -435,10 +435,10 @@ public partial class MainWindow : Window
         }
 
         // Cadastro marcado com "No fim": o visitante aproveita a espera das cópias para deixar contato.
-        if (config.Cadastro.Ativo && config.Cadastro.Momento == MomentoCadastro.Fim)
+        if (config.Cadastro.Ligado && config.Cadastro.Momento == MomentoCadastro.Fim)
         {
             // An end-of-session sign-up with no answer simply continues to the final screen.
-            var ResultadoCadastro = await PedirCadastroAsync(config, marcaEscolhaDaImagemAntes: false, cancelamento);
+            var ResultadoCadastro = await PedirCadastroAsync(config, antes: false, cancelamento);
             if (ResultadoCadastro.Resposta is { } resposta)
             {
                 // The session is attached to the answer before recording, tying the contact to

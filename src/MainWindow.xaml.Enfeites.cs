@@ -682,10 +682,10 @@ namespace Cabine.App
         /// <summary>Equipamento da tela atual: o do evento ou, sem evento, o padrão da maquina.</summary>
         internal TipoEquipamento EquipamentoAtual => Evento?.Config.Equipamento ?? Config.TipoPadrao;
         /// <summary>
-        /// Mirror mode means the current equipment is CabineComputador; this drives the margins and
+        /// Mirror mode means the current equipment is Espelho; this drives the margins and
         /// the palette placement in OrganizarEnfeites.
         /// </summary>
-        internal bool ModoEspelho => EquipamentoAtual == TipoEquipamento.CabineComputador;
+        internal bool ModoEspelho => EquipamentoAtual == TipoEquipamento.Espelho;
 
         private ConfigAnimacoes Animacoes => Config.Animacoes;
 

@@ -540,12 +540,12 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             // Each property is read as a 4-byte unsigned value; properties the camera will not
             // read are left out, so the list holds only the ones this model supports.
-            if (Edsdk.EdsGetPropertyData(_camera, propriedade, 0, 4, out uint valor) != Edsdk.EDS_ERR_OK)
+            if (Edsdk.EdsGetPropertyData(_camera, propriedade, 0, 4, out uint valor) != Edsdk.ErrOk)
             {
                 continue;
             }
             var opcoes = new List<uint>();
-            if (Edsdk.EdsGetPropertyDesc(_camera, propriedade, out var desc) == Edsdk.EDS_ERR_OK && desc.PropDesc is not null)
+            if (Edsdk.EdsGetPropertyDesc(_camera, propriedade, out var desc) == Edsdk.ErrOk && desc.PropDesc is not null)
             {
                 // Math.Min keeps the loop inside the array even when NumElements is larger than
                 // PropDesc.
@@ -554,7 +554,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     opcoes.Add((uint)desc.PropDesc[i]);
                 }
             }
-            if (propriedade == Edsdk.kEdsPropID_ColorTemperature && opcoes.Count == 0)
+            if (propriedade == Edsdk.PropColorTemperature && opcoes.Count == 0)
             {
                 // Sem lista da câmera, a temperatura de cor vai de 2500 K a 10000 K.
                 for (var valorTemperatura = 2500u; valorTemperatura <= 10000; valorTemperatura += 100)
@@ -574,13 +574,13 @@ public sealed class CameraCanon : ICamera, IDisposable
             {
                 // Durante o live view o ISO e a velocidade ficam na exposição da pré-imagem
                 // (para o flash acompanhar); o valor do ajuste é o da foto, guardado na config.
-                if (propriedade == Edsdk.kEdsPropID_ISOSpeed && _config.FotoIso is uint isoFoto)
+                if (propriedade == Edsdk.PropIsoSpeed && _config.FotoIso is uint isoFoto)
                 {
                     // The camera holds the live-view exposure now, so the panel is shown the photo
                     // ISO and speed kept in the config instead of what the camera reports.
                     valor = isoFoto;
                 }
-                else if (propriedade == Edsdk.kEdsPropID_Tv && _config.FotoTv is uint tvFoto)
+                else if (propriedade == Edsdk.PropTv && _config.FotoTv is uint tvFoto)
                 {
                     valor = tvFoto;
                 }
@@ -589,8 +589,8 @@ public sealed class CameraCanon : ICamera, IDisposable
         }
         // O modo de disparo da câmera entra só para leitura, sem opções; com a chave
         // em vídeo, ele aparece como vídeo.
-        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_AEModeSelect, 0, 4, out var modo) == Edsdk.EDS_ERR_OK
-            || Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_AEMode, 0, 4, out modo) == Edsdk.EDS_ERR_OK)
+        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropAeModeSelect, 0, 4, out var modo) == Edsdk.ErrOk
+            || Edsdk.EdsGetPropertyData(_camera, Edsdk.PropAeMode, 0, 4, out modo) == Edsdk.ErrOk)
         {
             // AEModeSelect is tried first and AEMode is the fallback; with the switch in video the
             // reported mode is replaced by ModoAeVideo, whatever the camera returned.
@@ -598,7 +598,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             {
                 modo = ModoAeVideo;
             }
-            ajustes.Add(new AjusteCamera(Edsdk.kEdsPropID_AEMode, modo, []));
+            ajustes.Add(new AjusteCamera(Edsdk.PropAeMode, modo, []));
         }
         return ajustes;
     }
@@ -639,7 +639,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             var erro = Edsdk.EdsGetPropertyData(_camera, propriedade, 0, 4, out uint valor);
             // Returns the value as a decimal string, or the SDK error description when the read
             // fails.
-            return erro == Edsdk.EDS_ERR_OK ? valor.ToString() : Edsdk.DescreverErro(erro);
+            return erro == Edsdk.ErrOk ? valor.ToString() : Edsdk.DescreverErro(erro);
         }
     }
 
@@ -660,11 +660,11 @@ public sealed class CameraCanon : ICamera, IDisposable
         // Durante o live view o ISO e a velocidade são os da pré-imagem (para o flash);
         // a câmera recebe estes valores antes da foto.
         var duranteLiveView = _exposicaoLiveViewAplicada
-            && (propriedade == Edsdk.kEdsPropID_ISOSpeed || propriedade == Edsdk.kEdsPropID_Tv);
+            && (propriedade == Edsdk.PropIsoSpeed || propriedade == Edsdk.PropTv);
         if (!duranteLiveView)
         {
             var erro = Edsdk.EdsSetPropertyData(_camera, propriedade, 0, 4, ref valor);
-            if (erro != Edsdk.EDS_ERR_OK)
+            if (erro != Edsdk.ErrOk)
             {
                 Log.Aviso($"A câmera não aceitou {ValoresCanon.NomeAjuste(propriedade)} = {ValoresCanon.Descrever(propriedade, valor)}: {Edsdk.DescreverErro(erro)}.");
                 return false;
@@ -673,13 +673,13 @@ public sealed class CameraCanon : ICamera, IDisposable
         // Stored under the property ID as a decimal string; ReaplicarAjustesSalvos parses the key
         // back with uint.TryParse.
         _config.AjustesCamera[propriedade.ToString()] = valor;
-        if (propriedade == Edsdk.kEdsPropID_ISOSpeed)
+        if (propriedade == Edsdk.PropIsoSpeed)
         {
             // Keeps the photo exposure that AplicarExposicaoFoto restores in step with the latest
             // value chosen in the panel.
             _config.FotoIso = valor;
         }
-        else if (propriedade == Edsdk.kEdsPropID_Tv)
+        else if (propriedade == Edsdk.PropTv)
         {
             _config.FotoTv = valor;
         }
@@ -707,7 +707,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             var valorAplicado = valor;
             var erro = Edsdk.EdsSetPropertyData(_camera, propriedade, 0, 4, ref valorAplicado);
-            if (erro != Edsdk.EDS_ERR_OK)
+            if (erro != Edsdk.ErrOk)
             {
                 Log.Aviso($"Ajuste salvo não aplicado ({ValoresCanon.NomeAjuste(propriedade)}): {Edsdk.DescreverErro(erro)}.");
             }
@@ -717,11 +717,11 @@ public sealed class CameraCanon : ICamera, IDisposable
     /// <summary>O balanço de branco vai antes dos outros ajustes e a temperatura de cor, depois.</summary>
     internal static int OrdemDeAplicacao(uint propriedade)
     {
-        if (propriedade == Edsdk.kEdsPropID_ColorTemperature)
+        if (propriedade == Edsdk.PropColorTemperature)
         {
             return 2;
         }
-        if (propriedade == Edsdk.kEdsPropID_WhiteBalance)
+        if (propriedade == Edsdk.PropWhiteBalance)
         {
             return 0;
         }
@@ -744,8 +744,8 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             return null;
         }
-        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_ISOSpeed, 0, 4, out uint iso) != Edsdk.EDS_ERR_OK
-            || Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_Tv, 0, 4, out uint tv) != Edsdk.EDS_ERR_OK)
+        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropIsoSpeed, 0, 4, out uint iso) != Edsdk.ErrOk
+            || Edsdk.EdsGetPropertyData(_camera, Edsdk.PropTv, 0, 4, out uint tv) != Edsdk.ErrOk)
         {
             return null;
         }
@@ -864,7 +864,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     return;
                 }
                 var erroInicio = Edsdk.EdsInitializeSDK();
-                if (erroInicio != Edsdk.EDS_ERR_OK)
+                if (erroInicio != Edsdk.ErrOk)
                 {
                     MudarAviso("Não foi possível iniciar o software da Canon (" + Edsdk.DescreverErro(erroInicio) + ").", EstadoCamera.Erro);
                     return;
@@ -874,7 +874,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                 ConferirWebcamUtilityInstalado();
             }
 
-            if (Edsdk.EdsGetCameraList(out var lista) != Edsdk.EDS_ERR_OK)
+            if (Edsdk.EdsGetCameraList(out var lista) != Edsdk.ErrOk)
             {
                 return;
             }
@@ -889,7 +889,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     return;
                 }
                 // Only the first camera in the list is used.
-                if (Edsdk.EdsGetChildAtIndex(lista, 0, out var camera) != Edsdk.EDS_ERR_OK)
+                if (Edsdk.EdsGetChildAtIndex(lista, 0, out var camera) != Edsdk.ErrOk)
                 {
                     return;
                 }
@@ -960,24 +960,24 @@ public sealed class CameraCanon : ICamera, IDisposable
 
         // Registers the delegate fields, not new lambdas, so the callbacks kept by the SDK stay
         // valid while the object lives.
-        Edsdk.EdsSetObjectEventHandler(camera, Edsdk.kEdsObjectEvent_All, _tratadorObjeto, IntPtr.Zero);
-        Edsdk.EdsSetCameraStateEventHandler(camera, Edsdk.kEdsStateEvent_All, _tratadorEstado, IntPtr.Zero);
-        Edsdk.EdsSetPropertyEventHandler(camera, Edsdk.kEdsPropertyEvent_All, _tratadorPropriedade, IntPtr.Zero);
+        Edsdk.EdsSetObjectEventHandler(camera, Edsdk.ObjectEventAll, _tratadorObjeto, IntPtr.Zero);
+        Edsdk.EdsSetCameraStateEventHandler(camera, Edsdk.StateEventAll, _tratadorEstado, IntPtr.Zero);
+        Edsdk.EdsSetPropertyEventHandler(camera, Edsdk.PropertyEventAll, _tratadorPropriedade, IntPtr.Zero);
 
         // Algumas câmeras levam um tempo para abrir a sessão logo após serem ligadas por USB.
-        uint erroAbrir = Edsdk.EDS_ERR_OK;
+        uint erroAbrir = Edsdk.ErrOk;
         var tentativas = new List<string>();
         // Up to 4 attempts 300 ms apart, at most 900 ms of sleeping on the camera thread;
         // device-not-found and disconnected errors end the loop at once.
         for (int tentativa = 1; tentativa <= 4; tentativa++)
         {
             erroAbrir = Edsdk.EdsOpenSession(camera);
-            if (erroAbrir == Edsdk.EDS_ERR_OK)
+            if (erroAbrir == Edsdk.ErrOk)
             {
                 break;
             }
             tentativas.Add($"0x{erroAbrir:X}");
-            if (erroAbrir is Edsdk.EDS_ERR_DEVICE_NOT_FOUND or Edsdk.EDS_ERR_COMM_DISCONNECTED)
+            if (erroAbrir is Edsdk.ErrDeviceNotFound or Edsdk.ErrCommDisconnected)
             {
                 break;
             }
@@ -986,7 +986,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                 Thread.Sleep(300);
             }
         }
-        if (erroAbrir != Edsdk.EDS_ERR_OK)
+        if (erroAbrir != Edsdk.ErrOk)
         {
             // The reference is released on failure; the next tick gets a fresh one from a new
             // camera list.
@@ -1035,8 +1035,8 @@ public sealed class CameraCanon : ICamera, IDisposable
             {
                 // Only a successful command sets _modoRemotoAtivo, and only then does Desconectar
                 // turn the mode off again.
-                var erroRemoto = Edsdk.EdsSendCommand(camera, Edsdk.kEdsCameraCommand_SetRemoteShootingMode, 1);
-                _modoRemotoAtivo = erroRemoto == Edsdk.EDS_ERR_OK;
+                var erroRemoto = Edsdk.EdsSendCommand(camera, Edsdk.CmdSetRemoteShootingMode, 1);
+                _modoRemotoAtivo = erroRemoto == Edsdk.ErrOk;
                 Log.Info(_modoRemotoAtivo ? "Modo de disparo remoto ligado." : "Modo remoto não usado por esta câmera: " + Edsdk.DescreverErro(erroRemoto) + ".");
             }
             catch (Exception ex)
@@ -1047,7 +1047,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         // Waits up to 3 s while the camera reports busy, so the destination is normally set before
         // the first photo.
         ConfigurarDestino(esperar: true);
-        Edsdk.EdsSendCommand(camera, Edsdk.kEdsCameraCommand_ExtendShutDownTimer, 0);
+        Edsdk.EdsSendCommand(camera, Edsdk.CmdExtendShutDownTimer, 0);
 
         // Saved settings go first; then the flag is set from the config so AplicarExposicaoFoto
         // writes the photo ISO and speed, putting the camera in the photo exposure whatever it
@@ -1089,35 +1089,35 @@ public sealed class CameraCanon : ICamera, IDisposable
         // are used only when configured and no card error happened in this connection.
         var destino = destinoForcado
             ?? (_config.SalvarTambemNoCartao && !_soComputadorNestaConexao
-                ? Edsdk.kEdsSaveTo_Both : Edsdk.kEdsSaveTo_Host);
+                ? Edsdk.SaveToBoth : Edsdk.SaveToHost);
         var prazo = Environment.TickCount64 + 3000;
         uint erroDestino;
         uint erroCapacidade;
         while (true)
         {
-            erroDestino = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_SaveTo, 0, 4, ref destino);
+            erroDestino = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropSaveTo, 0, 4, ref destino);
             // The capacity is set only after the destination was accepted; when the destination
             // fails, its error is carried into erroCapacidade so both report it.
-            erroCapacidade = erroDestino == Edsdk.EDS_ERR_OK
+            erroCapacidade = erroDestino == Edsdk.ErrOk
                 ? Edsdk.EdsSetCapacity(_camera, new Edsdk.EdsCapacity { NumberOfFreeClusters = int.MaxValue, BytesPerSector = 4096, Reset = 1 })
                 : erroDestino;
-            if (erroDestino == Edsdk.EDS_ERR_OK && erroCapacidade == Edsdk.EDS_ERR_OK)
+            if (erroDestino == Edsdk.ErrOk && erroCapacidade == Edsdk.ErrOk)
             {
                 break;
             }
             // Retries only on busy, only when esperar is true, and only until the 3 s deadline, in
             // 100 ms steps, about 30 tries at most.
-            if (!(erroDestino == Edsdk.EDS_ERR_DEVICE_BUSY || erroCapacidade == Edsdk.EDS_ERR_DEVICE_BUSY) || !esperar || Environment.TickCount64 >= prazo)
+            if (!(erroDestino == Edsdk.ErrDeviceBusy || erroCapacidade == Edsdk.ErrDeviceBusy) || !esperar || Environment.TickCount64 >= prazo)
             {
                 break;
             }
             Thread.Sleep(100);
         }
-        var sucesso = erroDestino == Edsdk.EDS_ERR_OK && erroCapacidade == Edsdk.EDS_ERR_OK;
+        var sucesso = erroDestino == Edsdk.ErrOk && erroCapacidade == Edsdk.ErrOk;
         // Success also needs the host bit in the value read back, so a camera that keeps only the
         // card counts as a failure.
-        if (sucesso && Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_SaveTo, 0, 4, out var confirmado) == Edsdk.EDS_ERR_OK
-            && (confirmado & Edsdk.kEdsSaveTo_Host) == 0)
+        if (sucesso && Edsdk.EdsGetPropertyData(_camera, Edsdk.PropSaveTo, 0, 4, out var confirmado) == Edsdk.ErrOk
+            && (confirmado & Edsdk.SaveToHost) == 0)
         {
             sucesso = false;
         }
@@ -1167,7 +1167,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     DesativarEvf();
                     if (_modoRemotoAtivo)
                     {
-                        Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_SetRemoteShootingMode, 0);
+                        Edsdk.EdsSendCommand(_camera, Edsdk.CmdSetRemoteShootingMode, 0);
                     }
                     Edsdk.EdsCloseSession(_camera);
                 }
@@ -1230,18 +1230,18 @@ public sealed class CameraCanon : ICamera, IDisposable
             _timerLiveView.Interval = TimeSpan.FromMilliseconds(_config.LiveViewRapido ? 33 : 66);
         }
         // The keep-alive also serves as a connection probe: a connection error here disconnects.
-        var erroKeepAlive = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_ExtendShutDownTimer, 0);
+        var erroKeepAlive = Edsdk.EdsSendCommand(_camera, Edsdk.CmdExtendShutDownTimer, 0);
         if (Edsdk.ErroDeConexao(erroKeepAlive))
         {
             Desconectar("A câmera parou de responder.", sdkEncerrado: false);
             return;
         }
-        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_BatteryLevel, 0, 4, out uint bateria) == Edsdk.EDS_ERR_OK)
+        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropBatteryLevel, 0, 4, out uint bateria) == Edsdk.ErrOk)
         {
             // Levels up to 20 warn, e.g. 15 gives "(15%)"; the all-ones value never warns.
             _avisoBateria = bateria != 0xFFFFFFFF && bateria <= 20 ? $"Bateria da câmera fraca ({bateria}%)." : null;
         }
-        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.kEdsPropID_LensStatus, 0, 4, out uint lente) == Edsdk.EDS_ERR_OK)
+        if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropLensStatus, 0, 4, out uint lente) == Edsdk.ErrOk)
         {
             // Status 0 warns; a failed read leaves the previous warning in place.
             _avisoLente = lente == 0 ? "A câmera está sem lente ou com a lente recolhida." : null;
@@ -1265,14 +1265,14 @@ public sealed class CameraCanon : ICamera, IDisposable
     /// <summary>
     /// True only when the 4-byte read succeeds; valor is meaningful only then.
     /// </summary>
-    private bool LerUint(uint propriedade, out uint valor) => Edsdk.EdsGetPropertyData(_camera, propriedade, 0, 4, out valor) == Edsdk.EDS_ERR_OK;
+    private bool LerUint(uint propriedade, out uint valor) => Edsdk.EdsGetPropertyData(_camera, propriedade, 0, 4, out valor) == Edsdk.ErrOk;
 
     private bool ChaveEmVideo()
     {
         // && binds tighter than ||, so either the AE selector in video or the fixed-movie flag at
         // 1 means video.
-        return LerUint(Edsdk.kEdsPropID_AEModeSelect, out var modo) && modo == ModoAeVideo
-            || LerUint(Edsdk.kEdsPropID_FixedMovie, out var videoFixo) && videoFixo == 1;
+        return LerUint(Edsdk.PropAeModeSelect, out var modo) && modo == ModoAeVideo
+            || LerUint(Edsdk.PropFixedMovie, out var videoFixo) && videoFixo == 1;
     }
 
     /// <summary>Pede a volta para foto quando a câmera fica no modo vídeo.</summary>
@@ -1285,7 +1285,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             if (!_tentouSairDoVideo)
             {
                 _tentouSairDoVideo = true;
-                var erroVoltar = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_MovieSelectSwOFF, 0);
+                var erroVoltar = Edsdk.EdsSendCommand(_camera, Edsdk.CmdMovieSelectSwOff, 0);
                 Log.Info("Câmera no modo vídeo: pedido para voltar a foto (" + Edsdk.DescreverErro(erroVoltar) + ").");
             }
             if (ChaveEmVideo())
@@ -1296,7 +1296,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         }
         // Reached when not in video, so the next stay in video may try the command again.
         _tentouSairDoVideo = false;
-        _avisoModo = LerUint(Edsdk.kEdsPropID_AEModeSelect, out var modoFoto) && modoFoto == ModoAeFotoNoVideo
+        _avisoModo = LerUint(Edsdk.PropAeModeSelect, out var modoFoto) && modoFoto == ModoAeFotoNoVideo
             ? "A câmera está em foto dentro do vídeo. Para a cabine, use M."
             : null;
     }
@@ -1304,7 +1304,7 @@ public sealed class CameraCanon : ICamera, IDisposable
     private void ConferirQualidade()
     {
         // An unreadable quality, or uint.MaxValue, clears the warning rather than guessing.
-        if (!LerUint(Edsdk.kEdsPropID_ImageQuality, out var qualidade) || qualidade == uint.MaxValue)
+        if (!LerUint(Edsdk.PropImageQuality, out var qualidade) || qualidade == uint.MaxValue)
         {
             _avisoQualidade = null;
             return;
@@ -1339,7 +1339,7 @@ public sealed class CameraCanon : ICamera, IDisposable
     {
         // First match wins: drive mode, then focus mode, then temperature.
         string? aviso = null;
-        if (LerUint(Edsdk.kEdsPropID_DriveMode, out var modo))
+        if (LerUint(Edsdk.PropDriveMode, out var modo))
         {
             if (ValoresCanon.ModoDisparoAutodisparador(modo))
             {
@@ -1351,13 +1351,13 @@ public sealed class CameraCanon : ICamera, IDisposable
             }
         }
         // Foco em AI Servo (1) ou AI Focus (2): o aviso ensina a pôr One Shot.
-        if (aviso is null && _config.FocoAutomatico && LerUint(Edsdk.kEdsPropID_AFMode, out var modoAf)
+        if (aviso is null && _config.FocoAutomatico && LerUint(Edsdk.PropAFMode, out var modoAf)
             && modoAf is 1 or 2)
         {
             aviso = "Mude o foco da câmera para One Shot (foto a foto).";
         }
         // Only temperature status values from 1 to 15 warn.
-        if (aviso is null && LerUint(Edsdk.kEdsPropID_TempStatus, out var temperatura) && temperatura is > 0 and < 16)
+        if (aviso is null && LerUint(Edsdk.PropTempStatus, out var temperatura) && temperatura is > 0 and < 16)
         {
             aviso = "A câmera está esquentando. Deixe-a descansar entre os eventos.";
         }
@@ -1573,21 +1573,21 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             // A memory stream and a live-view image reference are created per frame and released
             // in the finally block.
-            if (Edsdk.EdsCreateMemoryStream(0, out fluxo) != Edsdk.EDS_ERR_OK ||
-                Edsdk.EdsCreateEvfImageRef(fluxo, out imagem) != Edsdk.EDS_ERR_OK)
+            if (Edsdk.EdsCreateMemoryStream(0, out fluxo) != Edsdk.ErrOk ||
+                Edsdk.EdsCreateEvfImageRef(fluxo, out imagem) != Edsdk.ErrOk)
             {
                 return;
             }
             var erro = Edsdk.EdsDownloadEvfImage(_camera, imagem);
             // These two results feed only the 3 s stall check and do not count toward the
             // 60-failure restart.
-            if (erro is Edsdk.EDS_ERR_OBJECT_NOTREADY or Edsdk.EDS_ERR_DEVICE_BUSY)
+            if (erro is Edsdk.ErrObjectNotReady or Edsdk.ErrDeviceBusy)
             {
                 // "Ainda não está pronta" não é corrigível ligando o live view de novo.
                 ConferirLiveViewSemQuadro(erro);
                 return;
             }
-            if (erro != Edsdk.EDS_ERR_OK)
+            if (erro != Edsdk.ErrOk)
             {
                 if (Edsdk.ErroDeConexao(erro))
                 {
@@ -1680,10 +1680,10 @@ public sealed class CameraCanon : ICamera, IDisposable
         if (!_config.MostrarLiveViewNaCamera)
         {
             // PC only unless the config also asks for the camera screen.
-            return Edsdk.EvfOutputDevice_PC;
+            return Edsdk.EvfOutputDevicePc;
         }
-        uint saida = Edsdk.EvfOutputDevice_TFT | Edsdk.EvfOutputDevice_PC;
-        if (LerUint(Edsdk.kEdsPropID_Evf_OutputDevice, out var atual) && atual != uint.MaxValue)
+        uint saida = Edsdk.EvfOutputDeviceTft | Edsdk.EvfOutputDevicePc;
+        if (LerUint(Edsdk.PropEvfOutputDevice, out var atual) && atual != uint.MaxValue)
         {
             // Keeps whatever other output bits the camera already had, adding screen and PC.
             saida |= atual;
@@ -1695,23 +1695,23 @@ public sealed class CameraCanon : ICamera, IDisposable
     {
         // From the first restart without a frame, the camera's live-view mode is switched on when
         // it reads 0 or cannot be read.
-        if (_religamentosSemQuadro >= 1 && (!LerUint(Edsdk.kEdsPropID_Evf_Mode, out var modoAtual) || modoAtual == 0))
+        if (_religamentosSemQuadro >= 1 && (!LerUint(Edsdk.PropEvfMode, out var modoAtual) || modoAtual == 0))
         {
             uint ligar = 1;
-            var erroModo = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Evf_Mode, 0, 4, ref ligar);
+            var erroModo = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropEvfMode, 0, 4, ref ligar);
             Log.Info($"Live view sem imagem: ligando o modo live view da câmera ({Edsdk.DescreverErro(erroModo)}).");
         }
         var saida = SaidaComComputador();
         // Connection errors skip the second attempt below and lead to a disconnect.
-        var erro = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Evf_OutputDevice, 0, 4, ref saida);
-        if (erro != Edsdk.EDS_ERR_OK && !Edsdk.ErroDeConexao(erro))
+        var erro = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropEvfOutputDevice, 0, 4, ref saida);
+        if (erro != Edsdk.ErrOk && !Edsdk.ErroDeConexao(erro))
         {
             // Se a câmera recusar, liga o modo live view dela e tenta mais uma vez.
             uint ligarModo = 1;
-            Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Evf_Mode, 0, 4, ref ligarModo);
-            erro = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Evf_OutputDevice, 0, 4, ref saida);
+            Edsdk.EdsSetPropertyData(_camera, Edsdk.PropEvfMode, 0, 4, ref ligarModo);
+            erro = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropEvfOutputDevice, 0, 4, ref saida);
         }
-        if (erro == Edsdk.EDS_ERR_OK)
+        if (erro == Edsdk.ErrOk)
         {
             // On success the frame window restarts and the live-view exposure is applied.
             _evfAtivo = true;
@@ -1731,13 +1731,13 @@ public sealed class CameraCanon : ICamera, IDisposable
             return;
         }
         uint saida = 0;
-        if (LerUint(Edsdk.kEdsPropID_Evf_OutputDevice, out var atual) && atual != uint.MaxValue)
+        if (LerUint(Edsdk.PropEvfOutputDevice, out var atual) && atual != uint.MaxValue)
         {
             // Clears only the PC bit, so output to the camera screen stays; when unreadable, 0 is
             // written.
-            saida = atual & ~Edsdk.EvfOutputDevice_PC;
+            saida = atual & ~Edsdk.EvfOutputDevicePc;
         }
-        Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Evf_OutputDevice, 0, 4, ref saida);
+        Edsdk.EdsSetPropertyData(_camera, Edsdk.PropEvfOutputDevice, 0, 4, ref saida);
         _evfAtivo = false;
         // Live view off means the photo exposure goes back on.
         AplicarExposicaoFoto();
@@ -1749,8 +1749,8 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             // Acts only when live view is expected on the PC but the camera cleared the PC bit;
             // clearing _evfAtivo makes the next live-view tick turn it on again.
-            if (!_sessaoAberta || _capturando || !_liveViewPedido || !_evfAtivo || !LerUint(Edsdk.kEdsPropID_Evf_OutputDevice, out var saidaAtual)
-                || saidaAtual == uint.MaxValue || (saidaAtual & Edsdk.EvfOutputDevice_PC) != 0)
+            if (!_sessaoAberta || _capturando || !_liveViewPedido || !_evfAtivo || !LerUint(Edsdk.PropEvfOutputDevice, out var saidaAtual)
+                || saidaAtual == uint.MaxValue || (saidaAtual & Edsdk.EvfOutputDevicePc) != 0)
             {
                 return;
             }
@@ -1822,9 +1822,9 @@ public sealed class CameraCanon : ICamera, IDisposable
     private bool DefinirExposicao(uint iso, uint tv)
     {
         // Both writes are attempted even if the first fails; both must succeed.
-        var erroIso = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_ISOSpeed, 0, 4, ref iso);
-        var erroTv = Edsdk.EdsSetPropertyData(_camera, Edsdk.kEdsPropID_Tv, 0, 4, ref tv);
-        if (erroIso != Edsdk.EDS_ERR_OK || erroTv != Edsdk.EDS_ERR_OK)
+        var erroIso = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropIsoSpeed, 0, 4, ref iso);
+        var erroTv = Edsdk.EdsSetPropertyData(_camera, Edsdk.PropTv, 0, 4, ref tv);
+        if (erroIso != Edsdk.ErrOk || erroTv != Edsdk.ErrOk)
         {
             Log.Aviso($"Câmera não aceitou a exposição (ISO: {Edsdk.DescreverErro(erroIso)}, velocidade: {Edsdk.DescreverErro(erroTv)}). Confira se ela está no modo M.");
             return false;
@@ -2021,7 +2021,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     // From here on, this connection saves only to the computer; the warning set
                     // just after overrides what ConfigurarDestino chose.
                     Log.Aviso($"A câmera recusou o cartão ({Edsdk.DescreverErro(ex.CodigoErro.GetValueOrDefault())}): nesta conexão as fotos vão só para o computador.");
-                    ConfigurarDestino(esperar: true, destinoForcado: Edsdk.kEdsSaveTo_Host);
+                    ConfigurarDestino(esperar: true, destinoForcado: Edsdk.SaveToHost);
                     _avisoDestino = _destinoConfirmado ? AvisoSemCartao : AvisoSemDestino;
                     EstadoMudou?.Invoke();
                     // Repeats the same method; it can happen once per connection because
@@ -2034,7 +2034,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     ultimaFalha = ex;
                     // For a focusing method, a timeout (no code) or the AF failure code counts as
                     // a focus failure, which shapes which method is remembered later.
-                    if (UsaFoco(metodo) && (ex.CodigoErro is null || ex.CodigoErro == Edsdk.EDS_ERR_TAKE_PICTURE_AF_NG))
+                    if (UsaFoco(metodo) && (ex.CodigoErro is null || ex.CodigoErro == Edsdk.ErrTakePictureAfNg))
                     {
                         focoFalhouNestaFoto = true;
                         if (_config.FocoAutomatico && _avisoFoco is null)
@@ -2045,7 +2045,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                         }
                     }
                     // "Ocupada" e "flash carregando" são passageiros e não viram recado na tela.
-                    else if (ex.CodigoErro is { } codigo && codigo is not (Edsdk.EDS_ERR_DEVICE_BUSY or Edsdk.EDS_ERR_TAKE_PICTURE_STROBO_CHARGE_NG))
+                    else if (ex.CodigoErro is { } codigo && codigo is not (Edsdk.ErrDeviceBusy or Edsdk.ErrTakePictureStroboChargeNg))
                     {
                         var recado = "A câmera recusou a foto: " + Edsdk.DescreverErro(codigo) + ".";
                         if (_avisoRecusa != recado)
@@ -2100,33 +2100,33 @@ public sealed class CameraCanon : ICamera, IDisposable
             switch (metodo)
             {
                 case MetodoDisparo.ComandoFoto:
-                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_TakePicture, 0);
+                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdTakePicture, 0);
                     break;
                 case MetodoDisparo.MeioBotaoDepoisInteiro:
                     // Half press, 250 ms, full press, 80 ms; the release at the end is always
                     // sent, even when the half press failed.
-                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_PressShutterButton, (int)Edsdk.kEdsCameraCommand_ShutterButton_Halfway);
-                    if (resultado == Edsdk.EDS_ERR_OK)
+                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterHalfway);
+                    if (resultado == Edsdk.ErrOk)
                     {
                         await Task.Delay(250);
-                        resultado = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_PressShutterButton, (int)Edsdk.kEdsCameraCommand_ShutterButton_Completely);
+                        resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterCompletely);
                         await Task.Delay(80);
                     }
-                    Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_PressShutterButton, (int)Edsdk.kEdsCameraCommand_ShutterButton_OFF);
+                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterOff);
                     break;
                 default:
                     // BotaoComFoco sends the full press with autofocus, the other default case the
                     // full press without it; the button is released right after.
-                    var botao = metodo == MetodoDisparo.BotaoComFoco ? Edsdk.kEdsCameraCommand_ShutterButton_Completely : Edsdk.kEdsCameraCommand_ShutterButton_Completely_NonAF;
-                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_PressShutterButton, (int)botao);
-                    Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_PressShutterButton, (int)Edsdk.kEdsCameraCommand_ShutterButton_OFF);
+                    var botao = metodo == MetodoDisparo.BotaoComFoco ? Edsdk.ShutterCompletely : Edsdk.ShutterCompletelyNonAf;
+                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)botao);
+                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterOff);
                     break;
             }
-            if (resultado == Edsdk.EDS_ERR_OK)
+            if (resultado == Edsdk.ErrOk)
             {
                 return;
             }
-            if (resultado is not (Edsdk.EDS_ERR_DEVICE_BUSY or Edsdk.EDS_ERR_TAKE_PICTURE_STROBO_CHARGE_NG)
+            if (resultado is not (Edsdk.ErrDeviceBusy or Edsdk.ErrTakePictureStroboChargeNg)
                 || Environment.TickCount64 - inicio >= 3000)
             {
                 break;
@@ -2156,9 +2156,9 @@ public sealed class CameraCanon : ICamera, IDisposable
         try
         {
             // Only transfer requests matter; every other object event is acknowledged and ignored.
-            if (evento != Edsdk.kEdsObjectEvent_DirItemRequestTransfer)
+            if (evento != Edsdk.ObjectEventDirItemRequestTransfer)
             {
-                return Edsdk.EDS_ERR_OK;
+                return Edsdk.ErrOk;
             }
             // Read once into a local because the camera thread may clear the field at any moment.
             var foto = _fotoPendente;
@@ -2167,9 +2167,9 @@ public sealed class CameraCanon : ICamera, IDisposable
                 // With no photo waiting, the transfer is cancelled so the camera is not left with
                 // a pending download.
                 Edsdk.EdsDownloadCancel(item);
-                return Edsdk.EDS_ERR_OK;
+                return Edsdk.ErrOk;
             }
-            if (Edsdk.EdsGetDirectoryItemInfo(item, out var info) == Edsdk.EDS_ERR_OK)
+            if (Edsdk.EdsGetDirectoryItemInfo(item, out var info) == Edsdk.ErrOk)
             {
                 // RAW and HEIF files are cancelled but the pending photo stays open, waiting for
                 // the JPEG of the same shot.
@@ -2186,7 +2186,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     _ultimoArquivoIgnorado = ignorado;
                     _ignoradoEm = Environment.TickCount64;
                     Log.Info($"Arquivo {ignorado} da câmera ignorado ({info.FileName}); esperando o JPEG.");
-                    return Edsdk.EDS_ERR_OK;
+                    return Edsdk.ErrOk;
                 }
             }
             try
@@ -2212,7 +2212,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                 Edsdk.EdsRelease(item);
             }
         }
-        return Edsdk.EDS_ERR_OK;
+        return Edsdk.ErrOk;
     }
 
     /// <summary>Copia a foto do item da câmera para a memória e devolve os bytes JPEG.</summary>
@@ -2221,7 +2221,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         // Repeats the info read because it is also called with an item whose info was not read
         // yet.
         var erro = Edsdk.EdsGetDirectoryItemInfo(item, out var info);
-        if (erro != Edsdk.EDS_ERR_OK)
+        if (erro != Edsdk.ErrOk)
         {
             Edsdk.EdsDownloadCancel(item);
             throw new FalhaCameraException("Falha ao ler a foto: " + Edsdk.DescreverErro(erro) + ".");
@@ -2234,7 +2234,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             throw new FalhaCameraException("A câmera está gravando em RAW. Mude a qualidade da imagem para JPEG.");
         }
         erro = Edsdk.EdsCreateMemoryStream(0, out var fluxo);
-        if (erro != Edsdk.EDS_ERR_OK)
+        if (erro != Edsdk.ErrOk)
         {
             Edsdk.EdsDownloadCancel(item);
             throw new FalhaCameraException("Falha ao preparar a transferência: " + Edsdk.DescreverErro(erro) + ".");
@@ -2244,7 +2244,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             // Downloads info.Size bytes into the memory stream and then marks the transfer
             // complete.
             erro = Edsdk.EdsDownload(item, info.Size, fluxo);
-            if (erro != Edsdk.EDS_ERR_OK)
+            if (erro != Edsdk.ErrOk)
             {
                 Edsdk.EdsDownloadCancel(item);
                 throw new FalhaCameraException("Falha ao transferir a foto: " + Edsdk.DescreverErro(erro) + ".");
@@ -2279,21 +2279,21 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             switch (evento)
             {
-                case Edsdk.kEdsStateEvent_Shutdown:
+                case Edsdk.StateEventShutdown:
                     // Disconnection is sent to the camera thread, since this callback runs on an
                     // SDK thread.
                     _dispatcher.BeginInvoke(() => Desconectar("A câmera foi desligada ou desconectada.", sdkEncerrado: false));
                     break;
-                case Edsdk.kEdsStateEvent_WillSoonShutDown:
+                case Edsdk.StateEventWillSoonShutDown:
                     if (_sessaoAberta)
                     {
                         // Extends the camera's auto power-off directly from the callback while a
                         // session is open.
-                        Edsdk.EdsSendCommand(_camera, Edsdk.kEdsCameraCommand_ExtendShutDownTimer, 0);
+                        Edsdk.EdsSendCommand(_camera, Edsdk.CmdExtendShutDownTimer, 0);
                     }
                     break;
-                case Edsdk.kEdsStateEvent_CaptureError:
-                case Edsdk.kEdsStateEvent_InternalError:
+                case Edsdk.StateEventCaptureError:
+                case Edsdk.StateEventInternalError:
                     Log.Aviso($"Câmera informou erro (evento 0x{evento:X}, parâmetro 0x{parametro:X}).");
                     // Fails the pending photo as retryable with the event parameter as its code,
                     // so card codes reach ProblemaNoCartao in CapturarAsync.
@@ -2307,7 +2307,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             Log.Erro("Falha no evento de estado da câmera.", ex);
         }
-        return Edsdk.EDS_ERR_OK;
+        return Edsdk.ErrOk;
     }
 
     private uint AoEventoPropriedade(uint evento, uint propriedade, uint parametro, IntPtr contexto)
@@ -2316,7 +2316,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             // Only changes to the live-view output are acted on, and the check runs on the camera
             // thread.
-            if (propriedade == Edsdk.kEdsPropID_Evf_OutputDevice)
+            if (propriedade == Edsdk.PropEvfOutputDevice)
             {
                 _dispatcher.BeginInvoke(ConferirSaidaLiveView);
             }
@@ -2325,6 +2325,6 @@ public sealed class CameraCanon : ICamera, IDisposable
         {
             Log.Aviso("Falha no evento de propriedade da câmera.", ex);
         }
-        return Edsdk.EDS_ERR_OK;
+        return Edsdk.ErrOk;
     }
 }

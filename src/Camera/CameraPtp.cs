@@ -9,6 +9,7 @@
  * searching.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.InteropServices;
 using Cabine.Core.Camera;
 using Cabine.Core.Config;

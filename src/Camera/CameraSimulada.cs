@@ -7,6 +7,7 @@
  * two together, so the preview shows exactly the photo the next shot will return. Dispose stops
  * the timer and frees the cached preview bitmap.
  */
+using System.IO;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
 using SkiaSharp;

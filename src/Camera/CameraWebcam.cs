@@ -802,12 +802,12 @@ public sealed class CameraWebcam : ICamera, IDisposable
     /// <summary>Escolhe o formato de vídeo conforme a resolução configurada.</summary>
     private MediaFrameFormat? EscolherFormato(IReadOnlyList<MediaFrameFormat> formatos)
     {
-        // Caps in pixels: 720 x 1280 = 921 600 for Media and 1080 x 1920 = 2 073 600 for Alta; any
+        // Caps in pixels: 720 x 1280 = 921 600 for Hd and 1080 x 1920 = 2 073 600 for FullHd; any
         // other setting imposes no cap.
         var limite = _config.ResolucaoWebcam switch
         {
-            ResolucaoWebcam.Media => 720L * 1280,     // ~921 mil pixels
-            ResolucaoWebcam.Alta => 1080L * 1920,    // ~2,07 milhões
+            ResolucaoWebcam.Hd => 720L * 1280,     // ~921 mil pixels
+            ResolucaoWebcam.FullHd => 1080L * 1920,    // ~2,07 milhões
             _ => (long?)null                         // sem limite de tamanho
         };
 
@@ -821,7 +821,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
         var compativeis = formatos.Where(f => Taxa(f) >= 23.9).ToList();
         // No cap makes every fast format count as within the limit.
         var dentro = compativeis.Where(f => !limite.HasValue || Pixels(f) <= limite.Value);
-        // Example with Media: 1920x1080@30, 1280x720@30 and 640x480@30 give 1280x720; with only
+        // Example with Hd: 1920x1080@30, 1280x720@30 and 640x480@30 give 1280x720; with only
         // 1920x1080@30 and 1280x720@15, nothing fast fits, so the smallest fast one, 1920x1080@30,
         // wins; with nothing at 23.9 fps or more, the largest of all; null only for an empty list.
         return dentro.OrderByDescending(Pixels).ThenByDescending(Taxa).FirstOrDefault()

@@ -9,6 +9,7 @@
  * manufacturers. Dispose closes the shared device once, after which every command fails.
  */
 using System.Runtime.CompilerServices;
+using System.IO;
 using System.Runtime.InteropServices;
 using Cabine.Core.Camera;
 

@@ -3,6 +3,8 @@
  * takes the part after the event folder's name, re-rooted at the current event folder. Last it
  * looks for the bare file name in the Digital subfolder and then in the event folder itself.
  */
+using System.IO;
+
 namespace Cabine.App.Compartilhar;
 
 /// <summary>Acha no disco uma foto por onde quer que ela tenha sido gravada: no caminho exato ou numa cópia movida depois.</summary>

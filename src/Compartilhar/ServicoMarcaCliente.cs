@@ -8,6 +8,7 @@
  * checks Pronto first, so a request is built only when there is a license token and an address.
  */
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -205,7 +206,7 @@ internal static class ServicoMarcaCliente
 
     /// <summary>Lê na nuvem a proposta que o cliente gravou no link.</summary>
     public static async Task<ResultadoMarca<PropostaMarca>> ConsultarAsync(
-        ConfigCabine config, string codigo, CancellationToken ct)
+        ConfigCabine config, string codigo, CancellationToken ct = default)
     {
         var erro = Pronto(config);
         if (erro != null) return new(null, erro);
@@ -234,7 +235,7 @@ internal static class ServicoMarcaCliente
     /// <summary>Baixa os arquivos da proposta para a pasta do evento. Arquivos que não
     /// passam na preparação ficam de fora.</summary>
     public static async Task<ResultadoMarca<ArquivosDoCliente>> BaixarAsync(
-        ConfigCabine config, PropostaMarca proposta, string pastaEvento, CancellationToken ct)
+        ConfigCabine config, PropostaMarca proposta, string pastaEvento, CancellationToken ct = default)
     {
         // Files are downloaded one slot at a time; the first download error stops the loop and
         // returns only that error.
@@ -250,10 +251,11 @@ internal static class ServicoMarcaCliente
             if (pronto == null) continue; // tipo que não é de arquivo (ou grande demais): fica de fora
             var (imagem, aviso) = pronto.Value;
             if (aviso != null) Log.Aviso($"Link do cliente: {aviso}");
-            var nome = MarcaCliente.NomeDoArquivo(proposta.Versao, vaga, arquivo.Tipo);
+            var nome = MarcaCliente.NomeDoArquivo(proposta.Codigo, proposta.Versao, vaga, arquivo.Tipo);
             // The name comes from the version and the slot, so downloading the same version again
             // overwrites the same file.
             var caminhoEvento = Path.GetFullPath(Path.Combine(pastaEvento, nome));
+            Directory.CreateDirectory(Path.GetDirectoryName(caminhoEvento)!);
             await File.WriteAllBytesAsync(caminhoEvento, imagem, ct);
             porVaga[vaga] = caminhoEvento;
             criados.Add(caminhoEvento);
@@ -366,7 +368,7 @@ internal static class ServicoMarcaCliente
     };
 
     /// <summary>Avisa a nuvem que a marca do cliente foi aplicada.</summary>
-    public static async Task MarcarAplicadaAsync(ConfigCabine config, string codigo, CancellationToken ct)
+    public static async Task MarcarAplicadaAsync(ConfigCabine config, string codigo, CancellationToken ct = default)
     {
         // Quietly does nothing when not ready: this notice has no result to show on screen.
         if (Pronto(config) != null) return;
@@ -382,7 +384,7 @@ internal static class ServicoMarcaCliente
     }
 
     /// <summary>Apaga o link na nuvem.</summary>
-    public static async Task<string?> ApagarAsync(ConfigCabine config, string codigo, CancellationToken ct)
+    public static async Task<string?> ApagarAsync(ConfigCabine config, string codigo, CancellationToken ct = default)
     {
         var erro = Pronto(config);
         if (erro != null) return erro;

@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Xps.Serialization;
 using Cabine.Core.Config;
 using Cabine.Core.Infra;
-using Cabine.Core.Sessoes;
 using PWPrintQueue = System.Printing.PrintQueue;
 
 namespace Cabine.App.Impressao;

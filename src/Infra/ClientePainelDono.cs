@@ -42,7 +42,7 @@ internal static class ClientePainelDono
     public static string? Endereco(ConfigCabine config)
         => ServicoLicenca.EnderecoSeguro(config.EnderecoSite, out _);
 
-    public static async Task<RespostaPainel> PostarAsync(ConfigCabine config, string rota, string json, CancellationToken ct)
+    public static async Task<RespostaPainel> PostarAsync(ConfigCabine config, string rota, string json, CancellationToken ct = default)
     {
         var endereco = Endereco(config);
         var token = config.LicencaToken?.Trim();

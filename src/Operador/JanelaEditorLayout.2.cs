@@ -648,7 +648,7 @@ public sealed partial class JanelaEditorLayout : Window
                 };
                 break;
 
-            case TipoElemento.QrCode:
+            case TipoElemento.Qr:
                 quadro.Background = Brushes.White;
                 quadro.Child = new TextBlock
                 {

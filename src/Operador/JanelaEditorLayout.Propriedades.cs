@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Cabine.App.Operador.Apoio;
 using Cabine.Core.Layout;
 
 namespace Cabine.App.Operador;
@@ -182,7 +181,7 @@ public sealed partial class JanelaEditorLayout
             MontarPropriedadesQr(e);
             _propriedades.Children.Add(Dica("O QR fica sempre reto, sem transparência e por cima de tudo, para o celular ler."));
         }
-        else if (e.Tipo == TipoElemento.Arte)
+        else if (e.Tipo == TipoElemento.Imagem)
         {
             // The same Arte type shows either the full-sheet client art notice or the image swap
             // button, depending on arteDeFundo.

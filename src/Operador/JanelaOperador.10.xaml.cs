@@ -195,11 +195,11 @@ public partial class JanelaOperador : Window
     /// </summary>
     private static readonly Cabine.Core.Efeitos.ModoFundo[] OrdemFundos =
     [
-        Cabine.Core.Efeitos.ModoFundo.Original,
-        Cabine.Core.Efeitos.ModoFundo.TrocarFundo,
+        Cabine.Core.Efeitos.ModoFundo.Nenhum,
+        Cabine.Core.Efeitos.ModoFundo.Imagem,
         Cabine.Core.Efeitos.ModoFundo.TelaVerde,
         Cabine.Core.Efeitos.ModoFundo.Desfocar,
-        Cabine.Core.Efeitos.ModoFundo.PretoBranco,
+        Cabine.Core.Efeitos.ModoFundo.PretoEBranco,
     ];
 
     private static readonly string[] NomesFundos =

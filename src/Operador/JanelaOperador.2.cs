@@ -253,7 +253,7 @@ public partial class JanelaOperador
 
         // Tela verde escolhida, mas sem a imagem do fundo: as fotos saem com o verde de verdade
         // (a pessoa apareceria em cima da tela verde). Conferência de segundos: botão leva à aba.
-        if (evento is not null && evento.Config.Fundo == ModoFundo.Verde)
+        if (evento is not null && evento.Config.Fundo == ModoFundo.TelaVerde)
         {
             var imagemVerde = _contexto.OpcoesEfeitos(evento).ImagemFundo;
             // A configured path whose file was deleted or moved is treated the same as having no
@@ -268,9 +268,8 @@ public partial class JanelaOperador
         // o fundo de verdade. Conferência em segundos; o botão leva à aba Efeitos.
         if (evento is not null)
         {
-            // Only manual background swap needs a chosen image; the random mode is not checked
-            // here.
-            if (evento.Config.Fundo == ModoFundo.TrocarManual)
+            // Only the background swap is checked here; the green screen was checked above.
+            if (evento.Config.Fundo == ModoFundo.Imagem)
             {
                 var imagem = _contexto.OpcoesEfeitos(evento).ImagemFundo;
                 if (imagem is null || !File.Exists(imagem))
@@ -282,7 +281,7 @@ public partial class JanelaOperador
             // The pattern groups the three background modes first, then `&&
             // !_iaPessoasNoComputador` applies to the whole group. Any of the three modes without
             // person detection on this machine gets the warning.
-            if (evento.Config.Fundo is ModoFundo.TrocarManual or ModoFundo.TrocarAleatorio or ModoFundo.Desfocar && !_iaPessoasNoComputador)
+            if (evento.Config.Fundo is ModoFundo.Imagem or ModoFundo.PretoEBranco or ModoFundo.Desfocar && !_iaPessoasNoComputador)
             {
                 itens.Add(new ItemConferencia("Efeito no fundo", "O reconhecimento de pessoas não está instalado neste computador: as fotos saem sem o efeito no fundo. Na aba Efeitos, escolha \"Original\" ou a tela verde.", SituacaoItem.Atencao, AbaEfeitos));
             }

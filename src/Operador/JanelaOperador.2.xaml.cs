@@ -72,15 +72,16 @@ public partial class JanelaOperador
         linhaOpcoes.Children.Add(opcoes);
 
         // Shared handler for every edit on the card. It looks the question up by Id in
-        // evento.Perguntas and writes only to that entry, so nothing is applied once the question
+        // evento.Config.Cadastro.Perguntas and writes only to that entry, so nothing is applied once the question
         // is gone from the list. It then shows the options row only for UmaDaLista and refreshes
         // the warning for the whole event.
         void AoMudar()
         {
-            PerguntaCadastro? existente = evento.Perguntas.FirstOrDefault(p => p.Id == pergunta.Id);
+            PerguntaCadastro? existente = evento.Config.Cadastro.Perguntas.FirstOrDefault(p => p.Id == pergunta.Id);
             if (existente is not null)
             {
                 existente.Texto = texto.Text;
+                existente.Tipo = (TipoPergunta)tipo.SelectedIndex;
                 // IsChecked is a nullable bool; comparing it with true turns null into false.
                 existente.Obrigatoria = obrigatoria.IsChecked == true;
                 existente.Opcoes = opcoes.Text;
@@ -96,12 +97,12 @@ public partial class JanelaOperador
         obrigatoria.Unchecked += (_, _) => AoMudar();
         opcoes.TextChanged += (_, _) => AoMudar();
         // Removes every question with this Id, saves the event right away, then rebuilds the
-        // question list from the updated event through MontarPerguntas.
+        // question list from the updated event through MontarPerguntasCadastro.
         tirar.Click += (_, _) =>
         {
-            evento.Perguntas.RemoveAll(p => p.Id == pergunta.Id);
+            evento.Config.Cadastro.Perguntas.RemoveAll(p => p.Id == pergunta.Id);
             _contexto.Repositorio.Salvar(evento);
-            MontarPerguntas(evento);
+            MontarPerguntasCadastro(evento);
         };
 
         // DockPanel order matters: the number docks left and Tirar docks right. The text box is

@@ -15,20 +15,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Cabine.App.Infra;
 using Cabine.App.Regua;
-using Cabine.Core.Automacao;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;
-using Cabine.Core.Hardware;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
-using Cabine.Core.Licenca;
-using Cabine.Core.Overlays;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Efeitos;
-using Cabine.Core.Programa;
-using Cabine.Core.Impressao;
-using Cabine.Core.Init;
-using Cabine.Core.Storage;
 using Microsoft.Win32;
 
 namespace Cabine.App.Operador;
@@ -556,13 +548,13 @@ public partial class JanelaOperador : Window
             c.ImagemFundoFoto = null; // a lista é a fonte; o legado único não reaparece depois
             // Com fundo no evento e um modo que não usa os fundos do evento,
             // o modo passa a ser "fundo do evento".
-            if (c.FundosFoto.Count > 0 && c.Fundo is not (ModoFundo.SempreMesmo or ModoFundo.Sorteio))
-                c.Fundo = ModoFundo.SempreMesmo;
+            if (c.FundosFoto.Count > 0 && c.Fundo is not (ModoFundo.Imagem or ModoFundo.TelaVerde))
+                c.Fundo = ModoFundo.Imagem;
         });
-        // When the save switched the mode to `SempreMesmo`, the combo is moved to match so the
+        // When the save switched the mode to `Imagem`, the combo is moved to match so the
         // screen shows the stored mode.
-        if (evento.Config.Fundo == ModoFundo.SempreMesmo && FundoDoIndice(CmbFundoFoto.SelectedIndex) != ModoFundo.SempreMesmo)
-            CmbFundoFoto.SelectedIndex = IndiceFundo(ModoFundo.SempreMesmo);
+        if (evento.Config.Fundo == ModoFundo.Imagem && FundoDoIndice(CmbFundoFoto.SelectedIndex) != ModoFundo.Imagem)
+            CmbFundoFoto.SelectedIndex = IndiceFundo(ModoFundo.Imagem);
         // Redraws the cards only after the change has been saved, so they show the stored list.
         PreencherFundosEvento();
         AtualizarBlocoTelaVerde();

@@ -28,10 +28,7 @@ using Cabine.App.Sessoes;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;
-using Cabine.Core.Imagens;
 using Cabine.Core.Infra;
-using Cabine.Core.Impressao;
-using Cabine.Core.Sessoes;
 using Microsoft.Win32;
 
 namespace Cabine.App.Operador;
@@ -49,7 +46,7 @@ public partial class JanelaOperador : Window
     {
         // True when the equipment is a totem or magic mirror, or when the main window's drawing
         // size is taller than wide; for example, a 1080 by 1920 screen gives true.
-        bool sugestao = equipamento is TipoEquipamento.Totem or TipoEquipamento.EspelhoMagico
+        bool sugestao = equipamento is TipoEquipamento.Totem or TipoEquipamento.Espelho
                         || _principal.TamanhoDesenhoTela is var t && t.Altura > t.Largura;
         Window? janela = null;
         bool? escolha = null;
@@ -77,7 +74,7 @@ public partial class JanelaOperador : Window
         {
             Text = $"Equipamento: {TiposEquipamento.Nome(equipamento)}. O cliente só vai ver as telas neste " +
                    "formato, para não errar o tamanho das artes." +
-                   (equipamento == TipoEquipamento.EspelhoMagico
+                   (equipamento == TipoEquipamento.Espelho
                        ? " No espelho, tudo fica no meio da tela, na altura dos olhos." : ""),
             FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 16),
         });

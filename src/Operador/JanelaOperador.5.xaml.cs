@@ -19,7 +19,6 @@ using Cabine.App.Infra;
 using Cabine.Core.Config;
 using Cabine.Core.Efeitos;
 using Cabine.Core.Eventos;
-using Cabine.Core.Gravacao;
 using Cabine.Core.Infra;
 using Microsoft.Win32;
 using SkiaSharp;
@@ -62,7 +61,7 @@ public partial class JanelaOperador : Window
     private static ModoFundo FundoDoIndice(int indice)
     {
         // An out-of-range index, such as -1 when nothing is selected, falls back to no background.
-        if (indice < 0 || indice >= OrdemFundos.Length) return ModoFundo.SemFundo;
+        if (indice < 0 || indice >= OrdemFundos.Length) return ModoFundo.Nenhum;
         return OrdemFundos[indice];
     }
 
@@ -243,7 +242,7 @@ public partial class JanelaOperador : Window
                     return (reduzida,
                         antes == null ? Decodificador.Abrir(Cabine.Core.Layout.Imagens.ParaJpeg(reduzida, 88, 300), 0) : null,
                         Decodificador.Abrir(Cabine.Core.Layout.Imagens.ParaJpeg(resultado, 88, 300), 0),
-                        nenhumaCor,
+                        !nenhumaCor,
                         ajustes.LimparComIa && usadoAgora == null);
                 }
                 finally { resultado?.Dispose(); }

@@ -581,7 +581,7 @@ public partial class JanelaOperador : Window
                 // No starts it directly.
                 if (resposta == MessageBoxResult.Yes)
                 {
-                    PaginaDeTeste(FormatoArte.Tira2Pol);
+                    PaginaDeTeste(FormatoArte.Tirinha);
                     PerguntarCorteTirinha(null);
                 }
             }

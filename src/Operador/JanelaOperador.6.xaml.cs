@@ -17,7 +17,6 @@ using Cabine.Core.Camera;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;
-using Cabine.Core.Impressao;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
 using Color = System.Windows.Media.Color;

@@ -229,9 +229,9 @@ public partial class JanelaOperador
     private void AtualizarLinhaImagemFundo()
     {
         ModoFundo modo = FundoDoIndice(CmbFundoFoto.SelectedIndex);
-        // The image row is shown only for the Desfoque and Imagem modes, the two that use a
+        // The image row is shown only for the TelaVerde and Imagem modes, the two that use a
         // background image.
-        BlocoImagemFundoFoto.Visibility = modo == ModoFundo.Desfoque || modo == ModoFundo.Imagem
+        BlocoImagemFundoFoto.Visibility = modo == ModoFundo.TelaVerde || modo == ModoFundo.Imagem
             ? Visibility.Visible
             : Visibility.Collapsed;
         PreencherFundosEvento();
@@ -272,9 +272,9 @@ public partial class JanelaOperador
         };
         CmbRotacaoTela.ItemsSource = Rotacoes.Select(r => $"{r}°").ToList();
         CmbRotacaoTela.SelectedIndex = Math.Max(0, Array.IndexOf(Rotacoes, ((Config.RotacaoTela % 360) + 360) % 360));
-        CmbIsoLiveView.ItemsSource = IsosLiveView.Select(i => i.Rotulo).ToList();
+        CmbIsoLiveView.ItemsSource = IsosLiveView.Select(i => i.Texto).ToList();
         CmbIsoLiveView.SelectedIndex = Math.Max(0, Array.FindIndex(IsosLiveView, i => i.Valor == Config.LiveViewIso));
-        CmbTvLiveView.ItemsSource = VelocidadesLiveView.Select(v => v.Rotulo).ToList();
+        CmbTvLiveView.ItemsSource = VelocidadesLiveView.Select(v => v.Texto).ToList();
         CmbTvLiveView.SelectedIndex = Math.Max(0, Array.FindIndex(VelocidadesLiveView, v => v.Valor == Config.LiveViewTv));
         // Entry 0 is the automatic choice, so a saved printer that is no longer installed falls
         // back to it.

@@ -22,23 +22,23 @@ public partial class JanelaOperador : Window
     private void SalvarTudo()
     {
         // Hardware / câmera e tela
-        Config.Camera = CmbTipoCamera.SelectedIndex switch { 1 => TipoCamera.Canon, 2 => TipoCamera.Webcam, 3 => TipoCamera.WebcamGPhoto2, 4 => TipoCamera.WebcamUvc, _ => TipoCamera.Simulado };
+        Config.Camera = CmbTipoCamera.SelectedIndex switch { 1 => TipoCamera.Webcam, 2 => TipoCamera.Simulada, 3 => TipoCamera.Nikon, 4 => TipoCamera.Sony, _ => TipoCamera.Canon };
         SalvarWebcamEscolhida();
         if (CmbResolucaoWebcam.SelectedIndex >= 0 && CmbResolucaoWebcam.SelectedIndex < ResolucoesWebcam.Length)
         {
-            var resolucao = ResolucoesWebcam[CmbResolucaoWebcam.SelectedIndex].valor;
+            var resolucao = ResolucoesWebcam[CmbResolucaoWebcam.SelectedIndex].Valor;
             // A selected entry whose value is 0 never replaces a stored Foto_Alta. For example, a
             // stored Foto_Alta with the 0 entry selected leaves Foto_Alta in place.
             if (resolucao != 0 || Config.ResolucaoWebcam != ResolucaoWebcam.Foto_Alta)
                 Config.ResolucaoWebcam = resolucao;
         }
         if (CmbFrequenciaWebcam.SelectedIndex >= 0 && CmbFrequenciaWebcam.SelectedIndex < FrequenciasWebcam.Length)
-            Config.WebcamFrequenciaRede = FrequenciasWebcam[CmbFrequenciaWebcam.SelectedIndex].ms;
+            Config.WebcamFrequenciaRede = FrequenciasWebcam[CmbFrequenciaWebcam.SelectedIndex].Valor;
         // Math.Max maps "no selection" (-1) to the first entry of each lookup array.
         Config.RotacaoCamera = Rotacoes[Math.Max(0, CmbRotacaoCamera.SelectedIndex)];
         Config.RotacaoTela = Rotacoes[Math.Max(0, CmbRotacaoTela.SelectedIndex)];
-        Config.LiveViewIso = IsosLiveView[Math.Max(0, CmbIsoLiveView.SelectedIndex)].iso;
-        Config.LiveViewTv = VelocidadesLiveView[Math.Max(0, CmbTvLiveView.SelectedIndex)].codigo;
+        Config.LiveViewIso = IsosLiveView[Math.Max(0, CmbIsoLiveView.SelectedIndex)].Valor;
+        Config.LiveViewTv = VelocidadesLiveView[Math.Max(0, CmbTvLiveView.SelectedIndex)].Valor;
         // The combo's Tag holds the detected monitors in item order, so the selected index picks
         // the device. Without a matching list or selection, Monitor keeps its previous value.
         if (CmbMonitor.Tag is List<(string rotulo, string device)> monitoresDetectados

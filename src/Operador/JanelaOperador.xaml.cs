@@ -16,8 +16,6 @@ using System.Windows.Threading;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;
 using Cabine.Core.Infra;
-using Cabine.Core.Publicacao;
-using Cabine.Core.Suporte;
 using SkiaSharp;
 
 namespace Cabine.App.Operador;

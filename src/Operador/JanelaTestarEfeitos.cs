@@ -114,7 +114,7 @@ public sealed class JanelaTestarEfeitos : Window
         var rotuloSuave = atuais is null ? "Pele suave" : suave ? "Tirar a pele suave" : "Ligar a pele suave";
         lista.Add((rotuloSuave,
             new OpcoesEfeitos(atuais is null ? ModoFundo.Nenhum : principal.Fundo,
-                fundoEscolhido, !suave, artistico, telaVerde ?? principal.TelaVerde),
+                fundoEscolhido, !suave, artistico, telaVerde ?? principal.AjustesTelaVerde),
             false, false));
 
         // One card per available artistic effect except Nenhum, keeping background and skin; it is
@@ -122,7 +122,7 @@ public sealed class JanelaTestarEfeitos : Window
         foreach (var efeitoArtistico in EfeitosArtisticos.Disponiveis.Where(e => e != EfeitoArtistico.Nenhum))
         {
             lista.Add((EfeitosArtisticos.Nome(efeitoArtistico),
-                new OpcoesEfeitos(principal.Fundo, fundoEscolhido, suave, efeitoArtistico, telaVerde ?? principal.TelaVerde),
+                new OpcoesEfeitos(principal.Fundo, fundoEscolhido, suave, efeitoArtistico, telaVerde ?? principal.AjustesTelaVerde),
                 false, atuais is not null && artistico == efeitoArtistico));
         }
 

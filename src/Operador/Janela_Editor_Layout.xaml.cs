@@ -112,7 +112,7 @@ public sealed partial class JanelaEditorLayout : Window
     /// <summary>Graus do giro do elemento; foto e código não giram. Os pontos
     /// de pegar e a conferência de clique usam isso.</summary>
     private static double Giro(ElementoLayout e) =>
-        e.Tipo is TipoElemento.Foto or TipoElemento.CodigoBarras ? 0 : e.Rotacao;
+        e.Tipo is TipoElemento.Foto or TipoElemento.Qr ? 0 : e.Rotacao;
 
     /// <summary>Gira o ponto <paramref name="graus"/> graus em volta da origem.</summary>
     private static (double x, double y) Girar(double x, double y, double graus)
@@ -345,7 +345,7 @@ public sealed partial class JanelaEditorLayout : Window
             if (_canto is 0 or 3) esq += rdx; else dir += rdx;
             if (_canto is 0 or 1) cima += rdy; else baixo += rdy;
             // Shift trava a proporção; imagem e código sempre a mantêm.
-            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || el.Tipo is TipoElemento.Imagem or TipoElemento.CodigoBarras)
+            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || el.Tipo is TipoElemento.Imagem or TipoElemento.Qr)
             {
                 // A razão fica sempre a da caixa original: a largura segue o
                 // arraste e a altura acompanha, em qualquer canto.
@@ -365,7 +365,7 @@ public sealed partial class JanelaEditorLayout : Window
             else baixo = Math.Max(baixo, cima + cantoMin);
             double largura = dir - esq, altura = baixo - cima;
             // Sem giro, os lados colam nos dos outros elementos (Alt desliga).
-            bool proporcional = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || el.Tipo is TipoElemento.Imagem or TipoElemento.CodigoBarras;
+            bool proporcional = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || el.Tipo is TipoElemento.Imagem or TipoElemento.Qr;
             // Snapping only runs for unrotated elements, whose edges line up with page lines.
             if (g == 0 && !Keyboard.IsKeyDown(Key.LeftAlt))
                 (esq, dir, cima, baixo) = ImaAoAumentar(r, esq, dir, cima, baixo, proporcional, guias);
@@ -377,7 +377,7 @@ public sealed partial class JanelaEditorLayout : Window
             // Width and height are rounded, and barcodes copy the rounded width into the height.
             el.Largura = Math.Round(largura);
             // o código fica sempre quadrado
-            el.Altura = el.Tipo == TipoElemento.CodigoBarras ? el.Largura : Math.Round(altura);
+            el.Altura = el.Tipo == TipoElemento.Qr ? el.Largura : Math.Round(altura);
             // X and Y come from the centre using the unrounded size.
             el.X = Math.Round(cx - largura / 2); el.Y = Math.Round(cy - altura / 2);
         }

@@ -1,0 +1,4 @@
+/* esqueleto */
+namespace Cabine.Core.Eventos;
+
+public static class BibliotecaAnimacoes { }
