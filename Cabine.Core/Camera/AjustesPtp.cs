@@ -31,7 +31,8 @@ public static class AjustesPtp
     /// <summary>
     /// Lê a resposta do "Get All" da Sony (0x9209): todos os ajustes de uma vez. As câmeras que falam
     /// a versão 3 do protocolo mandam duas listas de valores em cada ajuste em lista; as mais antigas,
-    /// uma. Vale a leitura que lê todos os ajustes e termina junto com os dados; se nenhuma chegar, fica a que leu mais ajustes.
+    /// uma. Vale a leitura que lê todos os ajustes e termina junto com os dados; se nenhuma das duas
+    /// fechar assim, fica a que leu mais ajustes.
     /// </summary>
     public static IReadOnlyList<DescricaoAjuste> LerTodosSony(byte[] dados)
     {

@@ -36,7 +36,7 @@ public static class Ptp
 /// <summary>
 /// Lê um bloco PTP do começo ao fim. Passar do fim lança <see cref="InvalidDataException"/>.
 /// </summary>
-internal sealed class LeitorPtp(byte[] dados, int posicao = 0)
+internal sealed class LeitorPtp(byte[] dados)
 {
     // Tipos de dado do PTP (ISO 15740, tabela 3). Os de 0x4001 a 0x400A são listas desses mesmos
     // tipos; 0xFFFF é texto.
@@ -44,15 +44,17 @@ internal sealed class LeitorPtp(byte[] dados, int posicao = 0)
         Int32 = 0x0005, Uint32 = 0x0006, Int64 = 0x0007, Uint64 = 0x0008, Int128 = 0x0009, Uint128 = 0x000A,
         Texto = 0xFFFF;
 
-    public int Posicao { get; private set; } = posicao;
-    public bool NoFim => Posicao >= dados.Length;
+    private int _posicao;
+
+    /// <summary>Se o bloco já foi lido até o fim.</summary>
+    public bool NoFim => _posicao >= dados.Length;
 
     private ReadOnlySpan<byte> Tomar(int quantos)
     {
-        if (quantos < 0 || Posicao + quantos > dados.Length)
-            throw new InvalidDataException($"Os dados da câmera acabaram antes da hora (posição {Posicao}, faltam {quantos} bytes).");
-        var pedaco = dados.AsSpan(Posicao, quantos);
-        Posicao += quantos;
+        if (quantos < 0 || _posicao + quantos > dados.Length)
+            throw new InvalidDataException($"Os dados da câmera acabaram antes da hora (posição {_posicao}, pedidos {quantos} bytes).");
+        var pedaco = dados.AsSpan(_posicao, quantos);
+        _posicao += quantos;
         return pedaco;
     }
 

@@ -14,7 +14,7 @@ namespace Cabine.Core.Efeitos;
 public static class ChromaKey
 {
     /// <summary>Ajustes usados quando o efeito não traz os seus.</summary>
-    internal static readonly OpcoesTelaVerde Padrao = new(CorTelaVerde.Verde, null, 50, 50, true, false);
+    internal static readonly OpcoesTelaVerde Padrao = new(CorTelaVerde.Verde, null, 50, 30, true, false);
 
     private static readonly SKColor Verde = new(0, 177, 64);
     private static readonly SKColor Azul = new(0, 71, 187);

@@ -10,13 +10,13 @@ namespace Cabine.Core.Efeitos;
 /// <param name="ImagemFundo">Caminho da imagem do novo fundo (troca de fundo e tela verde).</param>
 /// <param name="PeleSuave">Suaviza a pele das pessoas.</param>
 /// <param name="Artistico">Efeito artístico na foto inteira.</param>
-/// <param name="AjustesTelaVerde">Ajustes do chroma key; sem eles, os padrões da tela verde.</param>
+/// <param name="TelaVerde">Ajustes do chroma key; sem eles, os padrões da tela verde.</param>
 public sealed record OpcoesEfeitos(
     ModoFundo Fundo,
     string? ImagemFundo,
     bool PeleSuave = false,
     EfeitoArtistico Artistico = EfeitoArtistico.Nenhum,
-    OpcoesTelaVerde? AjustesTelaVerde = null)
+    OpcoesTelaVerde? TelaVerde = null)
 {
     /// <summary>Há algum efeito a aplicar? Sem nenhum, a foto segue como veio.</summary>
     public bool Algum => Fundo != ModoFundo.Nenhum || PeleSuave || Artistico != EfeitoArtistico.Nenhum;
@@ -26,5 +26,5 @@ public sealed record OpcoesEfeitos(
     /// verde com a limpeza pela IA ligada.
     /// </summary>
     public bool UsaIa => Fundo is ModoFundo.Imagem or ModoFundo.Desfocar or ModoFundo.PretoEBranco
-        || (Fundo == ModoFundo.TelaVerde && AjustesTelaVerde?.LimparComIa == true);
+        || (Fundo == ModoFundo.TelaVerde && TelaVerde?.LimparComIa == true);
 }

@@ -41,7 +41,7 @@ public static class ProcessadorFoto
         {
             case ModoFundo.TelaVerde when imagem is not null:
             {
-                var ajustes = efeitos.AjustesTelaVerde ?? ChromaKey.Padrao;
+                var ajustes = efeitos.TelaVerde ?? ChromaKey.Padrao;
                 using var fundo = AbrirFundo(imagem, foto.Width, foto.Height);
                 novo = ChromaKey.Aplicar(foto, fundo, ajustes, ajustes.LimparComIa ? ia : null, out _);
                 break;

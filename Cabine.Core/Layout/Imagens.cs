@@ -108,7 +108,7 @@ public static class Imagens
     }
 
     /// <summary>A imagem em JPEG, com a densidade <paramref name="dpi"/> gravada no cabeçalho.</summary>
-    public static byte[] ParaJpeg(SKBitmap bitmap, int qualidade, int dpi)
+    public static byte[] ParaJpeg(this SKBitmap bitmap, int qualidade, int dpi)
     {
         // O JPEG não tem transparência: o que for transparente sai branco, não preto.
         using var opaco = new SKBitmap(new SKImageInfo(bitmap.Width, bitmap.Height, SKColorType.Rgba8888, SKAlphaType.Premul));

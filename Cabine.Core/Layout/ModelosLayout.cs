@@ -25,7 +25,7 @@ public static class ModelosLayout
     [
         new("10x15 · 1 foto", FormatoArte.FotoTira,
             [new(60, 60, 1680, 945)],
-            new(60, 1020, 1680, 100), 76, new(60, 1115, 1680, 55), 40, Creme, Areia, "#FF4A3B2C"),
+            new(60, 1020, 1680, 100), 76, new(60, 1120, 1680, 50), 38, Creme, Areia, "#FF4A3B2C"),
         new("10x15 · 2 fotos", FormatoArte.FotoTira,
             [new(60, 60, 810, 990), new(930, 60, 810, 990)],
             new(60, 1060, 1680, 80), 64, new(60, 1140, 1680, 45), 34, Nevoa, Azulado, "#FF23324D"),

@@ -212,7 +212,7 @@ public partial class JanelaOperador : Window
             }
 
             var opcoes = _contexto.OpcoesEfeitos(evento);
-            var ajustes = opcoes.AjustesTelaVerde;
+            var ajustes = opcoes.TelaVerde;
             // Fields are copied into locals so the background work never reads state the UI thread
             // may change meanwhile.
             var foto = _fotoTesteTelaVerde;

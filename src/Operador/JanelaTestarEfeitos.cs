@@ -99,7 +99,7 @@ public sealed class JanelaTestarEfeitos : Window
             lista.Add(("Trocar o fundo", new OpcoesEfeitos(ModoFundo.Imagem, fundoEscolhido, suave, artistico), true,
                 atuais is not null && principal.Fundo == ModoFundo.Imagem));
             // Chroma settings passed by the caller override the ones saved in the current options.
-            var verde = telaVerde ?? principal.AjustesTelaVerde;
+            var verde = telaVerde ?? principal.TelaVerde;
             lista.Add(("Tela verde (chroma key)", new OpcoesEfeitos(ModoFundo.TelaVerde, fundoEscolhido, suave, artistico, verde),
                 false, atuais is not null && principal.Fundo == ModoFundo.TelaVerde));
         }
@@ -114,7 +114,7 @@ public sealed class JanelaTestarEfeitos : Window
         var rotuloSuave = atuais is null ? "Pele suave" : suave ? "Tirar a pele suave" : "Ligar a pele suave";
         lista.Add((rotuloSuave,
             new OpcoesEfeitos(atuais is null ? ModoFundo.Nenhum : principal.Fundo,
-                fundoEscolhido, !suave, artistico, telaVerde ?? principal.AjustesTelaVerde),
+                fundoEscolhido, !suave, artistico, telaVerde ?? principal.TelaVerde),
             false, false));
 
         // One card per available artistic effect except Nenhum, keeping background and skin; it is
@@ -122,7 +122,7 @@ public sealed class JanelaTestarEfeitos : Window
         foreach (var efeitoArtistico in EfeitosArtisticos.Disponiveis.Where(e => e != EfeitoArtistico.Nenhum))
         {
             lista.Add((EfeitosArtisticos.Nome(efeitoArtistico),
-                new OpcoesEfeitos(principal.Fundo, fundoEscolhido, suave, efeitoArtistico, telaVerde ?? principal.AjustesTelaVerde),
+                new OpcoesEfeitos(principal.Fundo, fundoEscolhido, suave, efeitoArtistico, telaVerde ?? principal.TelaVerde),
                 false, atuais is not null && artistico == efeitoArtistico));
         }
 

@@ -11,7 +11,7 @@ public class FiltrosFotoTestes
         using var foto = new SKBitmap(new SKImageInfo(4, 1, SKColorType.Rgba8888, SKAlphaType.Premul));
         foto.SetPixel(0, 0, new SKColor(255, 0, 0));
         foto.SetPixel(1, 0, new SKColor(0, 200, 0));
-        foto.SetPixel(2, 0, new SKColor(30, 60, 250));
+        foto.SetPixel(2, 0, new SKColor(0, 0, 255));
         foto.SetPixel(3, 0, SKColors.White);
 
         using var pb = FiltrosFoto.Aplicar(foto, FiltroFoto.PretoEBranco);
