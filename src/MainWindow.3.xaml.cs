@@ -16,7 +16,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using Cabine.App.Pagamento;
 using Cabine.Core;
 using Cabine.Core.Eventos;
 using Cabine.Core.Infra;

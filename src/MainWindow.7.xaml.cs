@@ -24,7 +24,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Cabine.App.Camera;
 using Cabine.App.Infra;
-using Cabine.App.Servicos;
 
 namespace Cabine.App;
 

@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Cabine.App.Configuracao;
 using Cabine.App.Impressao;
 using Cabine.App.Infra;
 using Cabine.Core.Compartilhar;

@@ -104,7 +104,7 @@ public static class ProcessadorFoto
             double cr = 128 + 0.5 * r - 0.418688 * g - 0.081312 * bl;
             if (cb < 77 || cb > 127 || cr < 133 || cr > 173) continue;
             int dif = Math.Max(Math.Abs(r - b[i]), Math.Max(Math.Abs(g - b[i + 1]), Math.Abs(bl - b[i + 2])));
-            double peso = 0.75 * Math.Clamp(1 - dif / 45.0, 0, 1);
+            double peso = 0.8 * Math.Clamp(1 - dif / 60.0, 0, 1);
             for (int c = 0; c < 3; c++) px[i + c] = (byte)Math.Round(px[i + c] + (b[i + c] - px[i + c]) * peso);
         }
     }

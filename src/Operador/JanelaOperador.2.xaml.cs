@@ -19,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Cabine.App.Camera;
-using Cabine.App.Imagens;
 using Cabine.App.Infra;
 using Cabine.Core.Camera;
 using Cabine.Core.Eventos;

@@ -25,7 +25,6 @@ using Cabine.App.Infra;
 using Cabine.App.Camera;
 using Cabine.App.Editor;
 using Cabine.App.Impressao;
-using Cabine.App.Servidor;
 using Cabine.Core.Camera;
 using Cabine.Core.Eventos;
 using Cabine.Core.Config;

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Cabine.App.Infra;
-using Cabine.App.Regua;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;
 using Cabine.Core.Infra;

@@ -23,8 +23,6 @@ using System.Windows.Controls;
 using System.Linq;
 using System.Threading.Tasks;
 using Cabine.App.Compartilhar;
-using Cabine.App.Galeria;
-using Cabine.App.Sessoes;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Config;
 using Cabine.Core.Eventos;

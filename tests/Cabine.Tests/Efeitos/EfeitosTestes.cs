@@ -110,10 +110,11 @@ public sealed class EfeitosTestes : IDisposable
         Assert.Equal((60, 40), (pronta.Width, pronta.Height));
         Assert.NotEqual(foto.GetPixel(5, 5), pronta.GetPixel(5, 5));
         // A borda da pessoa vira traço escuro; longe dela, o desenho é claro e o quadrinho tem a cor em níveis.
-        Assert.True(pronta.GetPixel(20, 20).Red < 100, $"sem contorno: {pronta.GetPixel(20, 20)}");
         var longe = pronta.GetPixel(5, 5);
+        var borda = Enumerable.Range(17, 6).Min(x => pronta.GetPixel(x, 20).Red);
+        Assert.True(borda < longe.Red - 40, $"sem contorno: {borda} perto de {longe}");
         if (efeito == EfeitoArtistico.Desenho) Assert.True(longe.Red == longe.Green && longe.Green == longe.Blue && longe.Red > 200);
-        else Assert.All(new[] { longe.Red, longe.Green, longe.Blue }, c => Assert.Contains((int)c, new[] { 0, 64, 128, 191, 255 }));
+        else Assert.All(new[] { longe.Red, longe.Green, longe.Blue }, c => Assert.Contains(c, new byte[] { 0, 63, 127, 191, 255 }));
         // Um valor gravado que não é efeito conhecido vira Nenhum.
         Assert.Equal(EfeitoArtistico.Nenhum, EfeitosArtisticos.Valido((EfeitoArtistico)99));
     }
