@@ -6,6 +6,7 @@
  * Config, Repositorio and Evento rather than copies, so they see later changes. Saving re-protects
  * secrets under a lock, and the person-segmentation model opens lazily with a retry throttle.
  */
+using System.IO;
 using Cabine.App.Camera;
 using Cabine.App.Compartilhar;
 using Cabine.App.Impressao;

@@ -30,7 +30,7 @@ public static class ModelosLayout
             [new(60, 60, 810, 990), new(930, 60, 810, 990)],
             new(60, 1060, 1680, 80), 64, new(60, 1140, 1680, 45), 34, Nevoa, Azulado, "#FF23324D"),
         new("10x15 · 3 fotos", FormatoArte.FotoTira,
-            [new(60, 60, 1140, 855), new(1230, 60, 510, 383), new(1230, 532, 510, 383)],
+            [new(60, 60, 1140, 855), new(1230, 60, 510, 383), new(1230, 472, 510, 383)],
             new(60, 960, 1680, 110), 84, new(60, 1075, 1680, 60), 42, Rosado, Lilas, "#FF5A3050"),
         new("10x15 · 4 fotos", FormatoArte.FotoTira,
             [new(70, 60, 800, 450), new(930, 60, 800, 450), new(70, 530, 800, 450), new(930, 530, 800, 450)],

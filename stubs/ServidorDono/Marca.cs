@@ -5,7 +5,7 @@
  *   pedido.json    what the booth asked for when creating it;
  *   atuais/<slot>  the booth's current files, uploaded at creation (with <slot>.nome, the file name);
  *   proposta.json  what the client saved on the link's page: versao, enviada, enviado, observacoes,
- *                  aparencia (values) and arquivos ({slot: {tipo}}), with the files in v<versao>/<slot>.
+ *                  aparencia (values), textos and arquivos ({slot: {tipo}}), with the files in v<versao>/<slot>.
  *                  The client's page writes these; here whoever plays the client puts them there.
  *   POST   api/marca                     creates a link: {codigo, link, validade}.
  *   PUT    api/marca/{codigo}/arq/{vaga} stores a current file of the booth.
@@ -106,6 +106,7 @@ public static partial class Servidor
                 ["vencido"] = DateTime.UtcNow > link!["validade"]!.GetValue<DateTime>(),
                 ["observacoes"] = proposta["observacoes"]?.DeepClone(),
                 ["aparencia"] = proposta["aparencia"]?.DeepClone() ?? new JsonObject(),
+                ["textos"] = proposta["textos"]?.DeepClone() ?? new JsonObject(),
                 ["arquivos"] = proposta["arquivos"]?.DeepClone() ?? new JsonObject(),
             });
         });

@@ -165,7 +165,7 @@ public class CompartilharTestes
             "exato" => (Path.Combine(digital, "a.jpg"), Path.Combine(digital, "a.jpg")),
             "movido" => (@"D:\Velho\Festa\Digital\a.jpg", Path.Combine(digital, "a.jpg")),
             "soNome" => ("/outro/lugar/a.jpg", Path.Combine(digital, "a.jpg")),
-            "naPastaDoEvento" => (@"E:\x\b.jpg", Path.Combine(pastaEvento, "b.jpg")),
+            "naPastaDoEvento" => ("/x/b.jpg", Path.Combine(pastaEvento, "b.jpg")),
             "sumiu" => (@"D:\Velho\Festa\Digital\c.jpg", null),
             _ => ("", null),
         };
@@ -176,6 +176,45 @@ public class CompartilharTestes
             Assert.Equal(esperado, achado);
         }
         finally { Directory.Delete(Path.GetDirectoryName(pastaEvento)!, true); }
+    }
+
+    [Fact]
+    public void PropostaDoClienteAplicadaTrocaOVisualEMantemAVagaQueNaoSubiu()
+    {
+        var config = new ConfigEvento { ImagemFundo = "fundo.png", LogoEvento = "logo.png", ArquivoFonteTitulos = "fonte.ttf" };
+        var proposta = new PropostaMarca
+        {
+            Codigo = "abc", Versao = 3,
+            Aparencia = { ["CorFundo"] = "#FF112233", ["PosicaoLogo"] = "SuperiorEsquerda", ["SenhaGaleria"] = "invadida" },
+            Textos = { ["Sorria"] = "Xis!" },
+        };
+        string logo = MarcaCliente.NomeDoArquivo("abc", 3, "logo", "png");
+        MarcaCliente.Aplicar(proposta, config, new Dictionary<string, string> { ["logo"] = "/evento/" + logo }, ["fundo"]);
+
+        Assert.Equal(("#FF112233", PosicaoLogo.SuperiorEsquerda, "Xis!"), (config.CorFundo, config.PosicaoLogo, config.Textos.Sorria));
+        Assert.Equal((logo, "fundo.png", null, null), (config.LogoEvento, config.ImagemFundo, config.ArquivoFonteTitulos, config.SenhaGaleria));
+        Assert.Equal(3, MarcaCliente.VersaoDoArquivo(logo));
+        Assert.StartsWith(MarcaCliente.PrefixoArquivos("abc"), logo);
+        Assert.Null(MarcaCliente.VersaoDoArquivo("logo.png"));
+    }
+
+    [Theory]
+    [InlineData("png", "png", true)]
+    [InlineData("jpeg", "png", false)]
+    [InlineData("texto", "png", false)]
+    [InlineData("otf", "otf", true)]
+    [InlineData("ttf", "otf", false)]
+    public void ArquivoBaixadoDoClienteSoEntraSeForOQueOTipoDiz(string tipo, string conteudo, bool entra)
+    {
+        byte[] bytes;
+        if (conteudo == "otf") bytes = [.. "OTTO"u8, 0, 1, 2, 3];
+        else
+        {
+            using var bitmap = new SKBitmap(40, 30);
+            using var dados = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            bytes = dados.ToArray();
+        }
+        Assert.Equal(entra, MarcaCliente.PrepararArquivo(bytes, tipo) != null);
     }
 
     private static (RepositorioEventos repo, Evento evento, string pasta) NovoEvento()

@@ -77,7 +77,7 @@ public sealed class EfeitosTestes : IDisposable
         Perto(peleEsverdeada, sem.GetPixel(30, 20), 1);
         var limpa = com.GetPixel(30, 20);
         Assert.True(limpa.Green < limpa.Red, $"o verde ficou: {limpa}");
-        Assert.InRange(limpa.Red * 299 + limpa.Green * 587 + limpa.Blue * 114, 175_000 * 1000 / 1000 - 3000, 181_000);
+        Assert.InRange(limpa.Red * 299 + limpa.Green * 587 + limpa.Blue * 114, 175_000, 181_000);
     }
 
     [Fact]
@@ -111,8 +111,9 @@ public sealed class EfeitosTestes : IDisposable
         Assert.NotEqual(foto.GetPixel(5, 5), pronta.GetPixel(5, 5));
         // A borda da pessoa vira traço escuro; longe dela, o desenho é claro e o quadrinho tem a cor em níveis.
         var longe = pronta.GetPixel(5, 5);
-        var borda = Enumerable.Range(17, 6).Min(x => pronta.GetPixel(x, 20).Red);
-        Assert.True(borda < longe.Red - 40, $"sem contorno: {borda} perto de {longe}");
+        static int Luz(SKColor c) => (c.Red * 299 + c.Green * 587 + c.Blue * 114) / 1000;
+        var borda = Enumerable.Range(17, 6).Min(x => Luz(pronta.GetPixel(x, 20)));
+        Assert.True(borda < Luz(longe) - 40, $"sem contorno: {borda} perto de {longe}");
         if (efeito == EfeitoArtistico.Desenho) Assert.True(longe.Red == longe.Green && longe.Green == longe.Blue && longe.Red > 200);
         else Assert.All(new[] { longe.Red, longe.Green, longe.Blue }, c => Assert.Contains(c, new byte[] { 0, 63, 127, 191, 255 }));
         // Um valor gravado que não é efeito conhecido vira Nenhum.

@@ -1,4 +1,3 @@
-using Cabine.Core.Compartilhar;
 using Cabine.Core.Eventos;
 using Cabine.Core.Layout;
 using SkiaSharp;
