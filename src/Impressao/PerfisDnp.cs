@@ -113,7 +113,7 @@ internal static class PerfisDnp
             using PrintTicketConverter conversor = new(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
             return conversor.ConvertDevModeToPrintTicket(devMode, PrintTicketScope.JobScope);
         }
-        catch (Exception ex) when (ex is PrintTicketConversionException or ArgumentException)
+        catch (Exception ex) when (ex is PrintSystemException or ArgumentException)
         {
             Cabine.Core.Infra.Log.Aviso($"A configuração guardada não serve para a fila {fila.Name}.", ex);
             return null;
