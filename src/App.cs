@@ -65,25 +65,25 @@ public sealed class App : Application
                 case "--autoteste":
                     var tamanho = Arg(2).Split('x', 'X');
                     var modo = Arg(3).ToLowerInvariant();
-                    MainWindow.AutoTeste = new OpcoesAutoTeste(Path.GetFullPath(Arg(1).Length > 0 ? Arg(1) : "."),
+                    Cabine.App.MainWindow.AutoTeste = new OpcoesAutoTeste(Path.GetFullPath(Arg(1).Length > 0 ? Arg(1) : "."),
                         tamanho.Length == 2 && int.TryParse(tamanho[0], NumberStyles.None, CultureInfo.InvariantCulture, out var largura) ? largura : 1920,
                         tamanho.Length == 2 && int.TryParse(tamanho[1], NumberStyles.None, CultureInfo.InvariantCulture, out var altura) ? altura : 1080,
                         Reimprimir: modo == "reimprimir", Editor: modo == "editor",
                         EditorTelas: modo == "editor-telas", Diagnostico: modo == "diagnostico");
                     break;
                 case "--reiniciado":
-                    MainWindow.ReiniciadoAposFalha = true;
+                    Cabine.App.MainWindow.ReiniciadoAposFalha = true;
                     break;
             }
 
             Log.Info("Programa aberto" + (args.Length > 0 ? " (" + string.Join(" ", args) + ")." : "."));
-            if (MainWindow.AutoTeste is null)
+            if (Cabine.App.MainWindow.AutoTeste is null)
             {
                 Sistema.ManterAcordado();
                 Sistema.RegistrarReinicioAutomatico();
             }
             _contexto = new ContextoCabine(PastaDados);
-            var janela = new MainWindow(_contexto);
+            var janela = new Cabine.App.MainWindow(_contexto);
             MainWindow = janela;
             var fechou = new TaskCompletionSource();
             janela.Closed += (_, _) => fechou.TrySetResult();

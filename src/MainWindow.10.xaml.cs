@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     /// Keys compare case-insensitively, so names that differ only in letter case share one entry;
     /// the same holds for the dictionaries and set below.
     /// </summary>
-    private readonly Dictionary<string, (DateTime, System.Windows.Media.Imaging.BitmapSource)> _imagensEvento = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (DateTime QuandoLido, System.Windows.Media.Imaging.BitmapSource Imagem)> _imagensEvento = new(StringComparer.OrdinalIgnoreCase);
     private Cabine.Core.Eventos.PosicaoLogo _posicaoLogo = Cabine.Core.Eventos.PosicaoLogo.InferiorDireita;
     private Cabine.Core.Eventos.TamanhoLogo _tamanhoLogo = Cabine.Core.Eventos.TamanhoLogo.Medio;
     private Visibility _liveViewAntesPrevia = Visibility.Collapsed;

@@ -181,8 +181,8 @@ public partial class MainWindow
         {
             // The thirds lines fall at width·i/3 and height·i/3; for 1920×1080 that is x = 640 and
             // 1280, y = 360 and 720.
-            Linha(largura * i / 3, 0, largura * i / 3, altura, cinza, espessura);
-            Linha(0, altura * i / 3, largura, altura * i / 3, cinza, espessura);
+            DesenharGuia(largura * i / 3, 0, largura * i / 3, altura, cinza, espessura);
+            DesenharGuia(0, altura * i / 3, largura, altura * i / 3, cinza, espessura);
         }
 
         // Moldura do tamanho da área impressa: segue a proporção da foto da primeira arte ativa.
@@ -228,8 +228,8 @@ public partial class MainWindow
         // Children are drawn in the order they are added, so these thicker dark lines (5×
         // thickness) sit under the thinner accent cross (3×). Example: 1920×1080 gives an arm
         // length of 1080·0.12 = 129.6 px each way.
-        Linha(largura / 2 - tamCruz, altura / 2, largura / 2 + tamCruz, altura / 2, olho, espessura * 5);
-        Linha(largura / 2, altura / 2 - tamCruz, largura / 2, altura / 2 + tamCruz, olho, espessura * 5);
+        DesenharGuia(largura / 2 - tamCruz, altura / 2, largura / 2 + tamCruz, altura / 2, olho, espessura * 5);
+        DesenharGuia(largura / 2, altura / 2 - tamCruz, largura / 2, altura / 2 + tamCruz, olho, espessura * 5);
         _cruzH = new Line { X1 = largura / 2 - tamCruz, Y1 = altura / 2, X2 = largura / 2 + tamCruz, Y2 = altura / 2, Stroke = destaque, StrokeThickness = espessura * 3 };
         _cruzV = new Line { X1 = largura / 2, Y1 = altura / 2 - tamCruz, X2 = largura / 2, Y2 = altura / 2 + tamCruz, Stroke = destaque, StrokeThickness = espessura * 3 };
         GuiasEnquadrar.Children.Add(_cruzH);

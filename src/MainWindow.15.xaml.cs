@@ -44,7 +44,7 @@ public partial class MainWindow
         }
         if (opcoes.EditorTelas)
         {
-            await TestarEditorTelasAsync(opcoes);
+            await AutotesteEditorTelasAsync(opcoes);
             return;
         }
         if (opcoes.Diagnostico)

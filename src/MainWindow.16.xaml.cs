@@ -116,25 +116,25 @@ public partial class MainWindow : Window
             switch (passo.Tipo)
             {
                 case TipoPassoCadastro.Nome:
-                    PreencherCadastro("Beatriz Lima Rocha");
+                    DigitarNoTeclado("Beatriz Lima Rocha");
                     break;
                 case TipoPassoCadastro.WhatsApp:
-                    PreencherCadastro("11987654321");
+                    DigitarNoTeclado("11987654321");
                     break;
                 case TipoPassoCadastro.Email:
                     // The address has no domain when Next is pressed, so the capture named _erro
                     // shows how the step reacts to it. The domain is then appended before the
                     // regular Next press at the end of the loop.
-                    PreencherCadastro("beatriz.rocha");
+                    DigitarNoTeclado("beatriz.rocha");
                     BtnProximoCadastro.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     await Task.Delay(300);
                     Capturar(opcoes, $"{prefixo}_{numero}_erro");
-                    AcrescentarCadastro("@gmail.com");
+                    DigitarNoTeclado("@gmail.com");
                     break;
                 case TipoPassoCadastro.Pergunta:
                     if (passo.Pergunta?.Tipo == TipoPergunta.Texto)
                     {
-                        PreencherCadastro("Festa de 15 anos");
+                        DigitarNoTeclado("Festa de 15 anos");
                     }
                     else
                     {

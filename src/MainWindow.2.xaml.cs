@@ -390,7 +390,7 @@ public partial class MainWindow : Window
         BtnEmojis.Visibility = config.EnfeitarComEmojis && Core.Layout.Emojis.Separar(config.Emojis).Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         BtnImprimir.Visibility = config.BotaoImprimirLigado ? Visibility.Visible : Visibility.Collapsed;
         BtnQrCode.Visibility = config.QrLigado ? Visibility.Visible : Visibility.Collapsed;
-        BtnEmail.Visibility = PodeMandarEmail(config)
+        BtnEmail.Visibility = PodeMandarEmail(config, 0)
             ? Visibility.Visible : Visibility.Collapsed;
         BtnEmail.Content = config.Textos.EmailBotao;
         BlocoSemInternet.Visibility = Visibility.Collapsed;

@@ -634,7 +634,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Mostra a foto capturada com a barra de tempo da revisão. Devolve true para
-    /// continuar e false para tirar outra foto ou quando o tempo acaba.
+    /// tirar outra foto e false para continuar ou quando o tempo acaba.
     /// </summary>
     private async Task<bool> RevisarAsync(byte[] foto, Cabine.Core.Eventos.ConfigEvento config, double proporcao, Task<byte[]?>? previaProcessada, CancellationToken cancelamento)
     {
@@ -671,9 +671,9 @@ public partial class MainWindow : Window
         // in finally.
         var resposta = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _respostaRevisao = resposta;
-        // Retake resolves false and continue resolves true.
-        RoutedEventHandler repetir = (_, _) => resposta.TrySetResult(false);
-        RoutedEventHandler continuar = (_, _) => resposta.TrySetResult(true);
+        // Retake resolves true and continue resolves false.
+        RoutedEventHandler repetir = (_, _) => resposta.TrySetResult(true);
+        RoutedEventHandler continuar = (_, _) => resposta.TrySetResult(false);
         BtnRepetir.Click += repetir;
         BtnContinuar.Click += continuar;
         // Example: with 8 s configured and no touch, the loop returns false after about 8 s.
@@ -712,7 +712,7 @@ public partial class MainWindow : Window
         PainelRevisao.MouseLeave += saiu;
         try
         {
-            // The loop polls every 100 ms. Timing out returns false, the same as a retake, and is
+            // The loop polls every 100 ms. Timing out returns false, the same as continuing, and is
             // never checked while paused.
             while (true)
             {

@@ -401,7 +401,7 @@ public partial class MainWindow : Window
             NomesArquivo.Original(sessao, numero)));
         // The write is started but not awaited, so the returned path may not exist on disk yet.
         // `Descartar` waits for this.
-        GravarAsync(caminho, foto);
+        GravarArquivoAsync(caminho, foto);
         return caminho;
     }
 

@@ -41,6 +41,11 @@ public partial class MainWindow : Window
         // The emoji button appears only when a decoration callback was passed.
         BtnEmojis.Visibility = enfeitar != null ? Visibility.Visible : Visibility.Collapsed;
         BtnEmail.Visibility = PodeMandarEmail(config, emailsPedidos) ? Visibility.Visible : Visibility.Collapsed;
+        // O botão de imprimir começa cada tela final como o evento pede, ativo e com o texto dele.
+        BtnImprimir.Visibility = config.BotaoImprimirLigado ? Visibility.Visible : Visibility.Collapsed;
+        BtnImprimir.IsEnabled = true;
+        BtnImprimir.ClearValue(StyleProperty);
+        BtnImprimir.Content = config.Textos.Imprimir;
         OrganizarTelaFinal();
         // The screen shows the preview bytes, while the full folha bytes are what go to
         // ImpressaoAgendada.
@@ -102,7 +107,7 @@ public partial class MainWindow : Window
         void Imprimir(object? s, RoutedEventArgs? e)
         {
             Cabine.Core.Infra.SomAcao.Tocar();
-            ImpressaoAgendada(evento, folha, sessao, arte.Impressao.OrientacaoFolha, codigo);
+            ImpressaoAgendada(evento, folha, sessao, arte, codigo);
             // CopiasImpressas is a window member rather than a local, so its count is shared with
             // code outside this method. It advances by the chosen count. Once it reaches
             // copiasSessao, the button is disabled and restyled and LiberarFilaImpressao is
@@ -210,6 +215,55 @@ public partial class MainWindow : Window
             }
             _ = EnviarEmailAsync();
         }
+        // Enfeite: com emojis, a folha e a digital da sessão passam a ser as enfeitadas, na tela,
+        // nos arquivos e na impressão.
+        async Task EnfeitarAsync()
+        {
+            enfeitando = true;
+            try
+            {
+                if (await enfeitar!(folha, previa) is { } enfeitada)
+                {
+                    folha = enfeitada.Folha;
+                    previa = enfeitada.Previa;
+                    ImgFolha.Source = Decodificador.Abrir(previa);
+                    await GravarArquivoAsync(System.IO.Path.Combine(_contexto.Repositorio.PastaImpressoes(evento), NomesArquivo.Impressao(sessao)), folha);
+                    await GravarArquivoAsync(System.IO.Path.Combine(_contexto.Repositorio.PastaDigital(evento), NomesArquivo.Impressao(sessao)), previa);
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { Log.Aviso("Falha ao enfeitar a foto; a tela final segue com a folha como estava.", ex); }
+            finally
+            {
+                enfeitando = false;
+                if (!fim.Task.IsCompleted && !cancelamento.IsCancellationRequested) MostrarSomente(PainelFinal);
+            }
+        }
+        // E-mail: um endereço válido entra na fila de envios da sessão, e o convidado vê a
+        // confirmação antes de voltar à tela final.
+        async Task EnviarEmailAsync()
+        {
+            digitandoEmail = true;
+            try
+            {
+                if (await PedirEmailAsync(config, cancelamento) is { } email)
+                {
+                    if (PedirFotoPorEmail(evento, sessao, codigo, email, "tela final")) emailsPedidos++;
+                    await MensagemAsync(semInternet
+                        ? Texto(config.Textos.ReceberDepoisPronto, nameof(TextosEvento.ReceberDepoisPronto))
+                        : Texto(config.Textos.EmailPronto, nameof(TextosEvento.EmailPronto)), 3, cancelamento);
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { Log.Aviso("Falha na tela do e-mail; a tela final segue.", ex); }
+            finally
+            {
+                digitandoEmail = false;
+                BtnEmail.Visibility = PodeMandarEmail(config, emailsPedidos) ? Visibility.Visible : Visibility.Collapsed;
+                OrganizarTelaFinal();
+                if (!fim.Task.IsCompleted && !cancelamento.IsCancellationRequested) MostrarSomente(PainelFinal);
+            }
+        }
         // The handlers are local functions attached for this screen only. finally detaches the
         // same delegates, so a later call to TelaFinalAsync does not stack duplicate handlers.
         BtnImprimir.Click += Imprimir;
@@ -226,7 +280,7 @@ public partial class MainWindow : Window
         BtnEmail.Click += AbrirEmail;
         try
         {
-            PreencherPreviasEventos();
+            PrepararPrevias();
             AtualizarTela();
             OrganizarTelaFinal();
             MostrarSomente(PainelFinal);
@@ -327,8 +381,8 @@ public partial class MainWindow : Window
             TxtLeiaQr.Text = textoQrNormal!;
             return;
         }
-        string txtFoto = Tx(textos.ReceberDepoisQr, nameof(textos.ReceberDepoisQr));
-        string txtSem = Tx(textos.SemInternet, nameof(textos.SemInternet));
+        string txtFoto = Texto(textos.ReceberDepoisQr, nameof(textos.ReceberDepoisQr));
+        string txtSem = Texto(textos.SemInternet, nameof(textos.SemInternet));
         // Without a local QR the Wi-Fi step is hidden even when configured, and temWifi below
         // reads that result.
         if (qrServidor == null)
@@ -339,7 +393,7 @@ public partial class MainWindow : Window
         ImgQrLocal.Source = qrServidor;
         BlocoQrLocal.Visibility = qrServidor != null ? Visibility.Visible : Visibility.Collapsed;
         // "2. " is prefixed only when the Wi-Fi step "1." is showing.
-        TxtPassoLocal.Text = (temWifi ? "2. " : "") + Tx(textos.BaixarAgora, nameof(textos.BaixarAgora));
+        TxtPassoLocal.Text = (temWifi ? "2. " : "") + Texto(textos.BaixarAgora, nameof(textos.BaixarAgora));
         TxtPassoFoto.Text = txtFoto;
         TxtPassoFoto.Visibility = Visibility.Visible;
         // With a local QR, the headline and caption use the no-internet text. Without it, both
@@ -420,7 +474,7 @@ public partial class MainWindow : Window
                 // The service is disposed first, then one shutdown notice is sent with a status
                 // built on the calling thread.
                 s.Dispose();
-                s.AvisarEncerramento(MontarStatusCabine());
+                s.AvisarEncerramento(MontarStatusCabine(), TimeSpan.FromSeconds(3));
             }
         }
         catch (Exception ex)

@@ -163,6 +163,11 @@ public partial class MainWindow : Window
         // Com efeito, o processamento é adiantado ao intervalo entre poses: assim o revisor
         // enxerga cada posição já com o efeito aplicado.
         var adiantadas = new Task<SkiaSharp.SKBitmap>[total];
+        // A foto aceita começa a ser processada já, enquanto o convidado faz a próxima pose.
+        void IniciarProcessamento(int indice, byte[] foto)
+        {
+            if (efeitos.Algum) adiantadas[indice] = ProcessarFotoAsync(foto, rotacao, efeitos, cancelamento);
+        }
         // Once true, ownership of the processed bitmaps has moved on and the outer finally no
         // longer discards them.
         var entregues = false;
@@ -226,7 +231,7 @@ public partial class MainWindow : Window
                             // The early result is dropped and its slot cleared, so the final
                             // assembly processes the accepted retake instead.
                             adiantadas[numero - 1] = null!;
-                            DescartarResultados(emProcesso);
+                            DescartarResultados([emProcesso]);
                         }
                         Descartar(evento, caminhoOriginal);
                         numero--; // reposição da mesma posição
@@ -320,7 +325,7 @@ public partial class MainWindow : Window
                 var (bytesFolha, previaDigital) = await Task.Run(() =>
                 {
                     var montado = GerarFolha(evento, arte, caminhoArte, layout, espelhar, ajuste, filtro, fotos, prontas, qrDoLayout, demonstracao);
-                    return (montado, FotoDigital(montado, config.TamanhoFotoDigital, filtro));
+                    return (montado.Folha, FotoDigital(montado.Recorte ?? montado.Folha, config.TamanhoFotoDigital, filtro));
                 });
                 folha = bytesFolha;
                 previa = previaDigital;
@@ -356,12 +361,12 @@ public partial class MainWindow : Window
         var caminhoFolha = NomesArquivo.CaminhoLivre(Path.Combine(_contexto.Repositorio.PastaImpressoes(evento), NomesArquivo.Impressao(sessao)));
         // The sheet and the digital copy use the same file name from the session, each in its own
         // folder.
-        await GravarAsync(caminhoFolha, folha);
+        await GravarArquivoAsync(caminhoFolha, folha);
 
         var caminhoDigital = NomesArquivo.CaminhoLivre(Path.Combine(_contexto.Repositorio.PastaDigital(evento), NomesArquivo.Impressao(sessao)));
         // The digital save result alone decides whether this session gets a QR, an upload and
         // e-mails. _semFotoDigital keeps that outcome for the later steps.
-        var salvouDigital = await GravarAsync(caminhoDigital, previa);
+        var salvouDigital = await GravarArquivoAsync(caminhoDigital, previa);
         _semFotoDigital = !salvouDigital;
         if (!salvouDigital)
         {
@@ -464,6 +469,7 @@ public partial class MainWindow : Window
             ApagarSessao(evento, sessao, total);
             return;
         }
+        LiberarFilaImpressao();
 
         if (_imprimirComAnimacao)
         {
@@ -525,7 +531,7 @@ public partial class MainWindow : Window
             var imagem = new Image { Source = previas[i], Stretch = Stretch.Uniform, Width = larguraImg, Height = alturaImg };
             // The card gets the image width plus 30 so its text can run slightly wider than the
             // image.
-            var botao = new Button { Content = CartaoModelo(imagem, arte, larguraExtra: imagemL + 30), Margin = new Thickness(24), Focusable = false, Template = CriarTemplateSimples() };
+            var botao = new Button { Content = CartaoModelo(imagem, arte, larguraMaxima: imagemL + 30), Margin = new Thickness(24), Focusable = false, Template = CriarTemplateSimples() };
             botao.Click += (_, _) => aoEscolher(arte);
             ListaModelos.Items.Add(botao);
         }

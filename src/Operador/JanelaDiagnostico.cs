@@ -6,6 +6,7 @@
  * the summary line. Resolver actions close the window via IrPara and leave the chosen tab in
  * AbaEscolhida. EnviarAsync posts the current results and shows the returned code.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -94,6 +95,63 @@ internal sealed class JanelaDiagnostico : Window
     public TabItem? AbaEscolhida { get; private set; }
 
     /// <summary>
+    /// Builds the window over the operator panel, whose resources it borrows. The first run starts
+    /// when the window is shown; closing it cancels whatever is still running.
+    /// </summary>
+    public JanelaDiagnostico(ContextoCabine contexto, MainWindow principal, JanelaOperador painel)
+    {
+        _contexto = contexto;
+        _principal = principal;
+        _painel = painel;
+        _passos = new List<Passo>();
+        _lista = new StackPanel();
+        _resumo = new TextBlock { FontSize = 22, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) };
+        _fraseResumo = new TextBlock { FontSize = 14, Foreground = AjudaPainel.Fraco, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        _btnEnviar = AjudaPainel.Botao("Enviar para o suporte", principal: true, recursos: painel);
+        _btnTestarDeNovo = AjudaPainel.Botao("Testar de novo");
+        _btnSimular = AjudaPainel.Botao("");
+        _caixaCodigo = new Border { Visibility = Visibility.Collapsed };
+        _txtCodigo = new TextBlock { FontSize = 26, FontWeight = FontWeights.Bold, Foreground = AjudaPainel.Indigo, VerticalAlignment = VerticalAlignment.Center };
+        _txtEnvio = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+        _btnCopiar = AjudaPainel.Botao("Copiar");
+        var btnOQueFazer = AjudaPainel.Botao("O que fazer se…");
+        var btnFechar = AjudaPainel.Botao("Fechar");
+        foreach (var botao in new[] { _btnEnviar, _btnTestarDeNovo, _btnSimular, btnOQueFazer, btnFechar })
+        {
+            botao.Margin = new Thickness(0, 0, 10, 6);
+            botao.Padding = new Thickness(16, 8, 16, 8);
+        }
+
+        Title = "Diagnóstico rápido";
+        Width = 860;
+        Height = 820;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        AjudaPainel.VestirJanela(this, painel);
+        Content = Montar(btnOQueFazer, btnFechar);
+        AtualizarBotaoSimular();
+
+        _btnEnviar.Click += async (_, _) => await EnviarAsync();
+        _btnTestarDeNovo.Click += async (_, _) => await TestarAsync();
+        _btnSimular.Click += (_, _) => AlternarSimulacao();
+        _btnCopiar.Click += (_, _) =>
+        {
+            try
+            {
+                Clipboard.SetText(_txtCodigo.Text);
+                _btnCopiar.Content = "Copiado";
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                _btnCopiar.Content = "Copie à mão";
+            }
+        };
+        btnOQueFazer.Click += (_, _) => JanelaOQueFazer.Abrir(this, painel);
+        btnFechar.Click += (_, _) => Close();
+        Loaded += async (_, _) => await TestarAsync();
+        Closed += (_, _) => _cancelar?.Cancel();
+    }
+
+    /// <summary>
     /// Builds the whole window tree and creates the step cards, so it must run only once; a second
     /// call would append eight more Passo entries and break the index-to-check mapping. Both
     /// DockPanels rely on the last child filling the leftover space: the summary sentence next to
@@ -175,7 +233,7 @@ internal sealed class JanelaDiagnostico : Window
         var iconeSelo = new TextBlock { FontFamily = (FontFamily)_painel.FindResource("Icones"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
         var txtSelo = new TextBlock { FontWeight = System.Windows.FontWeights.Bold, FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center };
         var selo = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 3, 10, 3), VerticalAlignment = VerticalAlignment.Center, Child = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Children = { iconeSelo, txtSelo } } };
-        var btnResolver = AjudaPainel.Botao("Resolver", papel: true, janela: _painel);
+        var btnResolver = AjudaPainel.Botao("Resolver", principal: true, recursos: _painel);
         btnResolver.Visibility = Visibility.Collapsed;
         btnResolver.VerticalAlignment = VerticalAlignment.Center;
         btnResolver.Margin = new Thickness(10, 0, 0, 0);
@@ -184,7 +242,7 @@ internal sealed class JanelaDiagnostico : Window
 
         // Cada passo numerado com o selo do tracejado (AjudaPainel.NumeroPasso), como na Central de Ajuda.
         var cabecalho = new DockPanel();
-        var selosPasso = AjudaPainel.NumeroPasso(numero, 34, castanho: false, indigo: true);
+        var selosPasso = AjudaPainel.NumeroPasso(numero, 34, feito: false, atual: true);
         selosPasso.Margin = new Thickness(0, 0, 12, 0);
         DockPanel.SetDock(selosPasso, Dock.Left);
         cabecalho.Children.Add(selosPasso);

@@ -19,6 +19,7 @@ using Cabine.Core.Eventos;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
 using SkiaSharp;
+using static Cabine.App.Operador.AjudaPainel;
 
 namespace Cabine.App.Operador;
 

@@ -8,6 +8,7 @@
  * Closing asks before discarding unsaved changes, and the closed handler stops the timer and
  * disposes the open art.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,6 +19,7 @@ using Cabine.Core.Layout;
 using SkiaSharp;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
+using static Cabine.App.Operador.AjudaPainel;
 
 namespace Cabine.App.Operador;
 
@@ -97,7 +99,7 @@ public sealed partial class JanelaEditorLayout : Window
         // call from touching a disposed object.
         _fechada = true;
         _atraso.Stop();
-        _arteAberta?.Arte.Dispose();
+        _arteAberta?.Item2.Dispose();
         _arteAberta = null;
     }
 
@@ -254,9 +256,9 @@ public sealed partial class JanelaEditorLayout : Window
         if (chave != null && _paletaAberta == chave) Abrir();
         return painel;
 
-        // `AbrirCor` is handed `_painelPropriedades` with the null-forgiving operator, so the
-        // properties panel must already exist when a picker opens.
-        void Abrir() => AbrirCor(_painelPropriedades!, painel, chave, atual, definir, depois, livre);
+        // `AbrirCor` is handed the properties panel's scroll viewer, beside which the picker
+        // opens.
+        void Abrir() => AbrirCor(_painelDireito, painel, chave, atual, definir, depois, livre);
     }
 
     /// <summary>Escolha da letra de um texto: a lista das letras, em grupos, e a importação de um arquivo.</summary>

@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Cabine.Core.Layout;
+using static Cabine.App.Operador.AjudaPainel;
 
 namespace Cabine.App.Operador;
 
@@ -85,7 +86,7 @@ public sealed partial class JanelaEditorLayout
             // element in the project is background art.
             if (_projeto.Elementos.Any(EArteDeFundo))
             {
-                _propriedades.Children.Add(BotaoLargo("⤢  Ajustar ao recorte", () => AjustarFotoAoRecorte(e)));
+                _propriedades.Children.Add(BotaoLargo("⤢  Ajustar ao recorte", () => AjustarAoRecorte(new[] { e })));
                 _propriedades.Children.Add(Dica("Encaixa este espaço na área transparente da arte que está embaixo dele."));
             }
 
@@ -239,9 +240,9 @@ public sealed partial class JanelaEditorLayout
             };
             botao.Click += (_, _) =>
             {
-                // Desfazer.Registrar captures the project before the move, so each click becomes
-                // its own undo step instead of going through Preparar.
-                Desfazer.Registrar(_projeto);
+                // Registrar captures the project before the move, so each click becomes its own
+                // undo step instead of going through Preparar.
+                Registrar();
                 e.X += dx; e.Y += dy;
                 Desenhar();
                 // Refreshes the Esquerda/Topo fields, and the QR warnings when present, without
@@ -266,7 +267,7 @@ public sealed partial class JanelaEditorLayout
         // Centers horizontally only, and Y is left unchanged. For example, a 1800-wide sheet and a
         // 600-wide piece give X = (1800 - 600) / 2 = 600. A piece wider than the sheet gets a
         // negative X.
-        _propriedades.Children.Add(BotaoLargo("Centralizar na largura", () => { Desfazer.Registrar(_projeto); e.X = (PlanilhaP.Width - e.Largura) / 2; Desenhar(); AtualizarMedidas(); Agendar(); }));
+        _propriedades.Children.Add(BotaoLargo("Centralizar na largura", () => { Registrar(); e.X = (_projeto.Tamanho.Largura - e.Largura) / 2; Desenhar(); AtualizarMedidas(); Agendar(); }));
     }
 
     /// <summary>Atualiza só os campos de posição e tamanho, sem reconstruir o painel (reconstruir
@@ -367,6 +368,31 @@ public sealed partial class JanelaEditorLayout
         _propriedades.Children.Add(Rotulo("Sem link, no lugar do QR"));
         _propriedades.Children.Add(CaixaDeTexto(e.TextoSemLink, t => e.TextoSemLink = t, 44));
         _propriedades.Children.Add(Dica("Quando o QR não pode sair (sem a entrega pela nuvem ou com a galeria desligada), a área fica vazia ou mostra este texto, com a fonte e a cor acima."));
+
+        // Refaz os avisos com o destino, as medidas e as cores de agora.
+        void AtualizarAvisosDoQr()
+        {
+            naoSai.Text = !_entregaNuvem
+                ? "A entrega pela nuvem está desligada: este QR não sai na foto impressa."
+                : _exemploQr.Link(e.Destino) == null
+                    ? "A galeria do evento está desligada: este QR não sai na foto impressa."
+                    : "";
+            naoSai.Visibility = naoSai.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            // O QR é o quadrado do lado menor da caixa; abaixo de 2 cm (236 pontos) muito celular não lê.
+            const double ladoMinimo = 236;
+            double lado = Math.Min(e.Largura, e.Altura);
+            pequeno.Text = lado < ladoMinimo
+                ? $"Com {CmDe(lado)} cm, o QR fica pequeno demais: muitos celulares não leem. Use pelo menos {CmDe(ladoMinimo)} cm."
+                : "";
+            pequeno.Visibility = pequeno.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            // Sem cor, os quadradinhos saem pretos e o fundo branco.
+            bool quadradinhosClaros = !string.IsNullOrWhiteSpace(e.CorQuadradinhos) && Claro(e.CorQuadradinhos);
+            contraste.Visibility = quadradinhosClaros || !Claro(e.CorFundoQr) ? Visibility.Visible : Visibility.Collapsed;
+            medida.Text = $"O QR sai com {CmDe(lado)} × {CmDe(lado)} cm.";
+        }
+
+        static bool Claro(string cor) =>
+            Pincel(cor) is SolidColorBrush solido && solido.Color.R * 0.3 + solido.Color.G * 0.59 + solido.Color.B * 0.11 > 127;
     }
 
     /// <summary>Caixa de texto multilinha que acompanha a digitação sem registrar um passo no histórico a cada tecla.</summary>

@@ -7,6 +7,7 @@
  * turns the finished list into the "X de Y" card and progress bar. Each item carries a status (Ok,
  * Atencao or Neutro), the tab it opens, and sometimes an extra action button.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -465,6 +466,53 @@ public partial class JanelaOperador
             Padding = new Thickness(18, 14, 18, 16),
             Margin = new Thickness(0, 0, 0, 8),
             Child = conteudo,
+        };
+    }
+
+    /// <summary>
+    /// Uma linha da lista "Pronto para o evento?": ícone e cores da situação, título e detalhe, e os
+    /// botões. Resolver (só nos itens que pedem atenção) leva à aba onde o item se resolve; o botão
+    /// próprio do item, quando há, roda a ação dele.
+    /// </summary>
+    private Border CriarLinhaConferencia(ItemConferencia item)
+    {
+        var (cor, fundo, borda) = item.Situacao switch
+        {
+            SituacaoItem.Ok => (CorConferenciaOk, FundoConferenciaOk, BordaConferenciaOk),
+            SituacaoItem.Atencao => (CorConferenciaAtencao, FundoConferenciaAtencao, BordaConferenciaAtencao),
+            _ => (CorConferenciaNeutra, FundoConferenciaNeutra, BordaConferenciaNeutra),
+        };
+        var icone = new TextBlock
+        {
+            Text = IconeDoItem(item), FontFamily = (FontFamily)FindResource("Icones"), FontSize = 18, Foreground = cor,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0),
+        };
+        var textos = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        textos.Children.Add(new TextBlock { Text = item.Titulo, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("Indigo"), TextWrapping = TextWrapping.Wrap });
+        textos.Children.Add(new TextBlock { Text = item.Detalhe, Foreground = (Brush)FindResource("TextoFraco"), TextWrapping = TextWrapping.Wrap });
+        var botoes = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        if (item.Botao is { } proprio)
+        {
+            var botao = new Button { Content = proprio.Texto, Margin = new Thickness(10, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+            botao.Click += (_, _) => proprio.Acao();
+            botoes.Children.Add(botao);
+        }
+        if (item.Situacao == SituacaoItem.Atencao && item.Aba is { } aba)
+        {
+            var resolver = new Button { Content = "Resolver", Margin = new Thickness(10, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+            resolver.Click += (_, _) => Abas.SelectedItem = aba;
+            botoes.Children.Add(resolver);
+        }
+        var linha = new DockPanel();
+        DockPanel.SetDock(icone, Dock.Left);
+        DockPanel.SetDock(botoes, Dock.Right);
+        linha.Children.Add(icone);
+        linha.Children.Add(botoes);
+        linha.Children.Add(textos);
+        return new Border
+        {
+            Background = fundo, BorderBrush = borda, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 6), Child = linha,
         };
     }
 }

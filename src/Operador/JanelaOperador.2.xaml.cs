@@ -141,6 +141,27 @@ public partial class JanelaOperador
         };
     }
 
+    /// <summary>
+    /// Refaz o aviso de cada cartão de pergunta do evento: o convidado só vê a pergunta com texto e,
+    /// se for de lista, com pelo menos duas opções. Os cartões estão na ordem das perguntas.
+    /// </summary>
+    private void AtualizarAvisoPergunta(Evento evento)
+    {
+        var perguntas = evento.Config.Cadastro.Perguntas;
+        var cartoes = ListaPerguntasCadastro.Children.OfType<Border>().ToList();
+        for (var i = 0; i < cartoes.Count && i < perguntas.Count; i++)
+        {
+            if (cartoes[i].Child is not StackPanel { Children: [.., TextBlock aviso] }) continue;
+            var pergunta = perguntas[i];
+            aviso.Text = string.IsNullOrWhiteSpace(pergunta.Texto)
+                ? "Sem o texto, esta pergunta não aparece para o convidado."
+                : pergunta.Tipo == TipoPergunta.UmaDaLista && pergunta.ListaOpcoes().Count < 2
+                    ? "Escreva pelo menos duas opções, separadas por vírgula: até lá, a pergunta não aparece para o convidado."
+                    : "";
+            aviso.Visibility = aviso.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+
     // ---------------------------------------------------------------- planilhas de cadastro
 
     /// <summary>A pasta do evento aberto, ou null quando não há evento aberto.</summary>
@@ -366,6 +387,9 @@ public partial class JanelaOperador
             PararLiveViewDoPainel();
         }
     }
+
+    /// <summary>A imagem ao vivo foi ligada por esta aba (o diagnóstico não a desliga então).</summary>
+    internal bool LiveViewDoPainelLigado => _liveViewDoPainel;
 
     private void PararLiveViewDoPainel()
     {

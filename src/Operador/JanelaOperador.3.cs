@@ -771,16 +771,94 @@ public partial class JanelaOperador
         // of each group stands for the whole group.
         ListaAnimacoesEvento.ItemsSource = modelos.Select(caminho => new ItemAnimacao
         {
-            Caminho = caminho,
+            Chave = BibliotecaAnimacoes.ChaveModelo(caminho),
             Nome = Path.GetFileNameWithoutExtension(caminho),
-            Miniatura = Imagens.CarregarMiniatura(caminho, 96)!,
             // desligadas por modelo, guardadas no evento
-            Uso = !desligadas.Contains(BibliotecaAnimacoes.ChaveModelo(caminho)),
-            Fixo = BibliotecaAnimacoes.EhFixo(caminho, evento.Config.TipoExemplo),
-            QuantidadeFixo = BibliotecaAnimacoes.QuantidadeFixo(caminho),
+            Desligadas = desligadas,
+            AoMudar = () => { SalvarEventoAgora(); AtualizarResumoPeso(); },
+            // a última ligada não se desmarca: sem nenhuma, a contagem volta a ser só de números
+            PodeDesmarcar = () => chaves.Count(c => !desligadas.Contains(c, StringComparer.OrdinalIgnoreCase)) > 1,
+            AoRecusar = () => TxtStatusGeral.Text = "Deixe pelo menos uma animação ligada neste evento.",
         }).ToList();
         // The weight summary is refreshed only when the list was filled. The early return above
         // skips it.
         AtualizarResumoPeso();
+    }
+
+    /// <summary>
+    /// Resumo das animações de contagem do evento: quantas estão ligadas e como pesam no sorteio
+    /// (cada ligada toca uma vez antes de alguma se repetir).
+    /// </summary>
+    private void AtualizarResumoPeso()
+    {
+        List<ItemAnimacao> itens = (ListaAnimacoesEvento.ItemsSource as IEnumerable<ItemAnimacao>)?.ToList() ?? [];
+        int ligadas = itens.Count(i => i.Ligada);
+        TxtAnimacoesEvento.Text = ligadas == 1
+            ? $"1 de {itens.Count} animações ligada: ela aparece antes de toda foto."
+            : $"{ligadas} de {itens.Count} animações ligadas: sorteadas, cada uma aparece uma vez antes de alguma se repetir.";
+    }
+
+    /// <summary>
+    /// Liga o tipo de entrega da aba Impressão e do evento novo, os botões de diagnóstico e de
+    /// ajuda e a simulação de queda da internet da aba Compartilhar.
+    /// </summary>
+    private void IniciarEntregaEDiagnostico()
+    {
+        foreach (var (radio, tipo) in new (RadioButton, TipoEntrega)[]
+                 { (RbEntregaDigital, TipoEntrega.SoDigital), (RbEntregaAmbas, TipoEntrega.Completa),
+                   (RbEntregaImpressa, TipoEntrega.SoImpressa) })
+            radio.Checked += (_, _) =>
+            {
+                // Marcar o rádio ao mostrar o evento não é escolha do operador.
+                if (_preenchendoEntrega || _contexto.Evento is null || _contexto.Evento.Config.TipoEntrega == tipo) return;
+                AlterarEvento(c => c.TipoEntrega = tipo);
+                SalvarEventoAgora();
+            };
+        // Evento novo: o passo da impressão some no só digital, o da entrega no só impressa.
+        foreach (var radio in new[] { RbNovoEntregaDigital, RbNovoEntregaAmbas, RbNovoEntregaImpressa })
+            radio.Checked += (_, _) =>
+            {
+                PassoImpressaoNovo.Visibility = EntregaNovo() != TipoEntrega.SoDigital ? Visibility.Visible : Visibility.Collapsed;
+                PassoEntregaNovo.Visibility = EntregaNovo() != TipoEntrega.SoImpressa ? Visibility.Visible : Visibility.Collapsed;
+            };
+
+        BtnDiagnosticoEventos.Click += (_, _) => AbrirDiagnostico();
+        BtnDiagnosticoEquipamento.Click += (_, _) => AbrirDiagnostico();
+        BtnOQueFazerEquipamento.Click += (_, _) => JanelaOQueFazer.Abrir(this, this);
+
+        // Por 5 minutos o programa age como se a internet tivesse caído (como no diagnóstico).
+        BtnSimularQueda.Click += (_, _) =>
+        {
+            if (!_contexto.Nuvem.Ativa)
+            {
+                TxtSimulacao.Text = "A entrega pela nuvem está desligada: a tela já usa o Wi-Fi do equipamento. Ligue a nuvem para testar a contingência.";
+                return;
+            }
+            _contexto.VigiaNuvem.SimularQueda(TimeSpan.FromMinutes(5));
+            AtualizarSimulacao();
+            _assinaturaConferencia = null;
+            AtualizarConferencia();
+        };
+        BtnPararSimulacao.Click += (_, _) =>
+        {
+            _contexto.VigiaNuvem.PararSimulacao();
+            AtualizarSimulacao();
+            _assinaturaConferencia = null;
+            AtualizarConferencia();
+        };
+        AtualizarSimulacao();
+    }
+
+    /// <summary>Mostra se a simulação de queda da internet está ligada e até quando.</summary>
+    private void AtualizarSimulacao()
+    {
+        DateTime? ate = _contexto.VigiaNuvem.SimulacaoAte;
+        // Sem simulação, um aviso da última tentativa (nuvem desligada) fica até o próximo clique.
+        if (ate is { } fim)
+            TxtSimulacao.Text = $"Simulação de queda da internet ligada até {fim:HH:mm}: faça uma foto para ver a tela de contingência. Desliga sozinha.";
+        else if (TxtSimulacao.Text.StartsWith("Simulação"))
+            TxtSimulacao.Text = "";
+        BtnSimularQueda.IsEnabled = ate is null;
+        BtnPararSimulacao.IsEnabled = ate is not null;
     }
 }

@@ -74,6 +74,22 @@ public partial class JanelaOperador : Window
         c.TipoEntrega = EntregaNovo();
     }
 
+    /// <summary>Tipo de entrega marcado no bloco "Novo evento".</summary>
+    private TipoEntrega EntregaNovo() =>
+        RbNovoEntregaDigital.IsChecked == true ? TipoEntrega.SoDigital
+        : RbNovoEntregaImpressa.IsChecked == true ? TipoEntrega.SoImpressa : TipoEntrega.Completa;
+
+    /// <summary>
+    /// Marca a entrega do evento novo: a do evento copiado ou, sem ele, digital e impressa. O rádio
+    /// marcado mostra só os passos (impressão, entrega no celular) que essa entrega usa.
+    /// </summary>
+    private void PreencherEntregaNovo(Evento? origem)
+    {
+        var tipo = origem?.Config.TipoEntrega ?? TipoEntrega.Completa;
+        (tipo == TipoEntrega.SoDigital ? RbNovoEntregaDigital
+         : tipo == TipoEntrega.SoImpressa ? RbNovoEntregaImpressa : RbNovoEntregaAmbas).IsChecked = true;
+    }
+
     /// <summary>
     /// Evento novo = cópia do evento de origem: copia as configurações e as imagens que elas
     /// referenciam (o tipo de exemplo vem do novo; senha da galeria e link da marca ficam vazios).
@@ -191,6 +207,27 @@ public partial class JanelaOperador : Window
         AtualizarEventos();
         // Cada arte recém copiada passa pelo reconhecimento de espaços.
         foreach (var arte in sobAnalise) MarcarEspacosDaArte(evento, arte);
+    }
+
+    /// <summary>
+    /// Duplicar = evento novo copiando as configurações do selecionado: abre o bloco "Novo evento"
+    /// com ele em "Copiar de" e o nome sugerido; as artes o operador escolhe ali.
+    /// </summary>
+    private void IniciarDuplicarEvento()
+    {
+        BtnDuplicarEvento.Click += (_, _) =>
+        {
+            if (ListaEventos.SelectedItem is not ItemEvento item)
+            {
+                TxtStatusGeral.Text = "Selecione na lista o evento que quer duplicar.";
+                return;
+            }
+            AbrirNovoEvento();
+            TxtNomeNovoEvento.Text = item.Evento.Nome + " (cópia)";
+            if (CmbCopiarDe.Tag is List<Evento?> lista)
+                CmbCopiarDe.SelectedIndex = Math.Max(0, lista.FindIndex(e => e?.Id == item.Evento.Id));
+            TxtMensagensEvento.Text = $"As configurações vêm de \"{item.Evento.Nome}\". Confira o nome, escolha as artes e toque em Criar agora.";
+        };
     }
 
     private void IniciarExcluirEvento()

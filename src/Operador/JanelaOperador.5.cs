@@ -94,6 +94,35 @@ public partial class JanelaOperador : Window
         // holds at that moment.
         janela.ShowDialog();
         return escolha;
+
+        // Um cartão por formato; o sugerido vem destacado e atende ao Enter. Tocar escolhe e fecha.
+        Button CartaoFormatoLink(string titulo, string texto, bool vertical)
+        {
+            var cartao = new Button
+            {
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(18, 12, 18, 12),
+                Margin = new Thickness(0, 0, 0, 12),
+                Background = Brushes.White,
+                BorderThickness = new Thickness(2),
+                BorderBrush = vertical == sugestao ? AjudaPainel.TurquesaForte : AjudaPainel.Borda,
+                IsDefault = vertical == sugestao,
+                Content = new StackPanel
+                {
+                    Children =
+                    {
+                        new TextBlock { Text = titulo + (vertical == sugestao ? " (sugerido)" : ""), FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = TextoNormalLink },
+                        new TextBlock { Text = texto, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) },
+                    },
+                },
+            };
+            cartao.Click += (_, _) =>
+            {
+                escolha = vertical;
+                janela?.Close();
+            };
+            return cartao;
+        }
     }
 
     /// <summary>Copia o link inteiro para a área de transferência, para ir para a conversa com o cliente.</summary>

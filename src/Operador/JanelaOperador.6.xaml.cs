@@ -396,6 +396,29 @@ public partial class JanelaOperador : Window
         MostrarLinkMarca();
     }
 
+    /// <summary>
+    /// Marca o tipo de entrega do evento na aba Impressão (sem gravar) e diz o que ele deixa de fora.
+    /// </summary>
+    private void MostrarTipoEntrega(Evento? evento)
+    {
+        var tipo = evento?.Config.TipoEntrega ?? TipoEntrega.Completa;
+        _preenchendoEntrega = true;
+        try
+        {
+            RbEntregaDigital.IsChecked = evento is not null && tipo == TipoEntrega.SoDigital;
+            RbEntregaAmbas.IsChecked = evento is not null && tipo == TipoEntrega.Completa;
+            RbEntregaImpressa.IsChecked = evento is not null && tipo == TipoEntrega.SoImpressa;
+        }
+        finally { _preenchendoEntrega = false; }
+        TxtTipoEntregaAviso.Text = tipo switch
+        {
+            TipoEntrega.SoDigital => "Só digital: sem impressora e sem aviso de papel. O convidado recebe pelo QR code e pelo e-mail.",
+            TipoEntrega.SoImpressa => "Só impressa: sem QR code nem e-mail na tela final.",
+            _ => "",
+        };
+        TxtTipoEntregaAviso.Visibility = TxtTipoEntregaAviso.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     /// <summary>Escolhe a pasta dos vídeos de contagem do evento ativo.</summary>
     private void EscolherPastaVideos()
     {

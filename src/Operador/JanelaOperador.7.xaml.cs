@@ -509,6 +509,8 @@ public partial class JanelaOperador
         // The cloud and Conferência tab are refreshed last, on every call, so one call updates
         // every status area.
         AtualizarNuvem();
+        // A simulação de queda desliga sozinha: a linha dela acompanha.
+        AtualizarSimulacao();
         AtualizarConferencia();
     }
 

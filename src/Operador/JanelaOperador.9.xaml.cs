@@ -9,6 +9,8 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Brushes = System.Windows.Media.Brushes;
@@ -76,8 +78,8 @@ public partial class JanelaOperador : Window
     internal Button BtnGabaritosPdfNovo;
     internal Button BtnGabaritosZipNovo;
     /// <summary>
-    /// Has no item template, unlike ListaArtes, which renders each item with the row of buttons
-    /// from ModeloArte.
+    /// Shows each chosen file's name and analysis; ListaArtes renders each item with the preview,
+    /// the switch and the row of buttons from ModeloArte.
     /// </summary>
     internal ItemsControl ListaArtesNovas;
     internal CheckBox ChkMontarNoEditor;
@@ -361,6 +363,24 @@ public partial class JanelaOperador : Window
     /// </summary>
     public void InitializeComponent()
     {
+        // As cores e os estilos que o painel procura pelo nome (FindResource); as janelas que ele
+        // abre juntam estes recursos aos delas.
+        Resources["Indigo"] = AjudaPainel.Indigo;
+        Resources["Turquesa"] = AjudaPainel.Turquesa;
+        Resources["TurquesaMedia"] = AjudaPainel.Turquesa;
+        Resources["TurquesaForte"] = AjudaPainel.TurquesaForte;
+        Resources["TextoFraco"] = AjudaPainel.Fraco;
+        Resources["Borda"] = AjudaPainel.Borda;
+        Resources["BordaSuave"] = AjudaPainel.BordaSuave;
+        Resources["Icones"] = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        Resources["Rotulo"] = Estilo(typeof(TextBlock), (TextBlock.FontWeightProperty, FontWeights.SemiBold),
+            (TextBlock.ForegroundProperty, AjudaPainel.Indigo), (FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center),
+            (FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0)));
+        Resources["DicaFuncao"] = Estilo(typeof(TextBlock), (TextBlock.FontSizeProperty, 13d),
+            (TextBlock.ForegroundProperty, AjudaPainel.Fraco), (TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+        Resources["BotaoPerigo"] = Estilo(typeof(Button), (Control.BackgroundProperty, AjudaPainel.Erro),
+            (Control.ForegroundProperty, Brushes.White), (Control.PaddingProperty, new Thickness(12, 4, 12, 4)));
+
         var raiz = new DockPanel();
 
         var rodape = new WrapPanel { Margin = new Thickness(8) };
@@ -383,6 +403,7 @@ public partial class JanelaOperador : Window
         var linhaAtivo = Por(cartao, Horizontal());
         BolaEventoAtivo = Por(linhaAtivo, new Ellipse { Width = 12, Height = 12, Fill = Brushes.Gray, Margin = new Thickness(4) });
         IconeEventoAtivo = Por(linhaAtivo, Texto());
+        IconeEventoAtivo.SetResourceReference(TextBlock.FontFamilyProperty, "Icones");
         TxtEventoAtivo = Por(linhaAtivo, Texto());
         TxtEventoAtivo.FontWeight = FontWeights.Bold;
         TxtEventoAtivoDetalhe = Por(cartao, Texto());
@@ -391,7 +412,7 @@ public partial class JanelaOperador : Window
         RbAtivoTotem = Por(EscolhaEquipamentoAtivo, Opcao("Totem", "EquipamentoAtivo"));
         RbAtivoEspelho = Por(EscolhaEquipamentoAtivo, Opcao("Espelho", "EquipamentoAtivo"));
         BtnMostrarNovoEvento = Por(eventos, Botao("Novo evento"));
-        ListaEventos = Por(eventos, new ListBox { Height = 180, Margin = new Thickness(4) });
+        ListaEventos = Por(eventos, new ListBox { Height = 180, Margin = new Thickness(4), ItemTemplate = ModeloTextos("Nome", "Detalhe", "Selo") });
         var acoesEvento = Por(eventos, new WrapPanel());
         BtnAtivarEvento = Por(acoesEvento, Botao("Ativar"));
         BtnDuplicarEvento = Por(acoesEvento, Botao("Duplicar"));
@@ -412,7 +433,7 @@ public partial class JanelaOperador : Window
         BtnLimparArtesNovo = Por(artesNovo, Botao("Limpar artes"));
         BtnGabaritosPdfNovo = Por(artesNovo, Botao("Gabaritos em PDF"));
         BtnGabaritosZipNovo = Por(artesNovo, Botao("Gabaritos em ZIP"));
-        ListaArtesNovas = Por(PainelNovoEvento, new ItemsControl { Margin = new Thickness(4) });
+        ListaArtesNovas = Por(PainelNovoEvento, new ItemsControl { Margin = new Thickness(4), ItemTemplate = ModeloTextos("Nome", "Situacao") });
         ChkMontarNoEditor = Por(PainelNovoEvento, Marcar("Montar no editor"));
         CmbTemposNovo = Por(PainelNovoEvento, Lista());
         TxtAvisoTemposNovo = Por(PainelNovoEvento, Texto());
@@ -426,7 +447,7 @@ public partial class JanelaOperador : Window
         TxtImpressoraNovo = Por(passoImpressao, Texto());
         var passoEntrega = Pilha();
         PassoEntregaNovo = Por(PainelNovoEvento, new Border { BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(1), Padding = new Thickness(6), Margin = new Thickness(4), Child = passoEntrega });
-        TxtTituloEntregaNovo = Por(passoEntrega, Texto());
+        TxtTituloEntregaNovo = Por(passoEntrega, Texto("Entrega no celular"));
         ChkQrNovo = Por(passoEntrega, Marcar("QR code"));
         ChkGaleriaNovo = Por(passoEntrega, Marcar("Galeria"));
         TxtDicaGaleriaNovo = Por(passoEntrega, Texto());
@@ -454,22 +475,24 @@ public partial class JanelaOperador : Window
         var exemplos = Por(PainelConfigEvento, new WrapPanel());
         BtnLimparFotosExemplo = Por(exemplos, Botao("Limpar fotos de exemplo"));
         BtnPastaFotosExemplo = Por(exemplos, Botao("Pasta de fotos de exemplo"));
-        var chkAnimacoesEvento = Por(PainelConfigEvento, Marcar("Animações neste evento"));
+        var chkAnimacoesEvento = Por(PainelConfigEvento, Ligado(Marcar("Animações neste evento"), ToggleButton.IsCheckedProperty, "AnimacoesNoEspelho"));
         chkAnimacoesEvento.Click += AoMudarAnimacoesAtivas;
         PainelAnimacoesEvento = Por(PainelConfigEvento, Pilha());
         TxtAnimacoesEvento = Por(PainelAnimacoesEvento, Texto());
-        ListaAnimacoesEvento = Por(PainelAnimacoesEvento, new ItemsControl());
+        ListaAnimacoesEvento = Por(PainelAnimacoesEvento, new ItemsControl { ItemTemplate = ModeloMarcar("Nome", "Ligada") });
         Por(PainelConfigEvento, Texto("Termo do evento"));
+        Por(PainelConfigEvento, Ligado(Marcar("Pedir o aceite do termo antes das fotos"), ToggleButton.IsCheckedProperty, "PedirTermoImagem"));
         TxtTermoEvento = Por(PainelConfigEvento, CampoLongo());
+        TxtTermoEvento.IsReadOnly = true;
         PainelCadastroEvento = Por(PainelConfigEvento, Pilha());
-        ChkCadastroLigado = Por(PainelCadastroEvento, Marcar("Cadastro ligado"));
+        ChkCadastroLigado = Por(PainelCadastroEvento, Ligado(Marcar("Cadastro ligado"), ToggleButton.IsCheckedProperty, "Cadastro.Ligado"));
         CmbMomentoCadastro = Por(PainelCadastroEvento, Lista());
         ListaPerguntasCadastro = Por(PainelCadastroEvento, Pilha());
         BtnAdicionarPergunta = Por(PainelCadastroEvento, Botao("Adicionar pergunta"));
         Por(PainelCadastroEvento, Texto("Organizador"));
-        TxtOrganizadorCadastro = Por(PainelCadastroEvento, Campo());
+        TxtOrganizadorCadastro = Por(PainelCadastroEvento, Ligado(Campo(), TextBox.TextProperty, "Cadastro.Organizador"));
         TxtExemploAceite = Por(PainelCadastroEvento, Texto());
-        TxtAvisoCadastroEvento = Por(PainelCadastroEvento, CampoLongo());
+        TxtAvisoCadastroEvento = Por(PainelCadastroEvento, Ligado(CampoLongo(), TextBox.TextProperty, "Cadastro.Aviso"));
         TxtTotalCadastros = Por(PainelCadastroEvento, Texto());
         var acoesCadastro = Por(PainelCadastroEvento, new WrapPanel());
         BtnAbrirCadastros = Por(acoesCadastro, Botao("Abrir cadastros"));
@@ -499,7 +522,7 @@ public partial class JanelaOperador : Window
         BtnCorDestaque = Por(telas, Botao("Cor de destaque"));
         BtnSemCorContagem = Por(telas, Botao("Sem cor na contagem"));
         BtnCorContagem = Por(telas, Botao("Cor da contagem"));
-        ListaTextos = Por(PainelMarca, new ItemsControl { Margin = new Thickness(4) });
+        ListaTextos = Por(PainelMarca, new ItemsControl { Margin = new Thickness(4), ItemTemplate = ModeloTextoEditavel() });
 
         // Efeitos
         PainelEfeitos = NovaAba("Efeitos", out AbaEfeitos);
@@ -563,11 +586,16 @@ public partial class JanelaOperador : Window
         BtnPainelWebGaleria = Por(BlocoDigitalEvento, Botao("Painel web"));
         TxtFilaEmails = Por(BlocoDigitalEvento, Texto());
         PainelEntregaGeral = Por(compartilhar, Pilha());
+        Por(PainelEntregaGeral, Ligado(Marcar("Usar a entrega pela nuvem"), ToggleButton.IsCheckedProperty, "QrPeloSite"));
         Por(PainelEntregaGeral, Texto("Chave da nuvem"));
         TxtChaveNuvem = Por(PainelEntregaGeral, Senha());
         BtnTestarNuvem = Por(PainelEntregaGeral, Botao("Testar nuvem"));
         TxtStatusNuvem = Por(PainelEntregaGeral, Texto());
         TxtEnderecoLocal = Por(PainelEntregaGeral, Texto());
+        Por(PainelEntregaGeral, Texto("Nome do Wi-Fi do equipamento"));
+        Por(PainelEntregaGeral, Ligado(Campo(), TextBox.TextProperty, "WifiNome"));
+        Por(PainelEntregaGeral, Texto("Senha do Wi-Fi"));
+        Por(PainelEntregaGeral, Ligado(Campo(), TextBox.TextProperty, "WifiSenha"));
         var simulacao = Por(PainelEntregaGeral, new WrapPanel());
         BtnSimularQueda = Por(simulacao, Botao("Simular queda"));
         BtnPararSimulacao = Por(simulacao, Botao("Parar simulação"));
@@ -575,7 +603,7 @@ public partial class JanelaOperador : Window
 
         // Câmera
         PainelCamera = NovaAba("Câmera", out AbaCamera);
-        ListaAssistente = Por(PainelCamera, new ItemsControl { Margin = new Thickness(4) });
+        ListaAssistente = Por(PainelCamera, new ItemsControl { Margin = new Thickness(4), ItemTemplate = ModeloTextos("Titulo", "Detalhe") });
         GradeCamera = Por(PainelCamera, new Grid());
         GradeCamera.ColumnDefinitions.Add(new ColumnDefinition());
         ColunaAjustes = new ColumnDefinition { Width = new GridLength(320) };
@@ -608,7 +636,7 @@ public partial class JanelaOperador : Window
         Por(PainelCanon, Texto("Rotação"));
         CmbRotacaoCamera = Por(PainelCanon, Lista());
         PainelCanonDisparo = Por(PainelCanon, Pilha());
-        ChkAjusteFlash = Por(PainelCanonDisparo, Marcar("Ajuste para flash"));
+        ChkAjusteFlash = Por(PainelCanonDisparo, Ligado(Marcar("Ajuste para flash"), ToggleButton.IsCheckedProperty, "AjusteLiveViewFlash"));
         BtnLerExposicao = Por(PainelCanonDisparo, Botao("Ler exposição"));
         TxtExposicao = Por(PainelCanonDisparo, Texto());
         Por(PainelCanonDisparo, Texto("ISO no live view"));
@@ -630,10 +658,22 @@ public partial class JanelaOperador : Window
         BtnLimparPerfis = Por(perfis, Botao("Limpar perfis"));
         TxtPapel = Por(impressora, Texto());
         GradePapel = Por(impressora, new Grid());
+        var camposPapel = Por(GradePapel, new WrapPanel());
+        Por(camposPapel, Texto("Folhas no rolo"));
+        Por(camposPapel, Ligado(Campo(), TextBox.TextProperty, "Capacidade"));
+        Por(camposPapel, Texto("Avisar quando restarem"));
+        Por(camposPapel, Ligado(Campo(), TextBox.TextProperty, "AvisarQuandoRestar"));
         var papel = Por(impressora, new WrapPanel());
         BtnPapelTrocado = Por(papel, Botao("Papel trocado"));
         BtnLerDnp = Por(papel, Botao("Ler DNP"));
         GradeCalibracao = Por(impressora, new Grid());
+        var camposCalibracao = Por(GradeCalibracao, new WrapPanel());
+        Por(camposCalibracao, Texto("Deslocar (mm) para a direita"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoXmm"));
+        Por(camposCalibracao, Texto("para baixo"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoYmm"));
+        Por(camposCalibracao, Texto("Escala (%)"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "Escala"));
         var testes = Por(impressora, new WrapPanel());
         BtnTestePolaroid = Por(testes, Botao("Teste polaroid"));
         BtnTesteTirinha = Por(testes, Botao("Teste tirinha"));
@@ -642,9 +682,9 @@ public partial class JanelaOperador : Window
 
         // Espelho
         PainelEspelho = NovaAba("Espelho", out AbaEspelho);
-        var chkAnimacoesTela = Por(PainelEspelho, Marcar("Animações na tela"));
+        var chkAnimacoesTela = Por(PainelEspelho, Ligado(Marcar("Animações na tela"), ToggleButton.IsCheckedProperty, "Animacoes.Ativas"));
         chkAnimacoesTela.Click += AoMudarAnimacoesAtivas;
-        var chkAnimacoesSegundaTela = Por(PainelEspelho, Marcar("Animações na segunda tela"));
+        var chkAnimacoesSegundaTela = Por(PainelEspelho, Ligado(Marcar("Animações na segunda tela"), ToggleButton.IsCheckedProperty, "Animacoes.EmTodosEquipamentos"));
         chkAnimacoesSegundaTela.Click += AoMudarAnimacoesAtivas;
         AvisoEspelhoDeitado = Por(PainelEspelho, new Border { Background = Brushes.LightYellow, Padding = new Thickness(6), Margin = new Thickness(4), Child = Texto("A tela está deitada: confira a rotação do espelho.") });
         TxtBibliotecaAnimacoes = Por(PainelEspelho, Texto());
@@ -714,7 +754,7 @@ public partial class JanelaOperador : Window
         CmbRotacaoTela = Por(PainelCabine, Lista());
         BtnGuiaAtalhos = Por(PainelCabine, Botao("Guia de atalhos"));
         Por(PainelCabine, Texto("Senha de bloqueio"));
-        TxtSenhaBloqueio = Por(PainelCabine, Campo());
+        TxtSenhaBloqueio = Por(PainelCabine, Ligado(Campo(), TextBox.TextProperty, "Bloqueio.Senha"));
         Por(PainelCabine, Texto("Liberar às"));
         TxtLiberarAs = Por(PainelCabine, Campo());
         Por(PainelCabine, Texto("PIN"));
@@ -723,7 +763,7 @@ public partial class JanelaOperador : Window
         BtnMostrarPin = Por(pin, Botao("Mostrar"));
         TxtPinVisivel = Por(pin, Texto());
         TxtSemPin = Por(PainelCabine, Texto());
-        ChkIniciarWindows = Por(PainelCabine, Marcar("Iniciar com o Windows"));
+        ChkIniciarWindows = Por(PainelCabine, Ligado(Marcar("Iniciar com o Windows"), ToggleButton.IsCheckedProperty, "IniciarComWindows"));
         BtnPastaEventos = Por(PainelCabine, Botao("Pasta de eventos"));
         TxtAvisoPastaEventos = Por(PainelCabine, Texto());
         BtnAbrirLogs = Por(PainelCabine, Botao("Abrir logs"));
@@ -752,19 +792,31 @@ public partial class JanelaOperador : Window
     }
 
     /// <summary>
-    /// Builds the item template for ListaArtes, which turns each item into a horizontal row of four
-    /// buttons. Templated buttons take the item as their DataContext, so a handler can find the
-    /// clicked art through its sender. The method is an instance method because the handlers it
-    /// wires are instance methods of the window.
+    /// Builds the item template for ListaArtes, which turns each item into a horizontal row: the
+    /// sheet preview, the switch that shows the art to the guest, its format and four buttons.
+    /// Templated buttons carry the item in their Tag, so a handler can find the clicked art through
+    /// its sender. The method is an instance method because the handlers it wires are instance
+    /// methods of the window.
     /// </summary>
     private DataTemplate ModeloArte()
     {
         var linha = new FrameworkElementFactory(typeof(StackPanel));
         linha.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var previa = new FrameworkElementFactory(typeof(Image));
+        previa.SetBinding(Image.SourceProperty, new Binding("Previa"));
+        previa.SetValue(FrameworkElement.HeightProperty, 90d);
+        previa.SetValue(FrameworkElement.MarginProperty, new Thickness(4));
+        linha.AppendChild(previa);
+        var textos = ModeloTextos("Nome", "Formato").VisualTree;
+        var ativa = new FrameworkElementFactory(typeof(CheckBox));
+        ativa.SetValue(ContentControl.ContentProperty, "Aparece para o convidado");
+        ativa.SetBinding(ToggleButton.IsCheckedProperty, new Binding("Ativa"));
+        textos.AppendChild(ativa);
+        linha.AppendChild(textos);
         linha.AppendChild(BotaoModelo("Ajustar", AoAjustarArte));
         linha.AppendChild(BotaoModelo("Trocar", AoTrocarArte));
         linha.AppendChild(BotaoModelo("Editar no editor", AoEditarLayout));
-        linha.AppendChild(BotaoModelo("Imprimir teste", AoImprimirTeste));
+        linha.AppendChild(BotaoModelo("Imprimir teste", TestarLayout_Click));
         return new DataTemplate { VisualTree = linha };
     }
 
@@ -778,7 +830,73 @@ public partial class JanelaOperador : Window
         botao.SetValue(ContentControl.ContentProperty, texto);
         botao.SetValue(FrameworkElement.MarginProperty, new Thickness(4));
         botao.AddHandler(ButtonBase.ClickEvent, aoClicar);
+        botao.SetBinding(FrameworkElement.TagProperty, new Binding());
         return botao;
+    }
+
+    /// <summary>
+    /// Item template with one text per property path of the item, the first one in bold. Each call
+    /// builds a new template, so its tree can still be extended, as ModeloArte does.
+    /// </summary>
+    private static DataTemplate ModeloTextos(params string[] caminhos)
+    {
+        var pilha = new FrameworkElementFactory(typeof(StackPanel));
+        pilha.SetValue(FrameworkElement.MarginProperty, new Thickness(2));
+        foreach (var caminho in caminhos)
+        {
+            var texto = new FrameworkElementFactory(typeof(TextBlock));
+            texto.SetBinding(TextBlock.TextProperty, new Binding(caminho));
+            texto.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+            if (caminho == caminhos[0]) texto.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+            pilha.AppendChild(texto);
+        }
+        return new DataTemplate { VisualTree = pilha };
+    }
+
+    /// <summary>
+    /// Item template with a check box whose text and check come from the item; ticking it writes
+    /// back into the item.
+    /// </summary>
+    private static DataTemplate ModeloMarcar(string texto, string marcado)
+    {
+        var caixa = new FrameworkElementFactory(typeof(CheckBox));
+        caixa.SetBinding(ContentControl.ContentProperty, new Binding(texto));
+        caixa.SetBinding(ToggleButton.IsCheckedProperty, new Binding(marcado));
+        caixa.SetValue(FrameworkElement.MarginProperty, new Thickness(4));
+        return new DataTemplate { VisualTree = caixa };
+    }
+
+    /// <summary>
+    /// Item template for ListaTextos: the label above a box that edits the text, written back into
+    /// the event's texts as the operator types.
+    /// </summary>
+    private static DataTemplate ModeloTextoEditavel()
+    {
+        var pilha = ModeloTextos("Rotulo").VisualTree;
+        var campo = new FrameworkElementFactory(typeof(TextBox));
+        campo.SetBinding(TextBox.TextProperty, new Binding("Valor") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        campo.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 2, 0, 6));
+        pilha.AppendChild(campo);
+        return new DataTemplate { VisualTree = pilha };
+    }
+
+    /// <summary>
+    /// Binds the control's property to a path of the DataContext its panel receives (the machine
+    /// config or the event's), writing back on every change, and returns the control so it still
+    /// fits in one expression.
+    /// </summary>
+    private static T Ligado<T>(T controle, DependencyProperty propriedade, string caminho) where T : FrameworkElement
+    {
+        controle.SetBinding(propriedade, new Binding(caminho) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        return controle;
+    }
+
+    /// <summary>A style for the window resources, from property and value pairs.</summary>
+    private static Style Estilo(Type alvo, params (DependencyProperty Propriedade, object Valor)[] valores)
+    {
+        var estilo = new Style(alvo);
+        foreach (var (propriedade, valor) in valores) estilo.Setters.Add(new Setter(propriedade, valor));
+        return estilo;
     }
 
     /// <summary>

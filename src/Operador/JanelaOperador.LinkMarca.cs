@@ -27,9 +27,8 @@ public partial class JanelaOperador
             var link = _contexto.Evento?.Config.LinkMarca;
             if (link is not null) AbrirNoNavegador(link.Link, "Link do cliente");
         };
-        // The check button passes aplicarSemPerguntar: true, while the silent tab check passes
-        // false.
-        BtnConferirLinkMarca.Click += async (_, _) => await ConsultarLinkMarcaAsync(aplicarSemPerguntar: true);
+        // The check button passes avisar: true, while the silent tab check passes false.
+        BtnConferirLinkMarca.Click += async (_, _) => await ConsultarLinkMarcaAsync(avisar: true);
         BtnVerLinkMarca.Click += async (_, _) => await VerEAplicarMarcaAsync();
         BtnApagarLinkMarca.Click += async (_, _) => await ApagarLinkMarcaAsync();
 
@@ -40,7 +39,7 @@ public partial class JanelaOperador
             // SelectionChanged bubbles up from nested selectors inside the tabs. Only events
             // raised by Abas itself that land on AbaMarca start the check.
             if (!ReferenceEquals(e.Source, Abas) || !ReferenceEquals(Abas.SelectedItem, AbaMarca)) return;
-            await ConsultarLinkMarcaAsync(aplicarSemPerguntar: false);
+            await ConsultarLinkMarcaAsync(avisar: false);
         };
     }
 
@@ -166,7 +165,7 @@ public partial class JanelaOperador
             ResultadoMarca<LinkMarcaCliente> resultado = await ServicoMarcaCliente.CriarAsync(
                 Config, evento, _contexto.Repositorio.Pasta(evento), cliente, dimensoesTela, emPe,
                 MarcaCliente.NomeEquipamento(tipo),
-                codigoAnterior);
+                codigoAnterior, default);
             // On failure the error appears in both the status line and a warning box, and nothing
             // is stored.
             if (!resultado.Ok)
@@ -194,7 +193,7 @@ public partial class JanelaOperador
                 ? "Link criado. Copie ou mande pelo WhatsApp para o seu cliente."
                 : "Link criado e guardado no evento \"" + destino.Nome + "\".";
             // An immediate silent check that applies nothing.
-            await ConsultarLinkMarcaAsync(aplicarSemPerguntar: false);
+            await ConsultarLinkMarcaAsync(avisar: false);
         }
         finally
         {

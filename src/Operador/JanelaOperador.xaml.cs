@@ -188,6 +188,8 @@ public partial class JanelaOperador : Window
             : "O convidado vê: \"" + CadastroConvidado.TextoAceite(
                 cadastro, _contexto.Evento!.Config.Textos.CadastroAceite)
               + "\". Vazio: \"quem organiza este evento\".";
+        // O termo de uso da imagem também cita o organizador: o campo mostra o texto que o convidado lê.
+        TxtTermoEvento.Text = cadastro is null ? "" : TermoImagem.Texto(_contexto.Evento!.Config);
     }
 
     private void MontarPerguntasCadastro(Evento? evento)
@@ -207,5 +209,7 @@ public partial class JanelaOperador : Window
             // Cards are numbered from 1, so three questions produce cards 1, 2 and 3.
             ListaPerguntasCadastro.Children.Add(CartaoPergunta(evento, perguntas[i], i + 1));
         }
+        // Cada cartão pede o aviso antes de entrar na lista: o do último só sai daqui.
+        AtualizarAvisoPergunta(evento);
     }
 }
