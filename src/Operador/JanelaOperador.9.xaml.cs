@@ -436,7 +436,7 @@ public partial class JanelaOperador : Window
         ListaArtesNovas = Por(PainelNovoEvento, new ItemsControl { Margin = new Thickness(4), ItemTemplate = ModeloTextos("Nome", "Situacao") });
         ChkMontarNoEditor = Por(PainelNovoEvento, Marcar("Montar no editor"));
         CmbTemposNovo = Por(PainelNovoEvento, Lista());
-        TxtAvisoTemposNovo = Por(PainelNovoEvento, Texto());
+        TxtAvisoTemposNovo = Por(PainelNovoEvento, Texto("No espelho com animações, a foto sai no fim do vídeo de cada contagem."));
         var entregaNovo = Por(PainelNovoEvento, new WrapPanel());
         RbNovoEntregaDigital = Por(entregaNovo, Opcao("Digital", "EntregaNovo"));
         RbNovoEntregaAmbas = Por(entregaNovo, Opcao("Digital e impressa", "EntregaNovo"));
