@@ -114,6 +114,9 @@ public partial class JanelaOperador : Window
         IniciarGabaritos();
         IniciarTelaVerde();
         AtualizarSituacao();
+        // Aberto sem evento em uso (primeiro uso): a aba Eventos recebe o operador.
+        if (boasVindas)
+            TxtStatusGeral.Text = "Boas-vindas! Comece pelo evento: dê um nome, escolha as artes e toque em Criar agora.";
 
         BtnPastaVideos.Click += (_, _) => EscolherPastaVideos();
         BtnLimparVideos.Click += (_, _) => AlterarEvento(c => c.PastaVideosContagem = null);
