@@ -38,12 +38,12 @@ public partial class MainWindow : Window
         {
             try
             {
-                File.WriteAllBytes(caminho, dados);
+                GravarSeguro(caminho, dados);
                 return (null, "");
             }
             catch (Exception falha)
             {
-                return (falha, falha.Message);
+                return (falha, MotivoFalhaGravacao(falha, caminho));
             }
         });
         if (erro == null)
@@ -63,8 +63,8 @@ public partial class MainWindow : Window
             return true;
         }
         Cabine.Core.Infra.Log.Erro($"Falha ao gravar {caminho}.", erro);
-        // Only the exception message is kept as the alert text; the full exception goes to the log
-        // above.
+        // The alert text is MotivoFalhaGravacao's reading of the failure; the full exception goes to
+        // the log above.
         _falhaGravacao = aviso;
         _discoConferidoEm = DateTime.MinValue;
         try

@@ -94,6 +94,7 @@ public partial class MainWindow : Window
             {
                 semInternet = fora;
                 MostrarSemInternet(fora, config, codigo, textoQrNormal);
+                BtnEmail.Content = fora ? TextoBotaoFinal(config.Textos.ReceberDepoisEmail) : config.Textos.EmailBotao;
             }
         }
 
