@@ -70,12 +70,12 @@ public class ImpressaoTestes
         // Ok, a tirinha não é garantida e o pedido espera (não é desistido).
         var config = new ConfigCabine { Impressora = "Fila que não existe" };
         using var servico = new ServicoImpressao(() => config);
-        using var mudou = new ManualResetEventSlim();
         bool desistiu = false;
-        servico.StatusMudou += _ => mudou.Set();
         servico.TrabalhoDesistido += (_, _) => desistiu = true;
         servico.Enfileirar(new TrabalhoImpressao([1, 2, 3], FormatoArte.Tirinha, 2, "Teste tirinha"));
-        Assert.True(mudou.Wait(TimeSpan.FromSeconds(15)));
+        // The worker starts in the constructor and may publish before a handler could subscribe.
+        Assert.True(SpinWait.SpinUntil(() => servico.UltimoStatus.Mensagem != "Conferindo a impressora…",
+            TimeSpan.FromSeconds(15)));
         Assert.False(servico.UltimoStatus.Ok);
         Assert.False(servico.TirinhaGarantida());
         Assert.False(desistiu);
