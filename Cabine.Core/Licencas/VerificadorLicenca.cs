@@ -39,9 +39,9 @@ public static class VerificadorLicenca
         {
             return new AvaliacaoLicenca(falha ?? SituacaoLicenca.Invalida, null, falha switch
             {
-                SituacaoLicenca.SemLicenca => "Nenhuma licença neste computador. Entre com a conta IxtaLia.",
-                SituacaoLicenca.OutraMaquina => "A licença gravada é de outro computador. Entre com a conta IxtaLia neste computador.",
-                _ => "A licença gravada não é válida. Entre de novo com a conta IxtaLia.",
+                SituacaoLicenca.SemLicenca => "Nenhuma licença neste computador. Entre com a conta da cabine.",
+                SituacaoLicenca.OutraMaquina => "A licença gravada é de outro computador. Entre com a conta da cabine neste computador.",
+                _ => "A licença gravada não é válida. Entre de novo com a conta da cabine.",
             });
         }
 

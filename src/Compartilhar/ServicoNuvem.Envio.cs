@@ -183,7 +183,7 @@ internal sealed partial class ServicoNuvem
             catch (Exception erro) when (erro is IOException or HttpRequestException) { }
             mensagem = mensagem == null ? null : FilaErros.Limpar(mensagem, 200);
             UltimoErro = status == 401
-                ? "A nuvem não aceitou a conta deste equipamento. Entre de novo com a sua conta IxtaLia."
+                ? "A nuvem não aceitou a conta deste equipamento. Entre de novo com a conta da cabine."
                 : mensagem ?? $"A nuvem respondeu {status}.";
             return (false, status, mensagem);
         }
