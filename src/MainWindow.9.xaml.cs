@@ -160,6 +160,16 @@ public partial class MainWindow : Window
             // chosen count.
             Imprimir(s, e);
         }
+        void AbrirCopias(object? s, RoutedEventArgs? e)
+        {
+            // With more than one copy still allowed, the guest picks how many on the copies panel;
+            // otherwise the print button prints the one copy at once.
+            if (copiasDisponiveis() <= 1) { Imprimir(s, e); return; }
+            Cabine.Core.Infra.SomAcao.Tocar();
+            copiasEscolhidas = 1;
+            atualizarNumeroCopias();
+            PainelCopias.Visibility = Visibility.Visible;
+        }
         void FecharCopias(object? _, RoutedEventArgs __)
         {
             Cabine.Core.Infra.SomAcao.Tocar();
@@ -237,6 +247,7 @@ public partial class MainWindow : Window
             finally
             {
                 enfeitando = false;
+                relogio.Restart(); fimEm = duracao; // de volta à tela final, a contagem recomeça
                 if (!fim.Task.IsCompleted && !cancelamento.IsCancellationRequested) MostrarSomente(PainelFinal);
             }
         }
@@ -260,6 +271,7 @@ public partial class MainWindow : Window
             finally
             {
                 digitandoEmail = false;
+                relogio.Restart(); fimEm = duracao;
                 BtnEmail.Visibility = PodeMandarEmail(config, emailsPedidos) ? Visibility.Visible : Visibility.Collapsed;
                 OrganizarTelaFinal();
                 if (!fim.Task.IsCompleted && !cancelamento.IsCancellationRequested) MostrarSomente(PainelFinal);
@@ -267,7 +279,7 @@ public partial class MainWindow : Window
         }
         // The handlers are local functions attached for this screen only. finally detaches the
         // same delegates, so a later call to TelaFinalAsync does not stack duplicate handlers.
-        BtnImprimir.Click += Imprimir;
+        BtnImprimir.Click += AbrirCopias;
         BtnMenos.Click += Menos;
         BtnMais.Click += Mais;
         BtnConfirmarCopias.Click += ConfirmarCopias;
@@ -314,7 +326,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            BtnImprimir.Click -= Imprimir;
+            BtnImprimir.Click -= AbrirCopias;
             BtnMenos.Click -= Menos;
             BtnMais.Click -= Mais;
             BtnConfirmarCopias.Click -= ConfirmarCopias;

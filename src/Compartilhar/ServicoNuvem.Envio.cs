@@ -35,6 +35,7 @@ internal sealed partial class ServicoNuvem
         string? resumoConta = ResumoConta(dono);
         bool trabalhou = false;
         int fotosNaVolta = 0;
+        int recentes = 0;
         foreach (Evento evento in Eventos(repo))
         {
             ct.ThrowIfCancellationRequested();
@@ -49,7 +50,9 @@ internal sealed partial class ServicoNuvem
             List<string> registros = Directory.Exists(dirPendentes)
                 ? Directory.GetFiles(dirPendentes, "*.json").OrderBy(DataUtc).ToList()
                 : new List<string>();
-            List<string> fotos = NaFila(config, evento, ativo, SemRecusadas(registros, dono).sobra, _liberarAntigos, out _);
+            List<string> sobra = SemRecusadas(registros, dono).sobra;
+            List<string> fotos = NaFila(config, evento, ativo, sobra, _liberarAntigos, out int antigos);
+            recentes += sobra.Count - antigos;
             List<string> emails = Cabine.Core.Compartilhar.FilaEmails.Pedidos(pastaEvento);
             if (fotos.Count == 0 && emails.Count == 0 && !ehAtivo) continue;
 
@@ -97,6 +100,8 @@ internal sealed partial class ServicoNuvem
                 if (saidos > 0) trabalhou = true;
             }
         }
+        // As fotos antigas sobem depois das recentes: sem nenhuma recente na fila, vão na volta seguinte.
+        _liberarAntigos = recentes == 0;
         ContarPendentes();
         return trabalhou;
     }

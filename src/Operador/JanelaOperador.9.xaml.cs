@@ -231,7 +231,7 @@ public partial class JanelaOperador : Window
     internal StackPanel PainelAjustesFoto;
     internal TextBlock TxtModoCamera;
     /// <summary>
-    /// Created empty, with no rows or columns, as are GradePapel and GradeCalibracao.
+    /// Two columns, the name and its combo box; the rows are added per setting.
     /// </summary>
     internal Grid GradeAjustes;
     internal Button BtnRecarregarAjustes;
@@ -606,6 +606,9 @@ public partial class JanelaOperador : Window
         ListaAssistente = Por(PainelCamera, new ItemsControl { Margin = new Thickness(4), ItemTemplate = ModeloTextos("Titulo", "Detalhe") });
         GradeCamera = Por(PainelCamera, new Grid());
         GradeCamera.ColumnDefinitions.Add(new ColumnDefinition());
+        // A segunda linha recebe os ajustes da foto quando a janela aperta (AjustarGradeCamera).
+        GradeCamera.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        GradeCamera.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         ColunaAjustes = new ColumnDefinition { Width = new GridLength(320) };
         GradeCamera.ColumnDefinitions.Add(ColunaAjustes);
         var colunaImagem = Por(GradeCamera, Pilha());
@@ -619,6 +622,8 @@ public partial class JanelaOperador : Window
         Grid.SetColumn(PainelAjustesFoto, 1);
         TxtModoCamera = Por(PainelAjustesFoto, Texto());
         GradeAjustes = Por(PainelAjustesFoto, new Grid());
+        GradeAjustes.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        GradeAjustes.ColumnDefinitions.Add(new ColumnDefinition());
         BtnRecarregarAjustes = Por(PainelAjustesFoto, Botao("Recarregar ajustes"));
         Por(PainelAjustesFoto, Texto("Tipo de câmera"));
         CmbTipoCamera = Por(PainelAjustesFoto, Lista());
@@ -669,11 +674,11 @@ public partial class JanelaOperador : Window
         GradeCalibracao = Por(impressora, new Grid());
         var camposCalibracao = Por(GradeCalibracao, new WrapPanel());
         Por(camposCalibracao, Texto("Deslocar (mm) para a direita"));
-        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoXmm"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoXmm", UpdateSourceTrigger.LostFocus));
         Por(camposCalibracao, Texto("para baixo"));
-        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoYmm"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "DeslocamentoYmm", UpdateSourceTrigger.LostFocus));
         Por(camposCalibracao, Texto("Escala (%)"));
-        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "Escala"));
+        Por(camposCalibracao, Ligado(Campo(), TextBox.TextProperty, "Escala", UpdateSourceTrigger.LostFocus));
         var testes = Por(impressora, new WrapPanel());
         BtnTestePolaroid = Por(testes, Botao("Teste polaroid"));
         BtnTesteTirinha = Por(testes, Botao("Teste tirinha"));
@@ -714,7 +719,7 @@ public partial class JanelaOperador : Window
         BtnEscolherFim = Por(etapaFim, Botao("Escolher"));
         PreviaEtapas = Por(PainelEspelho, Pilha());
         TxtPreviaAnimacao = Por(PreviaEtapas, Texto());
-        PreviaAnimacao = Por(PreviaEtapas, new MediaElement { Height = 200, Stretch = Stretch.Uniform });
+        PreviaAnimacao = Por(PreviaEtapas, new MediaElement { Height = 200, Stretch = Stretch.Uniform, LoadedBehavior = MediaState.Manual });
         TxtNomePrevia = Por(PreviaEtapas, Texto());
         BtnEncaixarAnimacoes = Por(PainelEspelho, Botao("Encaixar animações"));
 
@@ -731,6 +736,7 @@ public partial class JanelaOperador : Window
         TxtSenhaConta = Por(BlocoEntrarConta, Senha());
         BtnEntrarConta = Por(BlocoEntrarConta, Botao("Entrar"));
         BlocoLimiteComputadores = Por(PainelCabine, Pilha());
+        BlocoLimiteComputadores.Visibility = Visibility.Collapsed;
         ListaAparelhosLimite = Por(BlocoLimiteComputadores, Pilha());
         var acoesLimite = Por(BlocoLimiteComputadores, new WrapPanel());
         BtnVerificarNovamente = Por(acoesLimite, Botao("Verificar novamente"));
@@ -882,12 +888,14 @@ public partial class JanelaOperador : Window
 
     /// <summary>
     /// Binds the control's property to a path of the DataContext its panel receives (the machine
-    /// config or the event's), writing back on every change, and returns the control so it still
-    /// fits in one expression.
+    /// config or the event's), writing back on every change (decimal fields when the box loses
+    /// focus, or the box would rewrite "1." as "1" while it is typed), and returns the control so it
+    /// still fits in one expression.
     /// </summary>
-    private static T Ligado<T>(T controle, DependencyProperty propriedade, string caminho) where T : FrameworkElement
+    private static T Ligado<T>(T controle, DependencyProperty propriedade, string caminho,
+        UpdateSourceTrigger quando = UpdateSourceTrigger.PropertyChanged) where T : FrameworkElement
     {
-        controle.SetBinding(propriedade, new Binding(caminho) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        controle.SetBinding(propriedade, new Binding(caminho) { UpdateSourceTrigger = quando });
         return controle;
     }
 

@@ -66,6 +66,24 @@ public class CompartilharTestes
         finally { Directory.Delete(repo.PastaRaiz, true); }
     }
 
+    [Fact]
+    public async Task ServicoNuvemSobeAFotoAntigaDeOutroEventoQuandoNaoHaRecentes()
+    {
+        await using var servidor = await ServidorTeste.IniciarAsync();
+        var (repo, _, pasta) = NovoEvento();
+        try
+        {
+            var config = new ConfigCabine { QrPeloSite = true, ChaveNuvem = Chave, EnderecoSite = servidor.Endereco };
+            using var nuvem = new ServicoNuvem(() => config, () => repo, () => null);
+            Registrar(pasta, "s1", nuvem.NovoCodigoSessao(), Foto(pasta, "s1.jpg", Jpeg()));
+            File.SetLastWriteTimeUtc(Path.Combine(pasta, "Envios", "Pendentes", "s1.json"), DateTime.UtcNow.AddDays(-40));
+
+            nuvem.Iniciar();
+            await Esperar(() => File.Exists(Path.Combine(pasta, "Envios", "Enviados", "s1.json")));
+        }
+        finally { Directory.Delete(repo.PastaRaiz, true); }
+    }
+
     [Theory]
     [InlineData(202, AcaoEmail.Saiu)]
     [InlineData(404, AcaoEmail.Sai)]
