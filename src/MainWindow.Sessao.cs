@@ -22,7 +22,7 @@ namespace Cabine.App;
 public partial class MainWindow
 {
     /// <summary>Cópias pedidas na tela final que ainda não foram para a impressora.</summary>
-    private (Evento Evento, ArteEvento Arte, byte[] Folha, string Sessao, int Copias)? _impressaoAgendada;
+    private (Evento Evento, ArteEvento Arte, byte[] Folha, string Sessao)? _impressaoAgendada;
 
     /// <summary>A sessão a que <see cref="CopiasImpressas"/> se refere.</summary>
     private string? _sessaoDasCopias;
@@ -118,8 +118,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Uma cópia pedida no botão de imprimir da tela final. Fica agendada com a folha atual (a enfeitada,
-    /// se houver) e sai em <see cref="LiberarFilaImpressao"/>.
+    /// Cópias pedidas no botão de imprimir da tela final (contadas em <see cref="CopiasImpressas"/>).
+    /// Ficam agendadas com a folha atual (a enfeitada, se houver) e saem em <see cref="LiberarFilaImpressao"/>.
     /// </summary>
     private void ImpressaoAgendada(Evento evento, byte[] folha, string sessao, ArteEvento arte, string codigo)
     {
@@ -128,8 +128,7 @@ public partial class MainWindow
             _sessaoDasCopias = sessao;
             CopiasImpressas = 0;
         }
-        var antes = _impressaoAgendada is { } agendada && agendada.Sessao == sessao ? agendada.Copias : 0;
-        _impressaoAgendada = (evento, arte, folha, sessao, antes + 1);
+        _impressaoAgendada = (evento, arte, folha, sessao);
         Log.Info($"Sessão {sessao} ({codigo}): cópia pedida na tela final.");
     }
 
@@ -141,10 +140,10 @@ public partial class MainWindow
     {
         if (_impressaoAgendada is not { } agendada) return;
         _impressaoAgendada = null;
-        var saiu = Imprimir(agendada.Evento, agendada.Arte, agendada.Folha, agendada.Sessao, agendada.Copias, 0);
+        var saiu = Imprimir(agendada.Evento, agendada.Arte, agendada.Folha, agendada.Sessao, CopiasImpressas, 0);
         if (saiu > 0 && ImpressaoSaiAgora(agendada.Arte)) _imprimirComAnimacao = true;
-        if (saiu < agendada.Copias)
-            Log.Info($"Sessão {agendada.Sessao}: {saiu} de {agendada.Copias} cópia(s) pedidas na tela final (limite da sessão ou do evento).");
+        if (saiu < CopiasImpressas)
+            Log.Info($"Sessão {agendada.Sessao}: {saiu} de {CopiasImpressas} cópia(s) pedidas na tela final (limite da sessão ou do evento).");
     }
 
     /// <summary>"3 impressões" (ou tirinhas), em maiúsculas como o texto do botão.</summary>
