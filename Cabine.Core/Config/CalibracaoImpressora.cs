@@ -1,5 +1,5 @@
 /*
- * Fine position and size correction of a printer, kept per print queue in the settings. The
+ * Fine position and size correction of a printer, kept per printer port in the settings. The
  * offsets are in millimetres and the scale is a percentage (100 = unchanged).
  */
 namespace Cabine.Core.Config;

@@ -91,7 +91,7 @@ public sealed class ConfigCabine
     public ConfigPapel Papel { get; set; } = new();
     /// <summary>Configurações do driver da DNP guardadas ("tirinha", "padrao"), em Base64.</summary>
     public Dictionary<string, string> PerfisDnp { get; set; } = [];
-    /// <summary>Calibração de cada impressora, pela fila.</summary>
+    /// <summary>Calibração de cada impressora, pela porta da fila.</summary>
     public Dictionary<string, CalibracaoImpressora> Calibracoes { get; set; } = [];
 
     // ------------------------------------------------------ rede e nuvem

@@ -1,9 +1,9 @@
 /*
  * Opens, turns, shrinks and encodes the booth's images with SkiaSharp. Photos from the camera are
- * turned by their EXIF orientation and by the camera's rotation, and decoded already reduced when
- * they are much larger than needed. JPEGs leave with the sheet's physical density (dpi) written in
- * their JFIF header, so the printer and other programs read the right size. Every method returns a
- * new bitmap that the caller disposes.
+ * turned by the camera's rotation only (the screen shows them the same way, without their EXIF
+ * orientation), and decoded already reduced when they are much larger than needed. JPEGs leave
+ * with the sheet's physical density (dpi) written in their JFIF header, so the printer and other
+ * programs read the right size. Every method returns a new bitmap that the caller disposes.
  */
 using SkiaSharp;
 
@@ -13,8 +13,8 @@ namespace Cabine.Core.Layout;
 public static class Imagens
 {
     /// <summary>
-    /// Abre a foto (JPEG, PNG…), desvira pela orientação EXIF, gira <paramref name="rotacaoGraus"/>
-    /// graus no sentido do relógio e reduz para o lado maior caber em <paramref name="maxLado"/>.
+    /// Abre a foto (JPEG, PNG…), gira <paramref name="rotacaoGraus"/> graus no sentido do relógio
+    /// (a orientação EXIF fica de fora, como na tela) e reduz para o lado maior caber em <paramref name="maxLado"/>.
     /// Dados que não são imagem lançam <see cref="InvalidDataException"/>.
     /// </summary>
     public static SKBitmap AbrirFoto(byte[] foto, int maxLado, int rotacaoGraus)
@@ -39,10 +39,8 @@ public static class Imagens
             throw new InvalidDataException("A foto não pôde ser lida (" + resultado + ").");
         }
 
-        var orientado = Orientar(bitmap, codec.EncodedOrigin);
-        if (!ReferenceEquals(orientado, bitmap)) bitmap.Dispose();
-        var girado = Girar(orientado, rotacaoGraus);
-        orientado.Dispose();
+        var girado = Girar(bitmap, rotacaoGraus);
+        bitmap.Dispose();
         if (maxLado <= 0 || Math.Max(girado.Width, girado.Height) <= maxLado) return girado;
         var final = Reduzir(girado, maxLado);
         girado.Dispose();
@@ -168,29 +166,6 @@ public static class Imagens
         {
             return null;
         }
-    }
-
-    /// <summary>Desvira a foto conforme a orientação gravada pela câmera (EXIF).</summary>
-    private static SKBitmap Orientar(SKBitmap bitmap, SKEncodedOrigin origem)
-    {
-        if (origem is SKEncodedOrigin.TopLeft or SKEncodedOrigin.Default) return bitmap;
-        bool deitado = origem is SKEncodedOrigin.LeftTop or SKEncodedOrigin.RightTop
-            or SKEncodedOrigin.RightBottom or SKEncodedOrigin.LeftBottom;
-        int w = deitado ? bitmap.Height : bitmap.Width, h = deitado ? bitmap.Width : bitmap.Height;
-        var saida = new SKBitmap(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Premul));
-        using var canvas = new SKCanvas(saida);
-        switch (origem)
-        {
-            case SKEncodedOrigin.TopRight: canvas.Translate(w, 0); canvas.Scale(-1, 1); break;
-            case SKEncodedOrigin.BottomRight: canvas.Translate(w, h); canvas.RotateDegrees(180); break;
-            case SKEncodedOrigin.BottomLeft: canvas.Translate(0, h); canvas.Scale(1, -1); break;
-            case SKEncodedOrigin.LeftTop: canvas.Scale(-1, 1); canvas.RotateDegrees(90); break;
-            case SKEncodedOrigin.RightTop: canvas.Translate(w, 0); canvas.RotateDegrees(90); break;
-            case SKEncodedOrigin.RightBottom: canvas.Translate(w, h); canvas.Scale(-1, 1); canvas.RotateDegrees(270); break;
-            case SKEncodedOrigin.LeftBottom: canvas.Translate(0, h); canvas.RotateDegrees(270); break;
-        }
-        canvas.DrawBitmap(bitmap, 0, 0);
-        return saida;
     }
 
     /// <summary>

@@ -184,5 +184,13 @@ public class LayoutTestes
         Assert.Equal((50, 100), (foto.Width, foto.Height));
         Assert.True(foto.GetPixel(25, 20).Red > 200);    // a esquerda foi para cima
         Assert.True(foto.GetPixel(25, 80).Blue > 200);
+
+        // A câmera em pé marca a orientação no EXIF; a tela ignora a marca e gira só por
+        // RotacaoCamera, e a folha tem de sair igual à tela.
+        byte[] exif = [0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'M', (byte)'M', 0, 42,
+            0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0];
+        using var marcada = Imagens.AbrirFoto([.. jpeg[..2], .. exif, .. jpeg[2..]], maxLado: 100, rotacaoGraus: 90);
+        Assert.Equal((50, 100), (marcada.Width, marcada.Height));
+        Assert.True(marcada.GetPixel(25, 20).Red > 200);
     }
 }
