@@ -184,7 +184,7 @@ public static class ValoresPtp
         7 => "Flash",
         0x8010 => "Nublado",
         0x8011 => "Sombra",
-        0x8012 => "Temperatura de cor (K)",
+        0x8012 => "Temperatura (Kelvin)",
         0x8013 when !sony => "Predefinido (manual)",
         >= 0x8001 and <= 0x8004 when sony => "Fluorescente",
         >= 0x8020 and <= 0x8023 when sony => "Personalizado",

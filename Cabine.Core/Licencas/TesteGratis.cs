@@ -9,7 +9,7 @@ namespace Cabine.Core.Licencas;
 /// <summary>Contagem dos dias do teste grátis.</summary>
 public static class TesteGratis
 {
-    /// <summary>Dias que faltam até o fim do teste (arredondados para cima; zero no último dia).</summary>
+    /// <summary>Dias que faltam até o fim do teste (arredondados para cima; zero quando já terminou).</summary>
     public static int DiasRestantes(DadosLicenca dados, DateTime agora) =>
         Math.Max(0, (int)Math.Ceiling((dados.Validade - agora).TotalDays));
 
@@ -18,6 +18,6 @@ public static class TesteGratis
 
     /// <summary>Frase do painel: "Teste grátis: faltam 5 dias".</summary>
     public static string Texto(int dias) => dias <= 0
-        ? "Teste grátis: termina hoje"
+        ? "Teste grátis: terminou"
         : $"Teste grátis: {(dias == 1 ? "falta" : "faltam")} {Plural.Dias(dias)}";
 }

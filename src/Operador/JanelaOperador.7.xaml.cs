@@ -335,7 +335,7 @@ public partial class JanelaOperador
         // Both values must be saved for the description. The fixed codes passed to
         // ValoresCanon.Descrever select how each value is worded.
         TxtExposicao.Text = Config.FotoIso != null && Config.FotoTv != null
-            ? $"Exposição da foto guardada: ISO {Camera.ValoresCanon.Descrever(1026, Config.FotoIso.Value)}, velocidade {Camera.ValoresCanon.Descrever(1030, Config.FotoTv.Value)}. Para mudar: desligue o ajuste, mude na câmera e leia de novo."
+            ? $"Exposição da foto guardada: {Camera.ValoresCanon.Descrever(1026, Config.FotoIso.Value)}, velocidade {Camera.ValoresCanon.Descrever(1030, Config.FotoTv.Value)}. Para mudar: desligue o ajuste, mude na câmera e leia de novo."
             : "Nenhuma exposição de foto guardada: o ajuste da imagem ao vivo fica desligado até você ler a exposição da câmera.";
     }
 

@@ -104,7 +104,7 @@ public class CameraTestes
     [InlineData(0xD100, 0x00020001L, false, "2\"")]
     [InlineData(0x5010, -333L, false, "−1/3")]
     [InlineData(0x5010, 1333L, true, "+1 1/3")]
-    [InlineData(0x5005, 0x8012L, false, "Temperatura de cor (K)")]
+    [InlineData(0x5005, 0x8012L, false, "Temperatura (Kelvin)")]
     [InlineData(0x5004, 0x10L, true, "Só RAW")]
     [InlineData(0x5004, 2L, false, "JPEG fino")]
     [InlineData(0x5005, 0x9999L, false, "Balanço 0x9999")]
