@@ -134,10 +134,10 @@ public static class ProcessadorFoto
         return copia;
     }
 
-    /// <summary>A imagem do novo fundo cobrindo o tamanho dado (corta as sobras, centralizada).</summary>
+    /// <summary>A imagem do novo fundo, na versão da orientação da foto, cobrindo o tamanho dado (corta as sobras, centralizada).</summary>
     internal static SKBitmap AbrirFundo(string caminho, int largura, int altura)
     {
-        using var imagem = SKBitmap.Decode(caminho) ?? throw new InvalidDataException("Imagem de fundo ilegível: " + caminho);
+        using var imagem = SKBitmap.Decode(BibliotecaFundos.VersaoParaFoto(caminho, largura, altura)) ?? throw new InvalidDataException("Imagem de fundo ilegível: " + caminho);
         var escala = Math.Max((float)largura / imagem.Width, (float)altura / imagem.Height);
         float l = largura / escala, a = altura / escala;
         var corte = SKRect.Create((imagem.Width - l) / 2, (imagem.Height - a) / 2, l, a);

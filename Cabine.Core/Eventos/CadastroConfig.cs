@@ -56,10 +56,10 @@ public sealed class ConfigCadastro
     /// <summary>As fotos da sessão vão para o e-mail do cadastro.</summary>
     public bool MandarFotoPorEmail { get; set; } = true;
 
-    /// <summary>Quem organiza o evento, citado no aceite de contato e no aviso.</summary>
+    /// <summary>Quem organiza o evento, citado no aceite de contato e no termo de uso da imagem.</summary>
     public string Organizador { get; set; } = "";
 
-    /// <summary>Aviso mostrado na tela do cadastro; vazio usa o aviso padrão.</summary>
+    /// <summary>Aviso mostrado na tela do cadastro; vazio, sem aviso.</summary>
     public string Aviso { get; set; } = "";
 
     /// <summary>As perguntas que o convidado vê, na ordem: com texto e, se de lista, com opções.</summary>

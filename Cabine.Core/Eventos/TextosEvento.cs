@@ -42,7 +42,7 @@ public sealed class TextosEvento
     public string CadastroEmail { get; set; } = "Qual é o seu e-mail?";
     /// <summary>Modelo com {0} = passo atual e {1} = total de passos.</summary>
     public string CadastroPasso { get; set; } = "{0} de {1}";
-    public string CadastroOpcional { get; set; } = "Opcional: se preferir, toque em Pular.";
+    public string CadastroOpcional { get; set; } = "Opcional: se preferir, siga sem responder.";
     public string CadastroVoltar { get; set; } = "Voltar";
     public string CadastroProximo { get; set; } = "Próximo";
     public string CadastroPular { get; set; } = "Pular";

@@ -66,6 +66,20 @@ public sealed class EfeitosTestes : IDisposable
         Assert.False(ChromaKey.CorDeTela(ChromaKey.CorDoPonto(cinza, 0, 0)));
     }
 
+    [Theory]
+    [InlineData(60, 40, 200, 30, 30)]
+    [InlineData(40, 60, 30, 30, 200)]
+    public void FundoProntoSaiNaVersaoDaOrientacaoDaFoto(int largura, int altura, byte r, byte g, byte b)
+    {
+        // Como na escolha do convidado: foto em pé usa a versão vertical (_v) do fundo pronto.
+        var deitado = ImagemSolida("praia_h.jpg", new SKColor(200, 30, 30));
+        ImagemSolida("praia_v.jpg", new SKColor(30, 30, 200));
+        using var foto = new SKBitmap(new SKImageInfo(largura, altura, SKColorType.Rgba8888, SKAlphaType.Premul));
+        foto.Erase(new SKColor(0, 177, 64));
+        using var pronta = ProcessadorFoto.Processar(foto, new OpcoesEfeitos(ModoFundo.TelaVerde, deitado), null);
+        Perto(new SKColor(r, g, b), pronta.GetPixel(5, 5));
+    }
+
     [Fact]
     public void TirarReflexoTiraOVerdeDaPeleSemMexerNaLuz()
     {
