@@ -65,17 +65,17 @@ public static class BibliotecaAnimacoes
         => PastaDoTipo(pasta, tipo) ?? PastaDoTipo(PastaInclusa, tipo);
 
     /// <summary>
-    /// Os vídeos da letra. Com o tipo do evento, os da pasta do tipo, se ela tiver algum dessa
-    /// letra; senão, os soltos na biblioteca.
+    /// Os vídeos da letra, um por modelo (as versões _h e _v contam uma vez). Com o tipo do evento,
+    /// os da pasta do tipo, se ela tiver algum dessa letra; senão, os soltos na biblioteca.
     /// </summary>
     public static List<string> PorLetra(string? pasta, string letra, TipoExemplo? tipo = null)
     {
         if (tipo is { } t && PastaDoTipoEmUso(pasta, t) is { } pastaTipo)
         {
-            var doTipo = VideosDe(pastaTipo).Where(v => DaLetra(v, letra)).ToList();
+            var doTipo = VideosDe(pastaTipo).Where(v => DaLetra(v, letra)).DistinctBy(ChaveModelo, StringComparer.OrdinalIgnoreCase).ToList();
             if (doTipo.Count > 0) return doTipo;
         }
-        return VideosDe(pasta).Where(v => DaLetra(v, letra)).ToList();
+        return VideosDe(pasta).Where(v => DaLetra(v, letra)).DistinctBy(ChaveModelo, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>O modelo do vídeo: o nome sem a extensão e sem a versão _h/_v.</summary>

@@ -153,7 +153,8 @@ public static class MarcaCliente
 
     /// <summary>
     /// Aplica a proposta no rascunho da configuração do evento: valores do visual, textos e, por vaga, o arquivo
-    /// baixado. Vaga sem arquivo na proposta fica vazia, menos as que não subiram (o cliente nem as viu).
+    /// baixado. Vaga sem arquivo na proposta fica vazia, menos as que não subiram (o cliente nem as viu);
+    /// vaga cujo arquivo não passou na conferência fica como está.
     /// </summary>
     public static void Aplicar(PropostaMarca proposta, ConfigEvento rascunho, IReadOnlyDictionary<string, string> arquivos,
         IReadOnlyCollection<string> vagasNaoEnviadas)
@@ -173,7 +174,7 @@ public static class MarcaCliente
         {
             if (arquivos.TryGetValue(vaga, out string? caminho))
                 gravar(rascunho, Path.GetFileName(caminho));
-            else if (!vagasNaoEnviadas.Contains(vaga))
+            else if (!proposta.Arquivos.ContainsKey(vaga) && !vagasNaoEnviadas.Contains(vaga))
                 gravar(rascunho, null);
         }
     }

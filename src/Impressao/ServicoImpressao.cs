@@ -5,7 +5,8 @@
  * situation and publishes them; StatusMudou fires only when the reading changes. When the printer
  * is ready, the waiting jobs go out one copy at a time, so a failure resumes at the missing copy.
  * Strips stay in the queue while the two-inch cut is not guaranteed on that printer and go out as
- * soon as it is (confirmed by the operator or automatic on a DNP). A job that fails MaxTentativas
+ * soon as it is (confirmed by the operator or automatic on a DNP); test pages ("Teste " names) go
+ * out anyway, since the operator confirms the cut on them. A job that fails MaxTentativas
  * times in a row is dropped and reported through TrabalhoDesistido with its copies not printed.
  * The constructor and the fields touch no print API, so the service can be built (and the worker
  * runs, reporting the failure as its status) where there is no Windows printing.
@@ -179,7 +180,7 @@ public sealed partial class ServicoImpressao : IDisposable
     private string TextoCorte(CorteTirinha corte)
     {
         int guardadas;
-        lock (_trava) guardadas = _pendentes.Count(p => Formatos.UsaCorteDuasPolegadas(p.Trabalho.Formato));
+        lock (_trava) guardadas = _pendentes.Count(p => EsperaOCorte(p.Trabalho, CorteTirinha.NaoCorta));
         return corte switch
         {
             CorteTirinha.AutomaticoDnp => "corte automático da DNP",
@@ -191,8 +192,8 @@ public sealed partial class ServicoImpressao : IDisposable
     }
 
     /// <summary>
-    /// Manda, na ordem, os pedidos que podem sair (tirinhas só com o corte garantido), uma cópia
-    /// por vez. Para na primeira falha; diz se alguma cópia foi enviada.
+    /// Manda, na ordem, os pedidos que podem sair (tirinhas só com o corte garantido ou de teste),
+    /// uma cópia por vez. Para na primeira falha; diz se alguma cópia foi enviada.
     /// </summary>
     private bool MandarPendentes(ConfigCabine config, (string Fila, string Porta) alvo, PrintQueue fila, CorteTirinha corte)
     {
@@ -201,8 +202,7 @@ public sealed partial class ServicoImpressao : IDisposable
         {
             Pendente? proximo;
             lock (_trava)
-                proximo = _pendentes.FirstOrDefault(p => corte != CorteTirinha.NaoCorta
-                    || !Formatos.UsaCorteDuasPolegadas(p.Trabalho.Formato));
+                proximo = _pendentes.FirstOrDefault(p => !EsperaOCorte(p.Trabalho, corte));
             if (proximo is null) break;
             try
             {
@@ -230,6 +230,14 @@ public sealed partial class ServicoImpressao : IDisposable
         }
         return mandou;
     }
+
+    /// <summary>
+    /// Se o pedido fica guardado: tirinha sem o corte garantido, menos a folha de teste, que sai
+    /// para a operadora conferir o corte.
+    /// </summary>
+    internal static bool EsperaOCorte(TrabalhoImpressao trabalho, CorteTirinha corte) =>
+        corte == CorteTirinha.NaoCorta && Formatos.UsaCorteDuasPolegadas(trabalho.Formato)
+        && !trabalho.Nome.StartsWith(MainWindow.PrefixoTrabalhoTeste, StringComparison.Ordinal);
 
     /// <summary>
     /// Uma cópia do pedido: com a configuração guardada pela janela da impressora (tirinha ou

@@ -199,18 +199,21 @@ public class CompartilharTestes
     [Fact]
     public void PropostaDoClienteAplicadaTrocaOVisualEMantemAVagaQueNaoSubiu()
     {
-        var config = new ConfigEvento { ImagemFundo = "fundo.png", LogoEvento = "logo.png", ArquivoFonteTitulos = "fonte.ttf" };
+        var config = new ConfigEvento { ImagemFundo = "fundo.png", LogoEvento = "logo.png", ArquivoFonteTitulos = "fonte.ttf", ImagemSorria = "sorria.png" };
         var proposta = new PropostaMarca
         {
             Codigo = "abc", Versao = 3,
             Aparencia = { ["CorFundo"] = "#FF112233", ["PosicaoLogo"] = "SuperiorEsquerda", ["SenhaGaleria"] = "invadida" },
             Textos = { ["Sorria"] = "Xis!" },
+            // O "sorria" do cliente não passou na conferência (não foi baixado): o do evento fica.
+            Arquivos = { ["logo"] = new ArquivoMarca { Tipo = "png" }, ["sorria"] = new ArquivoMarca { Tipo = "jpeg" } },
         };
         string logo = MarcaCliente.NomeDoArquivo("abc", 3, "logo", "png");
         MarcaCliente.Aplicar(proposta, config, new Dictionary<string, string> { ["logo"] = "/evento/" + logo }, ["fundo"]);
 
         Assert.Equal(("#FF112233", PosicaoLogo.SuperiorEsquerda, "Xis!"), (config.CorFundo, config.PosicaoLogo, config.Textos.Sorria));
-        Assert.Equal((logo, "fundo.png", null, null), (config.LogoEvento, config.ImagemFundo, config.ArquivoFonteTitulos, config.SenhaGaleria));
+        Assert.Equal((logo, "fundo.png", null, null, "sorria.png"),
+            (config.LogoEvento, config.ImagemFundo, config.ArquivoFonteTitulos, config.SenhaGaleria, config.ImagemSorria));
         Assert.Equal(3, MarcaCliente.VersaoDoArquivo(logo));
         Assert.StartsWith(MarcaCliente.PrefixoArquivos("abc"), logo);
         Assert.Null(MarcaCliente.VersaoDoArquivo("logo.png"));

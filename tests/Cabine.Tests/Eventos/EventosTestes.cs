@@ -159,11 +159,12 @@ public class EventosTestes
             BibliotecaAnimacoes.Sugerir(config);
             Assert.True(config.InicialTrocando);
             Assert.Equal(("c", "obrigado.mp4", null), (config.LetraDepoisDaFoto, config.Fim, config.Processando));
-            // 'abertura' não é vídeo 'a'; o casamento tem os seus vídeos 'b', os outros tipos os soltos.
+            // 'abertura' não é vídeo 'a'; o casamento tem os seus vídeos 'b', os outros tipos os soltos,
+            // com as versões _h e _v de um modelo contadas uma vez (senão o sorteio o toca duas vezes).
             Assert.Equal(2, BibliotecaAnimacoes.PorLetra(destino, "a").Count);
             Assert.Equal("b_noivos.mp4", Path.GetFileName(Assert.Single(BibliotecaAnimacoes.PorLetra(destino, "b", TipoExemplo.Casamento))));
             var soltos = BibliotecaAnimacoes.PorLetra(destino, "b", TipoExemplo.Corporativo);
-            Assert.Equal(2, soltos.Count);
+            Assert.Single(soltos);
             Assert.Empty(BibliotecaAnimacoes.SemDesligadas(soltos, ["b_festa"]));
             Assert.EndsWith("b_festa_v.mp4", BibliotecaAnimacoes.VersaoParaTela(soltos[0], deitado: false));
         }

@@ -63,6 +63,17 @@ public class ImpressaoTestes
     public void RespostaSemPortaValidaNaoDaLeitura(string resposta) =>
         Assert.Null(StatusDnp.Interpretar(resposta));
 
+    [Theory]
+    // Sem o corte garantido, a tirinha da sessão fica guardada; a folha de teste da tirinha sai,
+    // porque é nela que a operadora confere o corte. Os outros formatos nunca esperam.
+    [InlineData(FormatoArte.Tirinha, "Cabine 0001", false, true)]
+    [InlineData(FormatoArte.Tirinha, "Teste Tirinha", false, false)]
+    [InlineData(FormatoArte.Tirinha, "Cabine 0001", true, false)]
+    [InlineData(FormatoArte.FotoTira, "Cabine 0001", false, false)]
+    public void SoATirinhaDaSessaoEsperaOCorte(FormatoArte formato, string nome, bool garantido, bool espera) =>
+        Assert.Equal(espera, ServicoImpressao.EsperaOCorte(new TrabalhoImpressao([1], formato, 1, nome),
+            garantido ? CorteTirinha.PelaJanelaDaImpressora : CorteTirinha.NaoCorta));
+
     [Fact]
     public void SemImpressoraOPedidoEsperaNaFila()
     {
