@@ -73,6 +73,7 @@ public partial class MainWindow : Window
         _exibidor = new Infra.ExibidorLiveView(MostrarQuadro);
         // Created here, but started only on a normal load, never in the self-test.
         _timerIndicadores = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(1.0), System.Windows.Threading.DispatcherPriority.Background, (_, _) => AtualizarIndicadores(), Dispatcher);
+        _timerIndicadores.Stop(); // este construtor do DispatcherTimer já o liga; quem liga é o AoCarregar
         Loaded += AoCarregar;
         SizeChanged += (_, _) => AjustarTamanhoTela();
         Closing += AoFechar;

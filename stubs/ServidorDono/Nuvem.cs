@@ -4,12 +4,10 @@
  *   GET  api/ping                          200 with the server's clock (body and Date header).
  *   PUT  api/eventos/{id}                  stores the event's data (nuvem/<conta>/eventos/<id>/evento.json);
  *                                          403 when the id belongs to another account.
- *   GET  api/eventos                       the account's events, with how many photos each holds.
  *   PUT  api/eventos/{id}/fotos/{codigo}   multipart (foto, miniatura, sessao): stores the photo;
  *                                          409 "não cadastrado" for an unknown event, 409 "já usado"
  *                                          when another event holds the code, 413 past 25 MB, 415
  *                                          when the photo is not a whole JPEG.
- *   GET  api/eventos/{id}/fotos            the photos stored for the event.
  *   POST api/email                         {codigo, email}: records the request (nuvem/<conta>/emails/)
  *                                          when the account holds that photo; 404 otherwise.
  */
@@ -79,21 +77,6 @@ public static partial class Servidor
             return Results.Json(new { ok = true });
         });
 
-        app.MapGet("/api/eventos", (HttpRequest pedido) =>
-        {
-            if (Conta(pedido) is not { } conta) return Erro("Sem credencial.", 401);
-            string eventos = Path.Combine(PastaConta(conta), "eventos");
-            var lista = Directory.Exists(eventos)
-                ? Directory.GetDirectories(eventos).Where(d => File.Exists(Path.Combine(d, "evento.json"))).Select(d => new
-                {
-                    id = Path.GetFileName(d),
-                    dados = JsonNode.Parse(File.ReadAllText(Path.Combine(d, "evento.json"))),
-                    fotos = Directory.Exists(Path.Combine(d, "fotos")) ? Directory.GetFiles(Path.Combine(d, "fotos"), "*.jpg").Length : 0,
-                }).ToList<object>()
-                : new List<object>();
-            return Results.Json(lista);
-        });
-
         app.MapPut("/api/eventos/{id}/fotos/{codigo}", async (string id, string codigo, HttpRequest pedido) =>
         {
             if (Conta(pedido) is not { } conta) return Erro("Sem credencial.", 401);
@@ -121,18 +104,6 @@ public static partial class Servidor
                 recebidaEm = DateTime.UtcNow.ToString("o"),
             }));
             return Results.Json(new { ok = true });
-        });
-
-        app.MapGet("/api/eventos/{id}/fotos", (string id, HttpRequest pedido) =>
-        {
-            if (Conta(pedido) is not { } conta) return Erro("Sem credencial.", 401);
-            if (!NomeSeguro(id)) return Erro("Evento inválido.", 400);
-            string fotos = Path.Combine(PastaEvento(conta, id), "fotos");
-            if (!File.Exists(Path.Combine(PastaEvento(conta, id), "evento.json"))) return Erro("Evento não cadastrado.", 404);
-            var lista = Directory.Exists(fotos)
-                ? Directory.GetFiles(fotos, "*.json").Select(f => JsonNode.Parse(File.ReadAllText(f))).ToList()
-                : new List<JsonNode?>();
-            return Results.Json(lista);
         });
 
         app.MapPost("/api/email", async (HttpRequest pedido) =>

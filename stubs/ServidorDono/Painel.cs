@@ -1,9 +1,9 @@
 /*
  * Stand-in for the owner's online panel and the update server.
  * Panel: POST api/status stores each status a booth sends (one line per status in
- * painel/<booth>.jsonl, the booth known by its bearer token) and GET api/status answers the last
- * one; a status less than five seconds after the previous one of the same booth gets 429 with the
- * seconds to wait. POST api/diagnostico stores the report and answers a support code.
+ * painel/<booth>.jsonl, the booth known by its bearer token); a status less than five seconds
+ * after the previous one of the same booth gets 429 with the seconds to wait. POST api/diagnostico
+ * stores the report and answers a support code.
  * Update server: GET/HEAD atualizacao/<file> serves the files placed in the data folder's
  * atualizacao/ (versao.json and the installers it names).
  */
@@ -40,15 +40,6 @@ public static partial class Servidor
             Directory.CreateDirectory(pastaPainel);
             await File.AppendAllTextAsync(arquivo, corpo + "\n");
             return Results.Json(new { ok = true });
-        });
-
-        app.MapGet("/api/status", (HttpRequest pedido) =>
-        {
-            if (Cabine(pedido) is not { } cabine)
-                return Results.Json(new { erro = "Sem licença." }, statusCode: StatusCodes.Status401Unauthorized);
-            string arquivo = Path.Combine(pastaPainel, cabine + ".jsonl");
-            string? ultimo = File.Exists(arquivo) ? File.ReadLines(arquivo).LastOrDefault(l => l.Length > 0) : null;
-            return ultimo is null ? Results.NotFound() : Results.Text(ultimo, "application/json");
         });
 
         app.MapPost("/api/diagnostico", async (HttpRequest pedido) =>

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using Cabine.App.Compartilhar;
 using Cabine.Core.Compartilhar;
 using Cabine.Core.Config;
@@ -33,9 +32,7 @@ public class CompartilharTestes
             Assert.Empty(Directory.GetFiles(Path.Combine(pasta, "Envios", "Pendentes")));
             Assert.True(File.Exists(Path.Combine(pasta, "Envios", "Enviados", "s1.json")));
             Assert.Equal(0, FilaEmails.Contar(pasta));
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Chave);
-            Assert.Contains(codigo, await http.GetStringAsync($"{servidor.Endereco}/api/eventos/{nuvem.IdEventoNuvem(evento)}/fotos"));
+            Assert.Single(Directory.GetFiles(Path.Combine(servidor.Pasta, "nuvem"), codigo + ".jpg", SearchOption.AllDirectories));
             string email = Directory.GetFiles(Path.Combine(servidor.Pasta, "nuvem"), "*.json", SearchOption.AllDirectories)
                 .Single(f => Path.GetFileName(Path.GetDirectoryName(f)) == "emails");
             Assert.Contains("ana@exemplo.com", File.ReadAllText(email));

@@ -28,6 +28,7 @@ public class InfraTestes
         Assert.Contains("[ERRO] falhou a impressora", texto);
         Assert.Contains("sem papel", texto);
         Assert.Contains("[AVISO] só um aviso", texto);
+        Directory.Delete(pasta, true);
     }
 
     [Fact]
@@ -40,6 +41,7 @@ public class InfraTestes
         Assert.Equal(7, ArquivoJson.Carregar(caminho, () => new Dados { Numero = 7 }).Numero);
         ArquivoJson.Salvar(caminho, new Dados { Numero = 3 });
         Assert.Equal(3, ArquivoJson.Carregar(caminho, () => new Dados { Numero = 7 }).Numero);
+        Directory.Delete(pasta, true);
     }
 
     private sealed class Dados { public int Numero { get; set; } }

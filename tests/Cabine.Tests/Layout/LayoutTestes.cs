@@ -33,11 +33,12 @@ public class LayoutTestes
         return foto;
     }
 
-    static string SalvarPng(SKBitmap bitmap)
+    static ResultadoAnalise AnalisarPng(SKBitmap bitmap)
     {
-        var caminho = Path.Combine(Directory.CreateTempSubdirectory().FullName, "arte.png");
-        File.WriteAllBytes(caminho, Imagens.ParaPng(bitmap));
-        return caminho;
+        var pasta = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllBytes(Path.Combine(pasta, "arte.png"), Imagens.ParaPng(bitmap));
+        try { return AnalisadorArte.Analisar(Path.Combine(pasta, "arte.png")); }
+        finally { Directory.Delete(pasta, true); }
     }
 
     static SKColor Meio(SKBitmap folha, Retangulo r) => folha.GetPixel(r.X + r.Largura / 4, r.Y + r.Altura / 2);
@@ -84,7 +85,7 @@ public class LayoutTestes
     public void AnaliseAchaOsRecortesEViraEspacosDeFoto()
     {
         using var arte = ArteComDoisRecortes();
-        var analise = AnalisadorArte.Analisar(SalvarPng(arte));
+        var analise = AnalisarPng(arte);
 
         Assert.True(analise.Valida, string.Join(" ", analise.Erros));
         Assert.Equal(FormatoArte.FotoTira, analise.Formato);
@@ -106,7 +107,7 @@ public class LayoutTestes
     {
         using var opaca = new SKBitmap(largura, altura);
         opaca.Erase(Verde);
-        var analise = AnalisadorArte.Analisar(SalvarPng(opaca));
+        var analise = AnalisarPng(opaca);
         Assert.False(analise.Valida);
         Assert.Contains(erro, string.Join(" ", analise.Erros));
     }
@@ -144,6 +145,7 @@ public class LayoutTestes
             Assert.Equal(link, LerQr(comLink));
             Assert.Null(LerQr(semLink));
         }
+        Directory.Delete(pasta, true);
     }
 
     static string? LerQr(SKBitmap folha)

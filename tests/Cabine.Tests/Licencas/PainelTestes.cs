@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Cabine.App.Infra;
 using Cabine.App.Licencas;
 using Cabine.Core.Config;
@@ -25,9 +24,7 @@ public class PainelTestes
         Assert.True(resposta.Ok);
         Assert.Equal(429, repetido.Status);
         Assert.Equal(30, PainelDono.LerEsperar(repetido.Corpo));
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "token-da-cabine");
-        string noPainel = await http.GetStringAsync(servidor.Endereco + "/api/status");
+        string noPainel = File.ReadAllText(Directory.GetFiles(Path.Combine(servidor.Pasta, "painel"), "*.jsonl").Single());
         Assert.Contains("\"camera\":\"erro\"", noPainel);
         Assert.Contains("\"impressora\":\"imprimindo\"", noPainel);
     }
