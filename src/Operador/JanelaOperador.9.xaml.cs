@@ -380,6 +380,8 @@ public partial class JanelaOperador : Window
             (TextBlock.ForegroundProperty, AjudaPainel.Fraco), (TextBlock.TextWrappingProperty, TextWrapping.Wrap));
         Resources["BotaoPerigo"] = Estilo(typeof(Button), (Control.BackgroundProperty, AjudaPainel.Erro),
             (Control.ForegroundProperty, Brushes.White), (Control.PaddingProperty, new Thickness(12, 4, 12, 4)));
+        Resources["BotaoPrincipal"] = Estilo(typeof(Button), (Control.BackgroundProperty, AjudaPainel.TurquesaForte),
+            (Control.ForegroundProperty, Brushes.White), (Control.FontWeightProperty, FontWeights.Bold), (Control.PaddingProperty, new Thickness(12, 4, 12, 4)));
 
         var raiz = new DockPanel();
 
