@@ -46,6 +46,7 @@ public partial class MainWindow : Window
         BtnImprimir.IsEnabled = true;
         BtnImprimir.ClearValue(StyleProperty);
         BtnImprimir.Content = config.Textos.Imprimir;
+        CopiasImpressas = 0;
         OrganizarTelaFinal();
         // The screen shows the preview bytes, while the full folha bytes are what go to
         // ImpressaoAgendada.
@@ -110,29 +111,30 @@ public partial class MainWindow : Window
             Cabine.Core.Infra.SomAcao.Tocar();
             ImpressaoAgendada(evento, folha, sessao, arte, codigo);
             // CopiasImpressas is a window member rather than a local, so its count is shared with
-            // code outside this method. It advances by the chosen count. Once it reaches
-            // copiasSessao, the button is disabled and restyled and LiberarFilaImpressao is
-            // called. Otherwise the button shows the running total.
-            CopiasImpressas += copiasEscolhidas;
+            // code outside this method. It advances by the chosen count, never past the copies still
+            // allowed. Once none is left, the button is disabled and restyled and
+            // LiberarFilaImpressao is called. Both texts name the copies of the whole session.
+            CopiasImpressas += Math.Min(copiasEscolhidas, copiasDisponiveis());
             PainelCopias.Visibility = Visibility.Collapsed;
-            if (CopiasImpressas >= copiasSessao)
+            if (copiasDisponiveis() <= 0)
             {
                 BtnImprimir.IsEnabled = false;
-                BtnImprimir.Content = "VOCÊ JÁ TIROU" + Environment.NewLine + PluralImpressao(copiasSessao, arte);
+                BtnImprimir.Content = "VOCÊ JÁ TIROU" + Environment.NewLine + PluralImpressao(copiasSessao + CopiasImpressas, arte);
                 BtnImprimir.Style = (Style)FindResource("Botao.Desativado");
-                LiberarFilaImpressao();
+                LiberarFilaImpressao(copiasSessao);
             }
             else
             {
-                BtnImprimir.Content = "JÁ IMPRIMIU " + CopiasImpressas;
+                BtnImprimir.Content = "JÁ IMPRIMIU " + (copiasSessao + CopiasImpressas);
             }
             TxtStatusImpressao.Visibility = Visibility.Collapsed;
         }
         int copiasDisponiveis()
         {
-            // This gives the copies still allowed. For example, with 3 session copies and 1
-            // printed it returns 2, so Mais stops at copiasEscolhidas = 2.
-            return copiasSessao - CopiasImpressas;
+            // This gives the copies still allowed: the event's limits with the automatic copies as
+            // already printed, less those asked for here. For example, with `MaxCopiasPorSessao` = 3,
+            // 1 automatic copy and none asked it returns 2, so Mais stops at copiasEscolhidas = 2.
+            return CopiasDisponiveis(evento, copiasSessao) - CopiasImpressas;
         }
         void atualizarNumeroCopias()
         {
@@ -163,7 +165,7 @@ public partial class MainWindow : Window
         void AbrirCopias(object? s, RoutedEventArgs? e)
         {
             // With more than one copy still allowed, the guest picks how many on the copies panel;
-            // otherwise the print button prints the one copy at once.
+            // otherwise the print button asks at once for what is left (one copy, or none).
             if (copiasDisponiveis() <= 1) { Imprimir(s, e); return; }
             Cabine.Core.Infra.SomAcao.Tocar();
             copiasEscolhidas = 1;

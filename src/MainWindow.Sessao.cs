@@ -24,9 +24,6 @@ public partial class MainWindow
     /// <summary>Cópias pedidas na tela final que ainda não foram para a impressora.</summary>
     private (Evento Evento, ArteEvento Arte, byte[] Folha, string Sessao)? _impressaoAgendada;
 
-    /// <summary>A sessão a que <see cref="CopiasImpressas"/> se refere.</summary>
-    private string? _sessaoDasCopias;
-
     /// <summary>Cópias pedidas na tela final da sessão em curso.</summary>
     private int CopiasImpressas { get; set; }
 
@@ -123,11 +120,6 @@ public partial class MainWindow
     /// </summary>
     private void ImpressaoAgendada(Evento evento, byte[] folha, string sessao, ArteEvento arte, string codigo)
     {
-        if (_sessaoDasCopias != sessao)
-        {
-            _sessaoDasCopias = sessao;
-            CopiasImpressas = 0;
-        }
         _impressaoAgendada = (evento, arte, folha, sessao);
         Log.Info($"Sessão {sessao} ({codigo}): cópia pedida na tela final.");
     }
@@ -136,11 +128,11 @@ public partial class MainWindow
     /// Manda para a impressora as cópias agendadas, dentro dos limites da sessão e do evento. A
     /// animação de papel depois da tela final só toca se a impressão pôde andar agora.
     /// </summary>
-    private void LiberarFilaImpressao()
+    private void LiberarFilaImpressao(int jaImpressasNaSessao)
     {
         if (_impressaoAgendada is not { } agendada) return;
         _impressaoAgendada = null;
-        var saiu = Imprimir(agendada.Evento, agendada.Arte, agendada.Folha, agendada.Sessao, CopiasImpressas, 0);
+        var saiu = Imprimir(agendada.Evento, agendada.Arte, agendada.Folha, agendada.Sessao, CopiasImpressas, jaImpressasNaSessao);
         if (saiu > 0 && ImpressaoSaiAgora(agendada.Arte)) _imprimirComAnimacao = true;
         if (saiu < CopiasImpressas)
             Log.Info($"Sessão {agendada.Sessao}: {saiu} de {CopiasImpressas} cópia(s) pedidas na tela final (limite da sessão ou do evento).");

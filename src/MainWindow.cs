@@ -469,7 +469,7 @@ public partial class MainWindow : Window
             ApagarSessao(evento, sessao, total);
             return;
         }
-        LiberarFilaImpressao();
+        LiberarFilaImpressao(copiasSessao);
 
         if (_imprimirComAnimacao)
         {
