@@ -239,11 +239,13 @@ internal static class VerificacaoCorte
                 else if (método == 1)
                 {
                     // Method 1 sets the ticket on the queue and also returns it for every level
-                    // the writer asks about.
+                    // the writer asks about, then gives the queue its ticket back.
+                    PrintTicket anterior = offline.CurrentJobSettings.CurrentPrintTicket;
                     offline.CurrentJobSettings.CurrentPrintTicket = ticket2;
                     var escritor = PWPrintQueue.CreateXpsDocumentWriter(offline);
                     escritor.WritingPrintTicketRequired += delegate (object? a, System.Windows.Documents.Serialization.WritingPrintTicketRequiredEventArgs e) { e.CurrentPrintTicket = ticket2; };
                     escritor.Write(pagina);
+                    offline.CurrentJobSettings.CurrentPrintTicket = anterior;
                 }
                 else if (método == 2)
                 {
@@ -301,9 +303,10 @@ internal static class VerificacaoCorte
                     // Up to 400 bytes starting 836 past the marker are read as ASCII, with nulls
                     // shown as "|". The text is logged only when it contains CUT, and otherwise
                     // the report says VAZIA.
-                    string depois = System.Text.Encoding.ASCII.GetString(dados, cabecalho + 836, Math.Min(400, dados.Length - cabecalho - 836)).Replace('\0', '|');
+                    string depois = System.Text.Encoding.ASCII.GetString(dados, Math.Min(cabecalho + 836, dados.Length), Math.Clamp(dados.Length - cabecalho - 836, 0, 400)).Replace('\0', '|');
                     Anotar(nome + ": lista de opções no trabalho: " + (depois.Contains("CUT", StringComparison.Ordinal) ? depois[..Math.Min(depois.Length, 400)] : "VAZIA"));
-                    Anotar($"{nome}: marcação do formulário (byte 74) = 0x{dados[cabecalho + 74]:X2}.");
+                    if (cabecalho + 74 < dados.Length)
+                        Anotar($"{nome}: marcação do formulário (byte 74) = 0x{dados[cabecalho + 74]:X2}.");
                 }
 
                 // Acha em que posições do arquivo do trabalho há uma configuração com o tamanho do DEVMODE de referência.
