@@ -193,8 +193,8 @@ public partial class MainWindow : Window
             _semPapelDesde = null;
         }
         // Updated only after both checks, because they compare the new status with the previous
-        // one.
-        _impressoraEstavaSemPapel = status.SemPapel;
+        // one. Another error after paper-out keeps the paper-out state until the printer is ok.
+        _impressoraEstavaSemPapel = status.SemPapel || (_impressoraEstavaSemPapel && !status.Ok);
         AtualizarIndicadores();
     }
 
