@@ -322,6 +322,7 @@ public partial class MainWindow : Window
                     catch (Exception ex) { Log.Aviso("Falha ao trocar a tela final para o modo sem internet; segue como está.", ex); }
                 }
             }
+            refazer = fim.Task.IsCompletedSuccessfully ? fim.Task.Result : refazer;
             Log.Info($"Sessão {sessao} {(refazer ? "vai ser refeita" : "concluída")}: {copiasSessao} cópia(s) impressa(s), {emailsPedidos} e-mail(s) pedido(s).");
             // The method returns true when the guest asked to redo the session, otherwise false.
             return refazer;
