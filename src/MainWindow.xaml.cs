@@ -174,10 +174,11 @@ public partial class MainWindow : Window
         ImgFundoTelas.Source = fundoTelas;
         // The session background only shows behind session panels, as in AoTrocarTela.
         ImgFundoTelas.Visibility = fundoTelas is not null && TelaDaSessao(_telaAtual) ? Visibility.Visible : Visibility.Collapsed;
-        // The start logo is re-evaluated only when it is showing or a start background now exists;
+        // The start logo is re-evaluated only when it is showing, a start background now exists or
+        // the start image shows (no start clip covers it);
         // for example, a newly found start background hides it, because LogoIxtaLiaNoInicio
         // requires no start background.
-        if (ImgLogoInicio.Visibility == Visibility.Visible || fundoInicio is not null)
+        if (ImgLogoInicio.Visibility == Visibility.Visible || fundoInicio is not null || ImgFundoInicio.Visibility == Visibility.Visible)
         {
             ImgLogoInicio.Visibility = LogoIxtaLiaNoInicio(config) ? Visibility.Visible : Visibility.Collapsed;
         }
