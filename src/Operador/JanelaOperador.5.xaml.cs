@@ -250,7 +250,7 @@ public partial class JanelaOperador : Window
 
             // A stale run disposes a shrunk image that it made itself and that did not become the
             // cache, then stops without touching the controls.
-            if (versao != _versaoPreviaTelaVerde)
+            if (versao != _versaoPreviaTelaVerde || !ReferenceEquals(foto, _fotoTesteTelaVerde))
             {
                 if (antes == null && !ReferenceEquals(redutor, _antesTelaVerde)) redutor.Dispose();
                 return;
