@@ -1,6 +1,6 @@
 /*
  * Nests a private record in the main window: a gallery entry whose sizing and loading state can
- * change after creation. (The sign-up result is declared in MainWindow.13.xaml.cs.)
+ * change after creation. (The sign-up result is declared in MainWindow.Auxiliares.cs.)
  */
 using System.Windows;
 using System.Windows.Controls;
