@@ -94,20 +94,18 @@ namespace Cabine.App.Camera {
 				return "desconhecida";
 			}
 
-			System.ValueTuple<uint, uint> valueTuple = FormatosQualidade(valor);
-			uint item = valueTuple.Item1;
-			uint item2 = valueTuple.Item2;
+			(uint principal, uint secundario) = FormatosQualidade(valor);
 			// Empty names are dropped and duplicates are merged in their first order. So
 			// 0x00100010, which is JPEG twice, prints once as JPEG, while 0x00200010 prints as RAW
 			// + JPEG.
-			List<string> list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(new string[2] {
-				Nome(item),
-				Nome(item2)
+			List<string> nomes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(new string[2] {
+				Nome(principal),
+				Nome(secundario)
 			}, (string n) => n.Length > 0)));
-			string result = ((list.Count == 0) ? $"desconhecida (0x{valor:X8})" : (string.Join(" + ", list) + $" (0x{valor:X8})"));
+			string result = ((nomes.Count == 0) ? $"desconhecida (0x{valor:X8})" : (string.Join(" + ", nomes) + $" (0x{valor:X8})"));
 			// The warning is added whenever JPEG is absent, including when neither format code was
 			// recognised.
-			if (!list.Contains("JPEG")) {
+			if (!nomes.Contains("JPEG")) {
 				return result + " — ATENÇÃO: sem JPEG, a foto não chega na cabine";
 			}
 			return result;
@@ -216,28 +214,28 @@ namespace Cabine.App.Camera {
 		public static string NomeAjuste(uint propriedade) {
 			string result;
 			switch (propriedade) {
-				case 262u:
+				case Edsdk.PropWhiteBalance:
 					result = "Balanço de branco";
 					break;
-				case 263u:
+				case Edsdk.PropColorTemperature:
 					result = "Temperatura de cor";
 					break;
-				case 1026u:
+				case Edsdk.PropIsoSpeed:
 					result = "ISO";
 					break;
-				case 1029u:
+				case Edsdk.PropAv:
 					result = "Abertura";
 					break;
-				case 1030u:
+				case Edsdk.PropTv:
 					result = "Velocidade";
 					break;
-				case 1031u:
+				case Edsdk.PropExposureCompensation:
 					result = "Compensação de exposição";
 					break;
-				case 276u:
+				case Edsdk.PropPictureStyle:
 					result = "Estilo de imagem";
 					break;
-				case 1024u:
+				case Edsdk.PropAeMode:
 					result = "Modo da câmera";
 					break;
 				default:
@@ -248,42 +246,42 @@ namespace Cabine.App.Camera {
 		}
 
 		/// <summary>
-		/// value4 doubles as the out target of TryGetValue, and on a miss the hex fallback
+		/// descricao doubles as the out target of TryGetValue, and on a miss the hex fallback
 		/// overwrites it, so the result is never null. Colour temperature prints as the raw number
 		/// followed by K, and properties that are not listed print as plain decimal.
 		/// </summary>
 		public static string Descrever(uint propriedade, uint valor) {
-			string value4;
+			string descricao;
 			switch (propriedade) {
-				case 262u:
-					value4 = BalancoBranco(valor);
+				case Edsdk.PropWhiteBalance:
+					descricao = BalancoBranco(valor);
 					break;
-				case 263u:
-					value4 = $"{valor} K";
+				case Edsdk.PropColorTemperature:
+					descricao = $"{valor} K";
 					break;
-				case 1026u:
-					value4 = (Iso.TryGetValue(valor, out value4) ? value4 : $"ISO 0x{valor:X2}");
+				case Edsdk.PropIsoSpeed:
+					descricao = (Iso.TryGetValue(valor, out descricao) ? descricao : $"ISO 0x{valor:X2}");
 					break;
-				case 1029u:
-					value4 = (Aberturas.TryGetValue(valor, out value4) ? ("f/" + value4) : $"f 0x{valor:X2}");
+				case Edsdk.PropAv:
+					descricao = (Aberturas.TryGetValue(valor, out descricao) ? ("f/" + descricao) : $"f 0x{valor:X2}");
 					break;
-				case 1030u:
-					value4 = (Velocidades.TryGetValue(valor, out value4) ? value4 : $"0x{valor:X2}");
+				case Edsdk.PropTv:
+					descricao = (Velocidades.TryGetValue(valor, out descricao) ? descricao : $"0x{valor:X2}");
 					break;
-				case 1031u:
-					value4 = Compensacao(valor);
+				case Edsdk.PropExposureCompensation:
+					descricao = Compensacao(valor);
 					break;
-				case 276u:
-					value4 = EstiloImagem(valor);
+				case Edsdk.PropPictureStyle:
+					descricao = EstiloImagem(valor);
 					break;
-				case 1024u:
-					value4 = ModoCamera(valor);
+				case Edsdk.PropAeMode:
+					descricao = ModoCamera(valor);
 					break;
 				default:
-					value4 = valor.ToString();
+					descricao = valor.ToString();
 					break;
 			}
-			return value4;
+			return descricao;
 		}
 
 		/// <summary>
@@ -496,49 +494,48 @@ namespace Cabine.App.Camera {
 			if (b == 0) {
 				return "0";
 			}
-			string text = ((b > 0) ? "+" : "−");
-			int num = System.Math.Abs((int)b);
+			string sinal = ((b > 0) ? "+" : "−");
+			int passos = System.Math.Abs((int)b);
 			// The magnitude is split into whole steps of 8 and a remainder, and remainders 3, 4
 			// and 5 map to 1/3, 1/2 and 2/3. Traced examples: 0xFD gives −1/3, 0x0B (11) gives +1
 			// 1/3, and 0x10 (16) gives +2.
-			int num2 = num / 8;
-			string text2;
-			switch (num % 8) {
+			int inteiros = passos / 8;
+			string fracao;
+			switch (passos % 8) {
 				case 3:
-					text2 = "1/3";
+					fracao = "1/3";
 					break;
 				case 4:
-					text2 = "1/2";
+					fracao = "1/2";
 					break;
 				case 5:
-					text2 = "2/3";
+					fracao = "2/3";
 					break;
 				default:
-					text2 = "";
+					fracao = "";
 					break;
 			}
-			string text3 = text2;
 			// With no whole part, the sign and the fraction are joined without a space.
-			if (num2 != 0) {
-				if (text3.Length != 0) {
-					return $"{text}{num2} {text3}";
+			if (inteiros != 0) {
+				if (fracao.Length != 0) {
+					return $"{sinal}{inteiros} {fracao}";
 				}
-				return $"{text}{num2}";
+				return $"{sinal}{inteiros}";
 			}
-			return text + text3;
+			return sinal + fracao;
 		}
 
 		// Ajustes que a tela de ajustes pode alterar: balanço de branco, temperatura de cor, ISO, abertura,
 		// velocidade, compensação de exposição e estilo de imagem.
 		public static readonly uint[] AjustesEditaveis = new uint[]
 		{
-			262u,
-			263u,
-			1026u,
-			1029u,
-			1030u,
-			1031u,
-			276u,
+			Edsdk.PropWhiteBalance,
+			Edsdk.PropColorTemperature,
+			Edsdk.PropIsoSpeed,
+			Edsdk.PropAv,
+			Edsdk.PropTv,
+			Edsdk.PropExposureCompensation,
+			Edsdk.PropPictureStyle,
 		};
 
 		// --- Câmeras testadas na cabine. -------------------------------------------------------------------------------
@@ -548,7 +545,7 @@ namespace Cabine.App.Camera {
 		};
 
 		/// <summary>
-		/// Descrever looks this up for property 1026, and codes missing here fall back to ISO plus
+		/// Descrever looks this up for Edsdk.PropIsoSpeed, and codes missing here fall back to ISO plus
 		/// the hex code. Key 0x00 is the automatic setting.
 		/// </summary>
 		public static readonly System.Collections.Generic.Dictionary<uint, string> Iso = new System.Collections.Generic.Dictionary<uint, string>
@@ -590,7 +587,7 @@ namespace Cabine.App.Camera {
 		};
 
 		/// <summary>
-		/// Descrever uses this for property 1029 and adds the f/ prefix. Some neighbouring codes
+		/// Descrever uses this for Edsdk.PropAv and adds the f/ prefix. Some neighbouring codes
 		/// share a label, such as 0x0C and 0x0D, so a label does not lead back to a single code.
 		/// </summary>
 		public static readonly System.Collections.Generic.Dictionary<uint, string> Aberturas = new System.Collections.Generic.Dictionary<uint, string>
@@ -651,7 +648,7 @@ namespace Cabine.App.Camera {
 		};
 
 		/// <summary>
-		/// Descrever uses this for property 1030 with no prefix. As in Aberturas, several labels
+		/// Descrever uses this for Edsdk.PropTv with no prefix. As in Aberturas, several labels
 		/// repeat across neighbouring codes, and misses print as bare hex.
 		/// </summary>
 		public static readonly System.Collections.Generic.Dictionary<uint, string> Velocidades = new System.Collections.Generic.Dictionary<uint, string>
