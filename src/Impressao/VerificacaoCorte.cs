@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Xps.Serialization;
 using Cabine.Core.Config;
 using Cabine.Core.Infra;
-using PWPrintQueue = System.Printing.PrintQueue;
 
 namespace Cabine.App.Impressao;
 
@@ -68,10 +67,10 @@ internal static class VerificacaoCorte
         using LocalPrintServer servidor = new();
         // The queues are kept in a list so later checks can compare the same objects by reference,
         // and the finally block disposes them together.
-        List<PWPrintQueue> filas = servidor.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local }).ToList();
+        List<PrintQueue> filas = servidor.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local }).ToList();
 
         // Só conferência: a cópia marcada offline não imprime.
-        PWPrintQueue? offline = filas.FirstOrDefault(f =>
+        PrintQueue? offline = filas.FirstOrDefault(f =>
             (f.QueueDriver?.Name ?? "").Contains("DS-RX1", StringComparison.OrdinalIgnoreCase)
             && ReparoImpressora.TrabalhaOffline(f.Name) == true);
         // Without an offline copy the run stops before sending anything, so no test job can reach
@@ -124,7 +123,7 @@ internal static class VerificacaoCorte
         }
 
         // Grava o corte na configuração padrão de uma fila ligada e confere se ficou lá.
-        PWPrintQueue? ligada = filas.FirstOrDefault(f => !ReferenceEquals(f, offline)
+        PrintQueue? ligada = filas.FirstOrDefault(f => !ReferenceEquals(f, offline)
             && (f.QueueDriver?.Name ?? "").Contains("DS-RX1", StringComparison.OrdinalIgnoreCase));
         // The online queue is any other matching queue, compared by reference so the offline copy
         // found above is never chosen.
@@ -136,11 +135,11 @@ internal static class VerificacaoCorte
         {
             // Both are declared outside the try so the finally block can restore and dispose
             // whatever was opened, even when a later step throws.
-            PWPrintQueue? aberta = null;
+            PrintQueue? aberta = null;
             PrintTicket? original = null;
             try
             {
-                aberta = new PWPrintQueue(servidor, ligada.Name);
+                aberta = new PrintQueue(servidor, ligada.Name);
                 try
                 {
                     using MemoryStream guardado = new();
@@ -166,7 +165,7 @@ internal static class VerificacaoCorte
                         // saved only when the write reported success and the cut keyword appears
                         // in the read-back XML.
                         bool gravado = ServicoImpressao.AplicarComoPadrao(aberta, ServicoImpressao.CriarTicket(aberta, corte == "CUT_2INCH"));
-                        using PWPrintQueue confere = new(servidor, aberta.Name);
+                        using PrintQueue confere = new(servidor, aberta.Name);
                         using Stream? xml = confere.UserPrintTicket?.GetXmlStream();
                         bool conferido = xml is not null
                             && new StreamReader(xml).ReadToEnd().Contains(corte, StringComparison.Ordinal);
@@ -234,7 +233,7 @@ internal static class VerificacaoCorte
                     // Method 3 sets the saved ticket as the queue's job ticket and also passes it
                     // to Escrever.
                     offline.CurrentJobSettings.CurrentPrintTicket = guardado!;
-                    ServicoImpressao.Escrever(PWPrintQueue.CreateXpsDocumentWriter(offline), ServicoImpressao.MontarPagina(foto, offline, guardado!, calibracao), guardado!);
+                    ServicoImpressao.Escrever(PrintQueue.CreateXpsDocumentWriter(offline), ServicoImpressao.MontarPagina(foto, offline, guardado!, calibracao), guardado!);
                 }
                 else if (método == 1)
                 {
@@ -242,7 +241,7 @@ internal static class VerificacaoCorte
                     // the writer asks about, then gives the queue its ticket back.
                     PrintTicket anterior = offline.CurrentJobSettings.CurrentPrintTicket;
                     offline.CurrentJobSettings.CurrentPrintTicket = ticket2;
-                    var escritor = PWPrintQueue.CreateXpsDocumentWriter(offline);
+                    var escritor = PrintQueue.CreateXpsDocumentWriter(offline);
                     escritor.WritingPrintTicketRequired += delegate (object? a, System.Windows.Documents.Serialization.WritingPrintTicketRequiredEventArgs e) { e.CurrentPrintTicket = ticket2; };
                     escritor.Write(pagina);
                     offline.CurrentJobSettings.CurrentPrintTicket = anterior;
@@ -251,7 +250,7 @@ internal static class VerificacaoCorte
                 {
                     // Method 2 leaves the queue's job ticket unchanged and relies only on the
                     // writer event.
-                    var escritor = PWPrintQueue.CreateXpsDocumentWriter(offline);
+                    var escritor = PrintQueue.CreateXpsDocumentWriter(offline);
                     escritor.WritingPrintTicketRequired += delegate (object? a, System.Windows.Documents.Serialization.WritingPrintTicketRequiredEventArgs e)
                     {
                         if (e.CurrentPrintTicketLevel == NivelEscritor) e.CurrentPrintTicket = ticket2;
@@ -261,7 +260,7 @@ internal static class VerificacaoCorte
                 else
                 {
                     // Method 0 hands the ticket to Write together with the page.
-                    PWPrintQueue.CreateXpsDocumentWriter(offline).Write(pagina, ticket2);
+                    PrintQueue.CreateXpsDocumentWriter(offline).Write(pagina, ticket2);
                 }
 
                 // O trabalho pode demorar uns instantes para chegar ao spool.
@@ -331,7 +330,7 @@ internal static class VerificacaoCorte
             {
                 try
                 {
-                    using PWPrintQueue fila = new(servidor, offline.Name, PrintSystemDesiredAccess.UsePrinter);
+                    using PrintQueue fila = new(servidor, offline.Name, PrintSystemDesiredAccess.UsePrinter);
                     using PrintSystemJobInfo trabalho = fila.GetJob(id);
                     trabalho.Cancel();
                     Anotar($"Trabalho de teste {id} apagado da fila (não foi impresso).");
@@ -340,7 +339,7 @@ internal static class VerificacaoCorte
             }
             // This disposes every enumerated queue, including the offline and online ones taken
             // from the list.
-            foreach (PWPrintQueue f in filas) f.Dispose();
+            foreach (PrintQueue f in filas) f.Dispose();
         }
 
         return Salvar(pasta, linhas);
@@ -348,7 +347,7 @@ internal static class VerificacaoCorte
 
     // Depois do teste, devolve à fila o padrão original; se ele não foi guardado ou já tinha o corte de 2 polegadas,
     // grava o corte padrão.
-    private static void RestaurarPadrao(LocalPrintServer servidor, PWPrintQueue? ligada, PrintTicket? original, Action<string> anotar)
+    private static void RestaurarPadrao(LocalPrintServer servidor, PrintQueue? ligada, PrintTicket? original, Action<string> anotar)
     {
         // Ligada is null when opening the online queue failed before any default was written, so
         // there is nothing to restore.
@@ -370,7 +369,7 @@ internal static class VerificacaoCorte
             if (original is not null && manterOriginal) ServicoImpressao.AplicarComoPadrao(ligada, original);
             else ServicoImpressao.AplicarComoPadrao(ligada, ServicoImpressao.CriarTicket(ligada, false));
 
-            using PWPrintQueue conferir = new(servidor, ligada.Name);
+            using PrintQueue conferir = new(servidor, ligada.Name);
             using Stream? xmlAtual = conferir.UserPrintTicket?.GetXmlStream();
             // A missing ticket also counts as failure, so the warning appears whenever the
             // standard cut cannot be confirmed.
@@ -404,7 +403,7 @@ internal static class VerificacaoCorte
     private static List<int> IdsDaFila(string nome)
     {
         using LocalPrintServer servidor = new();
-        using PWPrintQueue fila = new(servidor, nome);
+        using PrintQueue fila = new(servidor, nome);
         fila.Refresh();
         using PrintJobInfoCollection trabalhos = fila.GetPrintJobInfoCollection();
         return trabalhos.Select(t => t.JobIdentifier).ToList();
