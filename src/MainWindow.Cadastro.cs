@@ -21,9 +21,6 @@ using Cabine.Core.Eventos;
 using Cabine.Core.Infra;
 using Microsoft.Win32;
 using SkiaSharp;
-using Forms = System.Windows.Forms;
-using Label = System.Windows.Controls.Label;
-using MColor = System.Windows.Media.Color;
 using Path = System.IO.Path;
 
 namespace Cabine.App;

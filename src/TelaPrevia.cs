@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfColors = System.Windows.Media.Colors;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace Cabine.App;
 /// <summary>As páginas do sistema, em ordem.</summary>

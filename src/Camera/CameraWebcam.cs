@@ -20,7 +20,6 @@ using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.Devices;
 using Windows.Media.MediaProperties;
-using WinGbm = Windows.Graphics.Imaging;
 using WinWmc = Windows.Media.Capture;
 
 namespace Cabine.App.Camera;

@@ -21,7 +21,6 @@ using Cabine.Core.Infra;
 using Cabine.Core.Layout;
 using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
-using Point = System.Windows.Point;
 
 namespace Cabine.App.Operador;
 

@@ -22,22 +22,10 @@ using Cabine.Core.Config;
 using Cabine.Core.Eventos;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
-using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using Clipboard = System.Windows.Clipboard;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using MessageBoxResult = System.Windows.MessageBoxResult;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using RadioButton = System.Windows.Controls.RadioButton;
-using Separator = System.Windows.Controls.Separator;
 using ToolTip = System.Windows.Controls.ToolTip;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace Cabine.App.Operador;
 

@@ -20,7 +20,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Cabine.App.Operador;
