@@ -19,7 +19,7 @@ namespace Cabine.App.Camera {
 		/// compared with ModelosTestados ignoring case, so " canon eos r100 " counts as tested.
 		/// </summary>
 		public static bool EhModeloTestado(string nome) {
-			return !string.IsNullOrWhiteSpace(nome) && ModelosTestados.Any((string m) => string.Equals(m, nome.Trim(), System.StringComparison.OrdinalIgnoreCase));
+			return !string.IsNullOrWhiteSpace(nome) && ModelosTestados.Any(m => string.Equals(m, nome.Trim(), System.StringComparison.OrdinalIgnoreCase));
 		}
 
 		/// <summary>
@@ -34,10 +34,10 @@ namespace Cabine.App.Camera {
 		}
 
 		// Qualidade: formato principal nos bits 20‑23 e formato secundário nos bits 4‑7.
-		public static System.ValueTuple<uint, uint> FormatosQualidade(uint valor) {
+		public static (uint, uint) FormatosQualidade(uint valor) {
 			// Shifts and then masks with 15 to keep four bits for each format; for example,
 			// 0x00200010 yields (2, 1).
-			return new System.ValueTuple<uint, uint>(valor >> 20 & 15u, valor >> 4 & 15u);
+			return (valor >> 20 & 15u, valor >> 4 & 15u);
 		}
 
 		/// <summary>
@@ -98,10 +98,10 @@ namespace Cabine.App.Camera {
 			// Empty names are dropped and duplicates are merged in their first order. So
 			// 0x00100010, which is JPEG twice, prints once as JPEG, while 0x00200010 prints as RAW
 			// + JPEG.
-			List<string> nomes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(new string[2] {
+			List<string> nomes = new[] {
 				Nome(principal),
 				Nome(secundario)
-			}, (string n) => n.Length > 0)));
+			}.Where(n => n.Length > 0).Distinct().ToList();
 			string result = ((nomes.Count == 0) ? $"desconhecida (0x{valor:X8})" : (string.Join(" + ", nomes) + $" (0x{valor:X8})"));
 			// The warning is added whenever JPEG is absent, including when neither format code was
 			// recognised.
