@@ -299,7 +299,7 @@ internal sealed partial class ServidorFotos : IDisposable
 			try
 			{
 				var fluxo = cliente.GetStream();
-				// Prazo total do pedido (bolt #1): sem ele, um cliente que conecta e não manda nada segura um
+				// Prazo total do pedido: sem ele, um cliente que conecta e não manda nada segura um
 				// slot dos 20 por tempo indeterminado e bloqueia o aceite. O prazo do pedido fica num CTS
 				// próprio para não cancelar a resposta que vem a seguir.
 				string? pedido;
