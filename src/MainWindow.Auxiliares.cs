@@ -47,8 +47,8 @@ public partial class MainWindow : Window {
     /// <summary>
     /// Width and height match a 1080x1920 portrait frame and a 1920x1080 landscape frame.
     /// </summary>
-    private static readonly (double W, double H, double Jan) VideoLogoEmPe = (1080, 1920, 1009);
-    private static readonly (double W, double H, double Jan) VideoLogoDeitado = (1920, 1080, 535);
+    private static readonly (double W, double H, double BaseDoLogo) VideoLogoEmPe = (1080, 1920, 1009);
+    private static readonly (double W, double H, double BaseDoLogo) VideoLogoDeitado = (1920, 1080, 535);
     private static readonly TimeSpan IntervaloLeituraDnp = TimeSpan.FromMinutes(3);
     private static readonly TimeSpan GraçaDepoisDaTroca = TimeSpan.FromSeconds(45);
     private static readonly string[] ExtensoesVideo = [".mp4", ".wmv", ".mov", ".avi", ".m4v"];

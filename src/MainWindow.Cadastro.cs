@@ -303,9 +303,9 @@ public partial class MainWindow : Window
     /// <summary>Monta o cadastro, já preenchido de exemplo, para a miniatura do editor.</summary>
     private void MontarCadastroExemplo(ConfigEvento config)
     {
-        var config2 = CopiarCadastro(config.Cadastro);
-        if (!config2.TemCampos) config2 = new ConfigCadastro { Ligado = true, Momento = config2.Momento }; // liga só para montar a amostra
-        PrepararCadastro(config2, config.Textos, antes: config2.Momento == MomentoCadastro.Inicio);
+        var amostra = CopiarCadastro(config.Cadastro);
+        if (!amostra.TemCampos) amostra = new ConfigCadastro { Ligado = true, Momento = amostra.Momento }; // liga só para montar a amostra
+        PrepararCadastro(amostra, config.Textos, antes: amostra.Momento == MomentoCadastro.Inicio);
         if (_passosCadastro.Count == 0) return;
         var ex = _valoresCadastro;
         ex[0] = _passosCadastro[0].Tipo switch

@@ -265,11 +265,11 @@ public partial class MainWindow : Window
 
                 // The reaction is started without awaiting it, so it plays while the camera
                 // finishes. The smile call is hidden first so the two don't overlap.
-                var reacaoPronta = SortearAnimacao(Animacoes.LetraDepoisDaFoto, false);
-                if (reacaoPronta != null)
+                var videoReacao = SortearAnimacao(Animacoes.LetraDepoisDaFoto, false);
+                if (videoReacao != null)
                 {
                     EsconderSorria();
-                    reacao = TocarAnimacaoAsync(reacaoPronta, false, cancelamento, false);
+                    reacao = TocarAnimacaoAsync(videoReacao, false, cancelamento, false);
                 }
 
                 // A camera failure raised by the capture task surfaces at this await and is caught
@@ -470,10 +470,10 @@ public partial class MainWindow : Window
         BlocoContagem.Visibility = Visibility.Hidden;
 
         // Com imagem configurada, ela entra no lugar da frase; sem imagem, vale a frase.
-        var tem = texto && ImgSorria.Source != null;
+        var mostrarImagem = texto && ImgSorria.Source != null;
         // With texto false, both the image and the text stay collapsed.
-        ImgSorria.Visibility = tem ? Visibility.Visible : Visibility.Collapsed;
-        TxtSorria.Visibility = texto && !tem ? Visibility.Visible : Visibility.Collapsed;
+        ImgSorria.Visibility = mostrarImagem ? Visibility.Visible : Visibility.Collapsed;
+        TxtSorria.Visibility = texto && !mostrarImagem ? Visibility.Visible : Visibility.Collapsed;
 
         // The pulse goes from 0 to full opacity in 150 ms, holds until 600 ms and fades back to 0
         // by 900 ms.

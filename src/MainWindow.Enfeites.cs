@@ -110,10 +110,10 @@ namespace Cabine.App
                 // mirror mode it is what remains after the palette block and a 240 reserve, but
                 // never less than one emoji step.
                 alturaBase = ModoEspelho ? Math.Max(PassoEmoji, alturaDisponivel - 70 - alturaBlocoPaleta - 240) : Tela.Height * 0.55;
-                double escala = Encaixar(proporcao, Math.Max(1, larguraAlvo), alturaBase).Item2;
+                double alturaFoto = Encaixar(proporcao, Math.Max(1, larguraAlvo), alturaBase).Item2;
                 // Counts how many whole rows of emoji squares fit under the photo; the palette
                 // scroll area is then capped to that many rows so no row is cut in half.
-                double quadradosCabem = Math.Floor((alturaDisponivel - (escala + 70) - alturaBlocoPaleta) / PassoEmoji);
+                double quadradosCabem = Math.Floor((alturaDisponivel - (alturaFoto + 70) - alturaBlocoPaleta) / PassoEmoji);
                 // With fewer than two rows, two rows are forced and the photo height is recomputed
                 // with the larger reserve, so the palette always shows at least two rows.
                 if (quadradosCabem < 2)

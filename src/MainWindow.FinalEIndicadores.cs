@@ -74,28 +74,28 @@ public partial class MainWindow : Window
         Button[] decisao = [BtnRefazer, BtnEmojis, BtnImprimir, BtnQrCode, BtnEmail, BtnConcluir];
         // Compact sizes apply when the emoji button is visible or at least five decision buttons
         // are shown; for example, landscape compact gives width 104, font 22 and gap 8.
-        bool podeCabecalho = BtnEmojis.Visibility == Visibility.Visible ||
+        bool compacto = BtnEmojis.Visibility == Visibility.Visible ||
             decisao.Count(b => b.Visibility == Visibility.Visible) >= 5;
-        double larguraPadrao = emPe ? 150 : (podeCabecalho ? 104 : 128);
-        double fontePadrao = emPe ? 30 : (podeCabecalho ? 22 : 26);
-        double intervaloPadrao = emPe ? 26 : (podeCabecalho ? 8 : 12);
+        double larguraPadrao = emPe ? 150 : (compacto ? 104 : 128);
+        double fontePadrao = emPe ? 30 : (compacto ? 22 : 26);
+        double intervaloPadrao = emPe ? 26 : (compacto ? 8 : 12);
 
         // The floor of 1 keeps (itensVisiveis - 1) from going negative when every button is
         // hidden.
         int itensVisiveis = Math.Max(1, decisao.Count(b => b.Visibility == Visibility.Visible));
-        double aAltura = Tela.Height - 80 - 110;
+        double alturaDisponivel = Tela.Height - 80 - 110;
         if (ModoEspelho)
         {
-            aAltura = Math.Min(aAltura, Tela.Height * 0.42);
+            alturaDisponivel = Math.Min(alturaDisponivel, Tela.Height * 0.42);
         }
         // Each button counts as its width plus 16 plus 1.4 times the font size. Example:
         // landscape, not compact, 4 buttons gives 4 × (128 + 16 + 36.4) + 3 × 12 = 757.6.
         double alturaNecessaria = itensVisiveis * (larguraPadrao + 16 + fontePadrao * 1.4) + (itensVisiveis - 1) * intervaloPadrao;
-        // The aAltura > 0 check avoids a zero or negative scale factor on very short screens.
-        if (alturaNecessaria > aAltura && aAltura > 0)
+        // The alturaDisponivel > 0 check avoids a zero or negative scale factor on very short screens.
+        if (alturaNecessaria > alturaDisponivel && alturaDisponivel > 0)
         {
             // reduz largura, fonte e intervalo juntos
-            double fator = Math.Max(90.0 / larguraPadrao, aAltura / alturaNecessaria);
+            double fator = Math.Max(90.0 / larguraPadrao, alturaDisponivel / alturaNecessaria);
             larguraPadrao *= fator;
             fontePadrao = Math.Max(16, fontePadrao * fator);
             intervaloPadrao *= fator;
@@ -137,13 +137,13 @@ public partial class MainWindow : Window
         Canvas.SetLeft(TxtStatusImpressao, (larguraPadrao - folgaBaixo) / 2);
         Canvas.SetTop(TxtStatusImpressao, 0);
 
-        bool botaoUnicoLocal = BlocoQrLocal.Visibility == Visibility.Visible;
+        bool comQrLocal = BlocoQrLocal.Visibility == Visibility.Visible;
         // The photo QR is drawn smaller when the local QR block is shown beside it.
-        ImgQr.Width = ImgQr.Height = botaoUnicoLocal ? (emPe ? 300 : 260) : (emPe ? 560 : 460);
+        ImgQr.Width = ImgQr.Height = comQrLocal ? (emPe ? 300 : 260) : (emPe ? 560 : 460);
         ImgQrLocal.Width = ImgQrLocal.Height = emPe ? 460 : 420;
         BlocoQrLocal.Margin = emPe ? new Thickness(0, 0, 0, 50) : new Thickness(0, 0, 70, 0);
         TxtPassoLocal.MaxWidth = emPe ? Math.Max(300, Tela.Width - 160) : 480;
-        TxtPassoFoto.MaxWidth = botaoUnicoLocal
+        TxtPassoFoto.MaxWidth = comQrLocal
             ? (emPe ? Math.Max(300, Tela.Width - 160) : 360)
             : (emPe ? Math.Max(300, Tela.Width - 160) : 560);
         ImgQrWifi.Width = ImgQrWifi.Height = emPe ? 360 : 300;
@@ -178,8 +178,8 @@ public partial class MainWindow : Window
             // The roll counts as near its end when the remaining prints are at or below the larger
             // of the warning level and a tenth of capacity. For example, capacity 400 and warning
             // 30 give a threshold of 40.
-            bool rolo = papel.Restantes <= Math.Max(papel.AvisarQuandoRestar, papel.Capacidade / 10);
-            if ((DateTime.UtcNow - inicio) >= TempoMinimoTrocaRolo || rolo)
+            bool roloNoFim = papel.Restantes <= Math.Max(papel.AvisarQuandoRestar, papel.Capacidade / 10);
+            if ((DateTime.UtcNow - inicio) >= TempoMinimoTrocaRolo || roloNoFim)
             {
                 Config.Papel.RegistrarTroca();
                 _contexto.SalvarConfig();

@@ -183,11 +183,11 @@ public partial class MainWindow
         // The earlier delay is cancelled, and its task returns without hiding the hint, so only
         // the newest call decides when the hint disappears.
         _dicaGaleria?.Cancel();   // a dica nova reinicia os 3,5 s em vez de piscar a anterior fora de hora
-        var cta = _dicaGaleria = new CancellationTokenSource();
+        var cancelamento = _dicaGaleria = new CancellationTokenSource();
         DicaGaleria.Visibility = Visibility.Visible;
         try
         {
-            await Task.Delay(3500, cta.Token);
+            await Task.Delay(3500, cancelamento.Token);
         }
         catch (OperationCanceledException)
         {
@@ -669,19 +669,19 @@ public partial class MainWindow
             // The thumbnail ratio is passed as integer width over a height of 1000, so 1.5 becomes
             // 1500 × 1000. A tile whose thumbnail was never decoded still has a ratio of 0, so
             // this step is skipped.
-            var detectadoPelaFolha = formatoSalvo ?? (escolhida.Proporcao > 0
+            var detectado = formatoSalvo ?? (escolhida.Proporcao > 0
                 ? Cabine.Core.Layout.Formatos.Detectar((int)(escolhida.Proporcao * 1000), 1000, 0.08)
                 : null) ?? DetectarPelaArte(evento);
             // When no format can be found nothing is queued, rather than printing in a wrong
             // format.
-            if (detectadoPelaFolha == null)
+            if (detectado == null)
             {
                 TxtGaleriaSelecao.Text = "Não foi possível identificar o formato desta foto.";
                 Log.Aviso("Reimpressão: formato da sessão " + escolhida.Sessao +
                           " não identificado; nada foi impresso.");
                 return;
             }
-            formato = detectadoPelaFolha.Value;
+            formato = detectado.Value;
             // Exactly one copy is queued, labelled with the session name.
             _contexto.Impressao.Enfileirar(new TrabalhoImpressao(File.ReadAllBytes(caminho), formato,
                 1, "Reimpressão " + escolhida.Sessao));

@@ -415,7 +415,7 @@ public partial class MainWindow : Window
     private void AtualizarAvisoSemPapel()
     {
         var evento = Evento;
-        var aoVivo = evento is not null && evento.Config.UsaImpressao;
+        var imprime = evento is not null && evento.Config.UsaImpressao;
 
         // A locally decremented reading never triggers the panel. Only an unmodified printer
         // reading of zero or less does.
@@ -423,12 +423,12 @@ public partial class MainWindow : Window
         var semPapel = _contexto.Impressao.UltimoStatus.SemPapel || semPapelDnp;
         // The panel shows only for events that print, and not within GraçaDepoisDaTroca of a roll
         // change.
-        var mostrar = aoVivo && semPapel && DateTime.UtcNow - _papelTrocadoEm > GraçaDepoisDaTroca;
+        var mostrar = imprime && semPapel && DateTime.UtcNow - _papelTrocadoEm > GraçaDepoisDaTroca;
         PainelSemPapel.Visibility = mostrar ? Visibility.Visible : Visibility.Collapsed;
 
         // When only the estimate has run out, a non-blocking operator notice is queued instead. It
         // rechecks the conditions when it runs and leaves any existing notice text in place.
-        if (aoVivo && !mostrar && PapelRestante <= 0)
+        if (imprime && !mostrar && PapelRestante <= 0)
         {
             Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
             {
@@ -547,8 +547,8 @@ public partial class MainWindow : Window
         // cannot block sessions for it.
         if (PainelSemPapel.Visibility == Visibility.Visible)
         {
-            var ao_vivo = Evento?.Config.UsaImpressao == true;
-            if (!ao_vivo)
+            var imprime = Evento?.Config.UsaImpressao == true;
+            if (!imprime)
             {
                 PainelSemPapel.Visibility = Visibility.Collapsed;
             }

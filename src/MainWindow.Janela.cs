@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                 // 0.98 = 0.2756, so the window is 595x1058; the factor is capped at 1.0.
                 fator = Math.Min(1.0, 0.98 * Math.Min(telaW / Math.Max(1, oTeste.Largura), telaH / Math.Max(1, oTeste.Altura)));
             }
-            catch (Exception exAT) { Cabine.Core.Infra.Log.Aviso("Autoteste: não foi possível ler o tamanho do monitor.", exAT); }
+            catch (Exception erro) { Cabine.Core.Infra.Log.Aviso("Autoteste: não foi possível ler o tamanho do monitor.", erro); }
             Width = Math.Max(100, Math.Floor(oTeste.Largura * fator));
             Height = Math.Max(100, Math.Floor(oTeste.Altura * fator));
             Cabine.Core.Infra.Log.Info($"Autoteste: tamanho pedido {oTeste.Largura}x{oTeste.Altura} (proporção {(double)oTeste.Largura / Math.Max(1, oTeste.Altura):0.000}); janela {Width:0}x{Height:0}.");
@@ -438,10 +438,10 @@ public partial class MainWindow : Window
     {
         // Cancelling the previous delay stops an older hint from hiding a newer one early.
         _dicaEngrenagem?.Cancel();
-        var token = _dicaEngrenagem = new System.Threading.CancellationTokenSource();
+        var cancelamento = _dicaEngrenagem = new System.Threading.CancellationTokenSource();
         DicaConfiguracoes.Visibility = Visibility.Visible;
         // If cancelled, the hint stays visible and the newer call hides it.
-        try { await Task.Delay(3500, token.Token); DicaConfiguracoes.Visibility = Visibility.Collapsed; }
+        try { await Task.Delay(3500, cancelamento.Token); DicaConfiguracoes.Visibility = Visibility.Collapsed; }
         catch (TaskCanceledException) { /* nova dica assumiu */ }
     }
 

@@ -47,14 +47,14 @@ public partial class MainWindow : Window
             {
                 // Maps the notice bounds into Tela coordinates, the same space as the logo
                 // rectangle, so the two can be compared.
-                var topo = AvisoOperador.TransformToAncestor(Tela).TransformBounds(
+                var caixaAviso = AvisoOperador.TransformToAncestor(Tela).TransformBounds(
                     new Rect(0, 0, AvisoOperador.ActualWidth, AvisoOperador.ActualHeight));
                 // Overlapping the notice moves the logo instead of hiding it. For example, a
                 // notice bottom at 300 puts the logo top at 324. The notice is also in the
                 // PainelInicio protected list, so a moved logo that still touches anything is
                 // hidden below.
-                if (logo.Sobrepoe(new Caixa(topo.X, topo.Y, topo.Width, topo.Height), 12))
-                    logo = logo with { Y = topo.Bottom + 24 };
+                if (logo.Sobrepoe(new Caixa(caixaAviso.X, caixaAviso.Y, caixaAviso.Width, caixaAviso.Height), 12))
+                    logo = logo with { Y = caixaAviso.Bottom + 24 };
             }
             // A zero width means there is no logo rectangle, so the previous margin is left in
             // place.
@@ -452,26 +452,26 @@ public partial class MainWindow : Window
         try
         {
             Raiz.UpdateLayout();
-            var lImg = Tela.Width;
-            var cImg = Tela.Height;
+            var largura = Tela.Width;
+            var altura = Tela.Height;
             // The requested width, at least 100, is divided by Tela's longest side. A 1080x1920
             // screen asked for 480 gets a scale of 0.25 and a 270x480 bitmap, when this is below
             // the upper cap.
-            var escala = Math.Min(SegundosSegurarEngrenagem, Math.Max(100, larguraImagem) / Math.Max(lImg, cImg));
+            var escala = Math.Min(SegundosSegurarEngrenagem, Math.Max(100, larguraImagem) / Math.Max(largura, altura));
             // The DPI is multiplied by the scale so that Tela's device-independent units fill the
             // smaller pixel grid. Each side is at least 1 pixel.
-            var wb = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(lImg * escala)),
-                Math.Max(1, (int)Math.Round(cImg * escala)), 96d * escala, 96d * escala, PixelFormats.Pbgra32);
+            var bitmap = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(largura * escala)),
+                Math.Max(1, (int)Math.Round(altura * escala)), 96d * escala, 96d * escala, PixelFormats.Pbgra32);
             // The window background is drawn first, or black when it has none, so Tela is captured
             // over what the guest actually sees.
             var fundo = new DrawingVisual();
             using (var dc = fundo.RenderOpen())
-                dc.DrawRectangle(Raiz.Background ?? Brushes.Black, null, new Rect(0, 0, lImg, cImg));
-            wb.Render(fundo);
-            wb.Render(Tela);
+                dc.DrawRectangle(Raiz.Background ?? Brushes.Black, null, new Rect(0, 0, largura, altura));
+            bitmap.Render(fundo);
+            bitmap.Render(Tela);
             // Freezing makes the bitmap immutable, so the editor window can use it freely.
-            wb.Freeze();
-            return wb;
+            bitmap.Freeze();
+            return bitmap;
         }
         catch (Exception ex) { Log.Aviso("Não foi possível capturar a prévia da tela do convidado.", ex); return null; }
     }
@@ -518,15 +518,15 @@ public partial class MainWindow : Window
             var poses = arte.PosesDosBuracos();
             for (var i = 0; i < arte.Buracos.Count; i++)
             {
-                var bura = arte.Buracos[i];
+                var buraco = arte.Buracos[i];
                 var pose = poses[i];
                 var caixa = new Border
                 {
-                    Width = bura.Largura, Height = bura.Altura, ClipToBounds = true,
+                    Width = buraco.Largura, Height = buraco.Altura, ClipToBounds = true,
                     Background = new SolidColorBrush(Color.FromRgb(16, 20, 28))
                 };
-                Canvas.SetLeft(caixa, bura.X);
-                Canvas.SetTop(caixa, bura.Y);
+                Canvas.SetLeft(caixa, buraco.X);
+                Canvas.SetTop(caixa, buraco.Y);
                 var interior = new Grid { RenderTransformOrigin = new Point(0.5, 0.5) };
                 var ajuste = arte.Ajuste;
                 // The zoom is applied only above 1.001, skipping transforms that would barely
@@ -568,7 +568,7 @@ public partial class MainWindow : Window
                     {
                         Text = "Foto " + pose, Foreground = Brushes.White, Opacity = 0.35,
                         FontFamily = (FontFamily)FindResource("FonteTitulo"),
-                        FontSize = Math.Max(18, Math.Min(bura.Largura * OpacidadeAtalho, bura.Altura * 0.2)),
+                        FontSize = Math.Max(18, Math.Min(buraco.Largura * OpacidadeAtalho, buraco.Altura * 0.2)),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center
                     });

@@ -78,8 +78,8 @@ public partial class MainWindow
         if (adesivos.Count == 0) return null;
         return await Task.Run(() =>
         {
-            using var info = SKCodec.Create(new SKMemoryStream(previa));
-            var proporcao = info is { Info.Height: > 0 } ? (double)info.Info.Width / info.Info.Height : 0.75;
+            using var codec = SKCodec.Create(new SKMemoryStream(previa));
+            var proporcao = codec is { Info.Height: > 0 } ? (double)codec.Info.Width / codec.Info.Height : 0.75;
             return ((byte[] Folha, byte[] PreviaDigital)?)(ColarAdesivos(folha, adesivos, proporcao, 95), ColarAdesivos(previa, adesivos, proporcao, 90));
         });
     }

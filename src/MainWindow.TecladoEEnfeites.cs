@@ -241,16 +241,16 @@ public partial class MainWindow : Window
         // every editing path must end here for an edit to count.
         if (_passoCadastro < _valoresCadastro.Length) _valoresCadastro[_passoCadastro] = _textoCadastro;
         // Celular aparece já com a máscara, e o que falta dela vem no exemplo.
-        string sobra = tipo == TipoTeclado.Numeros ? CadastroConvidado.MascaraCelular(_textoCadastro) : _textoCadastro;
+        string exibido = tipo == TipoTeclado.Numeros ? CadastroConvidado.MascaraCelular(_textoCadastro) : _textoCadastro;
         // The pending accent is shown after the text so the guest can see it is waiting for a
         // letter.
-        TxtCampoCadastro.Text = sobra + (_acentoCadastro?.ToString() ?? "");
+        TxtCampoCadastro.Text = exibido + (_acentoCadastro?.ToString() ?? "");
         // The mobile hint is the tail of MascaraVaziaCelular from the masked length onwards, so
         // field and hint together always show the full mask.
         TxtExemploCadastro.Text = tipo switch
         {
             TipoTeclado.Email => _textoCadastro.Length == 0 ? "nome@gmail.com" : "",
-            TipoTeclado.Numeros => sobra.Length < MascaraVaziaCelular.Length ? MascaraVaziaCelular[sobra.Length..] : "",
+            TipoTeclado.Numeros => exibido.Length < MascaraVaziaCelular.Length ? MascaraVaziaCelular[exibido.Length..] : "",
             _ => ""
         };
         // The hint is hidden whenever it is empty.
@@ -293,16 +293,16 @@ public partial class MainWindow : Window
         int colunas = Math.Clamp((int)Math.Floor(largura / 340.0), 1, Math.Max(1, opcoes.Count));
         if (opcoes.Count == 4 && colunas == 3) colunas = 2; // quatro opções ficam em duas linhas de duas
         // Example: width 1100 with 2 columns gives (1100 − 40) / 2 = 530, capped to 520.
-        double lado = Math.Min(520, (largura - colunas * 20) / colunas); // largura de cada opção, até 520
+        double larguraOpcao = Math.Min(520, (largura - colunas * 20) / colunas); // largura de cada opção, até 520
         // Each button takes its width plus 20 of margin, so the MaxWidth forces a wrap after the
         // last column. Example: 2 × 540 + 1 = 1081.
-        OpcoesCadastro.MaxWidth = colunas * (lado + 20) + 1; // quebra a linha depois da última coluna
+        OpcoesCadastro.MaxWidth = colunas * (larguraOpcao + 20) + 1; // quebra a linha depois da última coluna
         string? escolha = _valoresCadastro[_passoCadastro];
         foreach (string opcao in opcoes)
         {
             // An option is marked only when its text equals the stored value exactly.
             bool marcada = opcao == escolha;
-            var botao = CriarOpcao(opcao, marcada, lado, 130, marcada ? "\uE73E" : null);
+            var botao = CriarOpcao(opcao, marcada, larguraOpcao, 130, marcada ? "\uE73E" : null);
             string valor = opcao;
             botao.Click += (_, _) => EscolherOpcaoCadastro(valor);
             OpcoesCadastro.Children.Add(botao);

@@ -549,7 +549,7 @@ public partial class MainWindow : Window
             // A simulated outage is not reported to the panel as being offline.
             string estadoInternet = PainelDono.EstadoInternet(vigia.Fora && !vigia.SimulandoQueda, vigia.UltimoTempo);
             int fila = nuvem.Pendentes;
-            DateTime? fila1 = nuvem.PendenteMaisAntigaUtc;
+            DateTime? pendenteMaisAntiga = nuvem.PendenteMaisAntigaUtc;
             int emails = nuvem.EmailsNaFila;
             // With no event loaded, all session counters are sent as zero.
             int totalSessoes = ultimoEvento == null ? 0 : estado.TotalSessoes;
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
             string estadoDisco = PainelDono.EstadoDisco(_discoLivre, _falhaGravacao != null);
             // This converts bytes to MiB, for example 5368709120 / 1048576 = 5120.
             long? discoLivreMb = _discoLivre.HasValue ? _discoLivre.Value / 1048576L : null;
-            return new StatusCabine(versao, maquina, eventoNuvem, nomeEvento, entrega, estadoCamera, avisoCamera, estadoImpressora, modeloImpressora, estadoPapel, papelRestantes, estadoInternet, fila, fila1, emails, totalSessoes, fotos, impressoes, falhas, estadoDisco, discoLivreMb, false);
+            return new StatusCabine(versao, maquina, eventoNuvem, nomeEvento, entrega, estadoCamera, avisoCamera, estadoImpressora, modeloImpressora, estadoPapel, papelRestantes, estadoInternet, fila, pendenteMaisAntiga, emails, totalSessoes, fotos, impressoes, falhas, estadoDisco, discoLivreMb, false);
         }
         catch (Exception ex)
         {
@@ -889,8 +889,8 @@ public partial class MainWindow : Window
             }
             // The choice screen without an active preview also accepts right-click back outside a
             // session.
-            bool previa = PainelEscolha.IsVisible && !_previaAtiva;
-            if ((_sessaoEmAndamento || previa) && !_operadorAberto && !GaleriaAberta && TelaComBotoes() != PainelCadastro)
+            bool semPrevia = PainelEscolha.IsVisible && !_previaAtiva;
+            if ((_sessaoEmAndamento || semPrevia) && !_operadorAberto && !GaleriaAberta && TelaComBotoes() != PainelCadastro)
             {
                 // The right-click is consumed only when it is turned into Voltar. It is blocked
                 // while the operator window or gallery is open, or on the registration screen.

@@ -224,12 +224,12 @@ public partial class MainWindow
 
         // Cruz do centro: escura, por baixo de uma cruz mais fina na cor do destaque.
         var tamCruz = Math.Min(largura, altura) * 0.12;
-        var olho = new SolidColorBrush(Color.FromArgb(0xAA, 0, 0, 0));
+        var escuro = new SolidColorBrush(Color.FromArgb(0xAA, 0, 0, 0));
         // Children are drawn in the order they are added, so these thicker dark lines (5×
         // thickness) sit under the thinner accent cross (3×). Example: 1920×1080 gives an arm
         // length of 1080·0.12 = 129.6 px each way.
-        DesenharGuia(largura / 2 - tamCruz, altura / 2, largura / 2 + tamCruz, altura / 2, olho, espessura * 5);
-        DesenharGuia(largura / 2, altura / 2 - tamCruz, largura / 2, altura / 2 + tamCruz, olho, espessura * 5);
+        DesenharGuia(largura / 2 - tamCruz, altura / 2, largura / 2 + tamCruz, altura / 2, escuro, espessura * 5);
+        DesenharGuia(largura / 2, altura / 2 - tamCruz, largura / 2, altura / 2 + tamCruz, escuro, espessura * 5);
         _cruzH = new Line { X1 = largura / 2 - tamCruz, Y1 = altura / 2, X2 = largura / 2 + tamCruz, Y2 = altura / 2, Stroke = destaque, StrokeThickness = espessura * 3 };
         _cruzV = new Line { X1 = largura / 2, Y1 = altura / 2 - tamCruz, X2 = largura / 2, Y2 = altura / 2 + tamCruz, Stroke = destaque, StrokeThickness = espessura * 3 };
         GuiasEnquadrar.Children.Add(_cruzH);

@@ -442,17 +442,17 @@ public partial class MainWindow : Window
         if (config.Cadastro.Ligado && config.Cadastro.Momento == MomentoCadastro.Fim)
         {
             // An end-of-session sign-up with no answer simply continues to the final screen.
-            var ResultadoCadastro = await PedirCadastroAsync(config, antes: false, cancelamento);
-            if (ResultadoCadastro.Resposta is { } resposta)
+            var fim = await PedirCadastroAsync(config, antes: false, cancelamento);
+            if (fim.Resposta is { } resposta)
             {
                 // The session is attached to the answer before recording, tying the contact to
                 // this session's files.
                 resposta.Sessao = sessao;
-                GravarCadastro(evento, ResultadoCadastro.Config, resposta);
+                GravarCadastro(evento, fim.Config, resposta);
                 // Com a digital no lugar, o cadastro pede a foto na hora; sem ela, só os dados ficam.
                 if (!_semFotoDigital)
                 {
-                    var emailDoFim = EmailDoCadastro(ResultadoCadastro.Config, resposta);
+                    var emailDoFim = EmailDoCadastro(fim.Config, resposta);
                     if (emailDoFim is not null && PedirFotoPorEmail(evento, sessao, codigo, emailDoFim, "cadastro"))
                     {
                         emailsPedidos++;

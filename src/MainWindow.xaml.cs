@@ -53,7 +53,7 @@ public partial class MainWindow : Window
     private TaskCompletionSource<bool>? _fimCadastro;
     private bool _aceiteCadastro;
     private int _passoCadastro;
-    /// <summary>Se a tela do cadastro estava em pé, para não refazer o desenho quando a orientação não muda.</summary>
+    /// <summary>Se o cadastro em andamento vem antes das fotos (no início da sessão) e não no fim.</summary>
     private bool _cadastroAntes;
     private char? _acentoCadastro;
     private bool _maiusculaCadastro;
@@ -248,15 +248,15 @@ public partial class MainWindow : Window
             // igual, a data do arquivo é a única informação disponível para invalidar a cópia.
             var pasta = _contexto.Repositorio.Pasta(evento);
             // A null result from Dentro is treated the same as a missing file.
-            var abrir = Cabine.Core.Eventos.NomesArquivo.Dentro(pasta, nome);
-            if (abrir is null || !File.Exists(abrir))
+            var caminho = Cabine.Core.Eventos.NomesArquivo.Dentro(pasta, nome);
+            if (caminho is null || !File.Exists(caminho))
             {
                 return null;
             }
-            var gravado = File.GetLastWriteTimeUtc(abrir);
+            var gravado = File.GetLastWriteTimeUtc(caminho);
             // The size is part of the key, so one file requested at 1400 and at 2560 keeps two
             // separate entries.
-            var chave = $"{abrir}|{lado}";
+            var chave = $"{caminho}|{lado}";
             // A hit needs the stored write time to equal the current one; a replaced file misses,
             // is decoded again and overwrites its entry.
             if (_imagensEvento.TryGetValue(chave, out var guardado) && guardado.QuandoLido == gravado)
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             {
                 _imagensEvento.Clear();
             }
-            var imagem = Cabine.App.Infra.Decodificador.AbrirArquivo(abrir, lado);
+            var imagem = Cabine.App.Infra.Decodificador.AbrirArquivo(caminho, lado);
             _imagensEvento[chave] = (gravado, imagem);
             return imagem;
         }
