@@ -664,7 +664,7 @@ public partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Center
         });
         // `DownOnly` shrinks a long name to the card width but never enlarges it. The width is
-        // never below `PassoEmoji`.
+        // never below 120.
         cartao.Children.Add(new Viewbox
         {
             Child = new TextBlock
@@ -677,7 +677,7 @@ public partial class MainWindow
             },
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.DownOnly,
-            MaxWidth = Math.Max(PassoEmoji, larguraMaxima),
+            MaxWidth = Math.Max(120, larguraMaxima),
             HorizontalAlignment = HorizontalAlignment.Center
         });
         return cartao;

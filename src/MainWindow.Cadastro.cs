@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         double gradeMax = Math.Max(900, Math.Min(Tela.Width - 60, retrato ? 1040 : 1700));
         GradeCadastro.Width = gradeMax; // a grade segue a tela: em 4K os botões e os toques crescem junto
         GradeCadastro.MinHeight = Math.Max(400, Tela.Height - CaixaCadastro.Margin.Top - CaixaCadastro.Margin.Bottom);
-        _ladoTecla = Math.Min(150, (gradeMax - PassoEmoji) / 10); // a fila de 10 teclas cabe na grade
+        _ladoTecla = Math.Min(150, (gradeMax - 120) / 10); // a fila de 10 teclas cabe na grade
         _alturaTecla = retrato ? 112 : 94;
         int linhaRodape = retrato ? 7 : 4; // o retrato tem duas linhas de texto no topo
         Grid.SetRow(BtnVoltarCadastro, linhaRodape);
@@ -418,12 +418,12 @@ public partial class MainWindow : Window
         if (tipo == TipoTeclado.Email)
         {
             linhas.Add(LinhaDeTeclas("z x c v b n m").Append((TeclaApagar, 1)).ToArray());
-            linhas.Add(new (string, double)[] { ("@", 1), (".", 1), (".com", SegundosSegurarEngrenagem), (".com.br", 1.8), ("@gmail.com", 2.3), ("@hotmail.com", 2.4) });
+            linhas.Add(new (string, double)[] { ("@", 1), (".", 1), (".com", 1.5), (".com.br", 1.8), ("@gmail.com", 2.3), ("@hotmail.com", 2.4) });
         }
         else
         {
-            linhas.Add(new (string, double)[] { (TeclaMaiuscula, SegundosSegurarEngrenagem) }
-                .Concat(LinhaDeTeclas("z x c v b n m")).Append((TeclaApagar, SegundosSegurarEngrenagem)).ToArray());
+            linhas.Add(new (string, double)[] { (TeclaMaiuscula, 1.5) }
+                .Concat(LinhaDeTeclas("z x c v b n m")).Append((TeclaApagar, 1.5)).ToArray());
             linhas.Add(Acentos.Select(a => (a, 1.0)).Append((TeclaEspaco, 4)).Append(("'", 1)).Append(("-", 1)).ToArray());
         }
         return linhas;

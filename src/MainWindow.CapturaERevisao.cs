@@ -176,11 +176,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<byte[]?> FotografarComRepeticaoAsync(Cabine.Core.Eventos.Evento evento, Cabine.Core.Eventos.ConfigEvento config, Cabine.Core.Layout.LayoutFolha layout, int numero, int total, CancellationToken cancelamento)
     {
-        // Até 3 tentativas; se falharem, segue sem a foto.
-        const int Tentativas = 3;
+        // Até TentativasPorFoto tentativas; se falharem, segue sem a foto.
         // Only FalhaCameraException moves on to the next attempt. Cancellation and every other
         // exception leave the method at once.
-        for (var tentativa = 1; tentativa <= Tentativas; tentativa++)
+        for (var tentativa = 1; tentativa <= TentativasPorFoto; tentativa++)
         {
             // Cancellation is checked again before each attempt starts.
             cancelamento.ThrowIfCancellationRequested();
@@ -299,7 +298,7 @@ public partial class MainWindow : Window
                 Cabine.Core.Infra.Log.Aviso($"Foto {numero}: tentativa {tentativa} falhou: {erro.Message}");
                 // After the third failure, the camera-unavailable text is shown and the pose gives
                 // up with null.
-                if (tentativa == Tentativas)
+                if (tentativa == TentativasPorFoto)
                 {
                     await MensagemAsync(config.Textos.CameraIndisponivel, 3, cancelamento);
                     return null;

@@ -129,8 +129,8 @@ public partial class MainWindow : Window
             : new Thickness(margemSemPainel, topoMoldura, margemComPainel, 50);
         TxtSemInternet.MaxWidth = Math.Max(300, Tela.Width - 260);
         // Example: landscape, width 128, offset 60 gives 2 × (60 + 64) − 20 = 228, which is kept
-        // under 240 and then raised to PassoEmoji if that is larger.
-        double folgaBaixo = Math.Max(PassoEmoji, Math.Min(240, 2 * (espaco + larguraPadrao / 2) - 20));
+        // under 240 and then raised to 120 if that is larger.
+        double folgaBaixo = Math.Max(120, Math.Min(240, 2 * (espaco + larguraPadrao / 2) - 20));
         TxtStatusImpressao.Width = folgaBaixo;
         CanvasStatusImpressao.Margin = new Thickness(0, 18, 0, 0);
         // Shifting left by half the difference centres the wider text under the button column.
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         LinhaQrs.Orientation = emPe ? Orientation.Vertical : Orientation.Horizontal;
         BlocoWifi.Margin = emPe ? new Thickness(0, 0, 0, 50) : new Thickness(0, 0, 70, 0);
         TxtWifi.MaxWidth = emPe ? Math.Max(300, Tela.Width - 160) : 420;
-        TxtLeiaQr.MaxWidth = Math.Max(300, Math.Min(1400, Tela.Width - PassoEmoji));
+        TxtLeiaQr.MaxWidth = Math.Max(300, Math.Min(1400, Tela.Width - 120));
 
         CaixaLinhaQrs.MaxWidth = Math.Max(300, Tela.Width - 80);
         CaixaLinhaQrs.MaxHeight = Math.Max(300, Tela.Height - 320);

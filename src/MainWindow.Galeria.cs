@@ -410,7 +410,7 @@ public partial class MainWindow
             Child = conteudo,
             Width = coluna,
             BorderBrush = VerdeGaleria,
-            BorderThickness = new Thickness(3),
+            BorderThickness = new Thickness(EspessuraGaleria),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(9),
             Background = FundoMiniatura,
@@ -529,7 +529,7 @@ public partial class MainWindow
         // and hides the actions.
         if (_selecionadaGaleria != null)
         {
-            _selecionadaGaleria.Moldura.BorderThickness = new Thickness(3);
+            _selecionadaGaleria.Moldura.BorderThickness = new Thickness(EspessuraGaleria);
             _selecionadaGaleria.Moldura.Padding = new Thickness(9);
             _selecionadaGaleria.Moldura.BorderBrush = VerdeGaleria;
             _selecionadaGaleria.Moldura.Opacity = 0.9;

@@ -237,7 +237,7 @@ public partial class MainWindow : Window
                 // value; the bar then stays at the fixed 0.6.
                 EscalaBarraRevisao.BeginAnimation(ScaleTransform.ScaleXProperty, null);
                 EscalaBarraRevisao.ScaleX = 0.6;
-                AjustarMolduraLiveView(layout?.ProporcaoFoto() ?? SegundosSegurarEngrenagem);
+                AjustarMolduraLiveView(layout?.ProporcaoFoto() ?? 1.5);
                 BtnRepetir.Visibility = c.MostrarBotaoRepetir ? Visibility.Visible : Visibility.Collapsed;
                 MostrarSomente(PainelRevisao);
                 break;
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         // gives 1.
         var n = Math.Max(1, layout?.FotosPorSessao ?? 3);
         PrepararTelaCaptura(evento, config, n);
-        MostrarFotoExemploNoLiveView(config, layout?.ProporcaoFoto() ?? SegundosSegurarEngrenagem);
+        MostrarFotoExemploNoLiveView(config, layout?.ProporcaoFoto() ?? 1.5);
         // The "photo 1 of n" text appears only when n is above 1; with a single photo it is empty.
         TxtFotoDeTotal.Text = n > 1 ? config.Textos.FotoDeTotalFormatado(1, n) : "";
         EtiquetaFoto.Visibility = Visibility.Visible;
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             // The requested width, at least 100, is divided by Tela's longest side. A 1080x1920
             // screen asked for 480 gets a scale of 0.25 and a 270x480 bitmap, when this is below
             // the upper cap.
-            var escala = Math.Min(SegundosSegurarEngrenagem, Math.Max(100, larguraImagem) / Math.Max(largura, altura));
+            var escala = Math.Min(1.5, Math.Max(100, larguraImagem) / Math.Max(largura, altura));
             // The DPI is multiplied by the scale so that Tela's device-independent units fill the
             // smaller pixel grid. Each side is at least 1 pixel.
             var bitmap = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(largura * escala)),
@@ -568,7 +568,7 @@ public partial class MainWindow : Window
                     {
                         Text = "Foto " + pose, Foreground = Brushes.White, Opacity = 0.35,
                         FontFamily = (FontFamily)FindResource("FonteTitulo"),
-                        FontSize = Math.Max(18, Math.Min(buraco.Largura * OpacidadeAtalho, buraco.Altura * 0.2)),
+                        FontSize = Math.Max(18, Math.Min(buraco.Largura * 0.16, buraco.Altura * 0.2)),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center
                     });
@@ -608,7 +608,7 @@ public partial class MainWindow : Window
         // The cast to double keeps the width-to-height ratio from being cut by integer division.
         var (w, h) = EncaixarLongeDoCancelar(
             (double)arte.LarguraArte / arte.AlturaArte,
-            Math.Max(1, Tela.Width - PassoEmoji - 30),
+            Math.Max(1, Tela.Width - 120 - 30),
             Math.Max(1, Tela.Height - altura * 2 - 30), 30);
         CaixaArteAoVivo.Width = w;
         CaixaArteAoVivo.Height = h;
