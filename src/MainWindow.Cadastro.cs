@@ -307,8 +307,7 @@ public partial class MainWindow : Window
         if (!amostra.TemCampos) amostra = new ConfigCadastro { Ligado = true, Momento = amostra.Momento }; // liga só para montar a amostra
         PrepararCadastro(amostra, config.Textos, antes: amostra.Momento == MomentoCadastro.Inicio);
         if (_passosCadastro.Count == 0) return;
-        var ex = _valoresCadastro;
-        ex[0] = _passosCadastro[0].Tipo switch
+        _valoresCadastro[0] = _passosCadastro[0].Tipo switch
         {
             TipoPassoCadastro.Nome => "Ana Júlia",
             TipoPassoCadastro.WhatsApp => "11900001234",

@@ -195,25 +195,24 @@ public partial class MainWindow : Window
         // step starts from the same base.
         AplicarEvento(rascunho);
         LimparPrevia();
-        var c = rascunho;
         // layout is null when the event has no template, and the steps below then use their
         // fallbacks.
         var layout = arte?.CalcularLayout();
         switch (tela)
         {
             case TelaPrevia.Inicio:
-                if (c.LiveViewNaTelaInicial)
-                    MostrarFotoExemploNoLiveView(c, Tela.Width / Tela.Height);
+                if (rascunho.LiveViewNaTelaInicial)
+                    MostrarFotoExemploNoLiveView(rascunho, Tela.Width / Tela.Height);
                 BlocoTocar.Visibility = Visibility.Visible;
                 ImgFundoInicio.Visibility = Visibility.Visible;
                 MostrarSomente(PainelInicio);
                 break;
             case TelaPrevia.Termo:
-                PrepararTermo(c);
+                PrepararTermo(rascunho);
                 MostrarSomente(PainelTermo);
                 break;
             case TelaPrevia.Cadastro:
-                MontarCadastroExemplo(c);
+                MontarCadastroExemplo(rascunho);
                 MostrarSomente(PainelCadastro);
                 break;
             case TelaPrevia.EscolhaModelo:
@@ -227,39 +226,39 @@ public partial class MainWindow : Window
                 break;
             case TelaPrevia.Contagem:
             case TelaPrevia.Sorria:
-                MontarContagemExemplo(evento, arte!, layout, c, tela == TelaPrevia.Sorria);
+                MontarContagemExemplo(evento, arte!, layout, rascunho, tela == TelaPrevia.Sorria);
                 MostrarSomente(PainelCaptura);
                 break;
             case TelaPrevia.Revisao:
-                ImgRevisao.Source = FotoExemplo(c.TipoExemplo);
-                AplicarTransformacoes(ImgRevisao, c.EspelharFoto);
+                ImgRevisao.Source = FotoExemplo(rascunho.TipoExemplo);
+                AplicarTransformacoes(ImgRevisao, rascunho.EspelharFoto);
                 // Clearing the animation is needed because a running animation overrides the local
                 // value; the bar then stays at the fixed 0.6.
                 EscalaBarraRevisao.BeginAnimation(ScaleTransform.ScaleXProperty, null);
                 EscalaBarraRevisao.ScaleX = 0.6;
                 AjustarMolduraLiveView(layout?.ProporcaoFoto() ?? 1.5);
-                BtnRepetir.Visibility = c.MostrarBotaoRepetir ? Visibility.Visible : Visibility.Collapsed;
+                BtnRepetir.Visibility = rascunho.MostrarBotaoRepetir ? Visibility.Visible : Visibility.Collapsed;
                 MostrarSomente(PainelRevisao);
                 break;
             case TelaPrevia.Processando:
-                TxtPreparando.Text = c.Textos.Preparando;
+                TxtPreparando.Text = rascunho.Textos.Preparando;
                 MostrarSomente(PainelProcessando);
                 break;
             case TelaPrevia.Enfeitar:
-                PrepararTelaEnfeites(previaArte, c);
+                PrepararTelaEnfeites(previaArte, rascunho);
                 MostrarSomente(PainelEnfeitar);
                 break;
             case TelaPrevia.Final:
             case TelaPrevia.QrCode:
-                MontarTelaFinalExemplo(previaArte, c, tela == TelaPrevia.QrCode);
+                MontarTelaFinalExemplo(previaArte, rascunho, tela == TelaPrevia.QrCode);
                 MostrarSomente(PainelFinal);
                 break;
             case TelaPrevia.Email:
-                MontarEmailExemplo(c);
+                MontarEmailExemplo(rascunho);
                 MostrarSomente(PainelCadastro);
                 break;
             case TelaPrevia.Aviso:
-                TxtMensagem.Text = c.Textos.CameraIndisponivel;
+                TxtMensagem.Text = rascunho.Textos.CameraIndisponivel;
                 MostrarSomente(PainelMensagem);
                 break;
         }

@@ -303,8 +303,7 @@ public partial class MainWindow : Window
             // An option is marked only when its text equals the stored value exactly.
             bool marcada = opcao == escolha;
             var botao = CriarOpcao(opcao, marcada, larguraOpcao, 130, marcada ? "\uE73E" : null);
-            string valor = opcao;
-            botao.Click += (_, _) => EscolherOpcaoCadastro(valor);
+            botao.Click += (_, _) => EscolherOpcaoCadastro(opcao);
             OpcoesCadastro.Children.Add(botao);
         }
     }

@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             // O revelado passa por ele também na impressora e na galeria.
             var filtro = config.Filtro;
             // O código e os endereços saem nos QR do layout; banner e QR avulso do visor seguem à parte.
-            var qrDoLayout = (ConteudoQr?)null;
+            ConteudoQr? qrDoLayout = null;
             // The QR is prepared only when the layout has QR positions. Any failure is logged and
             // the sheet is built without it.
             if (layout.TemQr)
