@@ -565,11 +565,11 @@ internal sealed class JanelaDiagnostico : Window
     /// </summary>
     private Task ImpressoraAsync(Passo passo)
     {
-        // With no event loaded, dre is null and the printer is checked as if the event prints.
-        var dre = _contexto.Evento?.Config;
-        if (dre != null && !dre.UsaImpressao)
+        // With no event loaded, config is null and the printer is checked as if the event prints.
+        var config = _contexto.Evento?.Config;
+        if (config != null && !config.UsaImpressao)
         {
-            Definir(passo, SituacaoDiagnostico.Ok, dre.EntregaImpressa
+            Definir(passo, SituacaoDiagnostico.Ok, config.EntregaImpressa
                 ? "Este evento não imprime (o botão Imprimir e a impressão sozinha estão desligados)."
                 : "Evento Só digital: a impressora não é usada.");
             return Task.CompletedTask;
@@ -637,12 +637,12 @@ internal sealed class JanelaDiagnostico : Window
     private async Task NuvemAsync(Passo passo, CancellationToken ct)
     {
         var nuvem = _contexto.Nuvem;
-        var dreNuvem = _contexto.Evento?.Config;
+        var config = _contexto.Evento?.Config;
         Action resolverEntrega = () => IrPara(_painel.AbaCompartilhar);
         if (!nuvem.Ativa)
         {
             // Com a nuvem desligada, só avisa quando o evento entrega a foto no celular.
-            if (dreNuvem?.EntregaDigital == true)
+            if (config?.EntregaDigital == true)
             {
                 Definir(passo, SituacaoDiagnostico.Atencao, "A entrega pela nuvem está desligada: o convidado só baixa a foto pelo Wi-Fi do equipamento, sem link nem e-mail. Ligue 'Usar a entrega pela nuvem' na aba Compartilhar (e entre com a conta IxtaLia).", resolverEntrega);
             }

@@ -215,8 +215,8 @@ public sealed partial class JanelaEditorLayout : Window
     /// <summary>Número escrito diretamente.</summary>
     private FrameworkElement Numero(string titulo, double valor, Action<double> definir)
     {
-        var monta = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
-        monta.Children.Add(new TextBlock { Text = titulo, FontSize = 13, Foreground = Fraco });
+        var pilha = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
+        pilha.Children.Add(new TextBlock { Text = titulo, FontSize = 13, Foreground = Fraco });
         // The box always shows the value rounded to a whole number, for example 12.6 as "13".
         var caixa = new TextBox { Text = Math.Round(valor).ToString("0") };
         caixa.LostFocus += (_, _) => Fechar();
@@ -225,8 +225,8 @@ public sealed partial class JanelaEditorLayout : Window
         // Registers a setter under the title so other code can refresh the box's text. A second
         // box with the same title replaces the first one's entry.
         _medidas[titulo] = v => { caixa.Text = Math.Round(v).ToString("0"); };
-        monta.Children.Add(caixa);
-        return monta;
+        pilha.Children.Add(caixa);
+        return pilha;
 
         void Fechar()
         {
@@ -270,15 +270,15 @@ public sealed partial class JanelaEditorLayout : Window
         // Cada nome da lista vem com uma amostra escrita na própria letra.
         var modelo = new FrameworkElementFactory(typeof(StackPanel));
         modelo.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-        var naCamera = new FrameworkElementFactory(typeof(TextBlock));
-        naCamera.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(OpcaoFonte.Nome)));
-        var na = new FrameworkElementFactory(typeof(TextBlock));
-        na.SetValue(TextBlock.TextProperty, "Abc 123");
-        na.SetValue(FrameworkElement.MarginProperty, new Thickness(10, 0, 0, 0));
-        na.SetValue(TextBlock.ForegroundProperty, Fraco);
-        na.SetBinding(TextBlock.FontFamilyProperty, new System.Windows.Data.Binding(nameof(OpcaoFonte.Familia)));
-        modelo.AppendChild(naCamera);
-        modelo.AppendChild(na);
+        var nomeFonte = new FrameworkElementFactory(typeof(TextBlock));
+        nomeFonte.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(OpcaoFonte.Nome)));
+        var amostra = new FrameworkElementFactory(typeof(TextBlock));
+        amostra.SetValue(TextBlock.TextProperty, "Abc 123");
+        amostra.SetValue(FrameworkElement.MarginProperty, new Thickness(10, 0, 0, 0));
+        amostra.SetValue(TextBlock.ForegroundProperty, Fraco);
+        amostra.SetBinding(TextBlock.FontFamilyProperty, new System.Windows.Data.Binding(nameof(OpcaoFonte.Familia)));
+        modelo.AppendChild(nomeFonte);
+        modelo.AppendChild(amostra);
 
         // Items are grouped by `Grupo` in the order the groups first appear, which `OpcoesFonte`
         // fixes as imported, bundled by group, then system.

@@ -143,7 +143,7 @@ public sealed partial class JanelaEditorLayout
             {
                 // The TextBlock content lets the label wrap inside the narrow third-width column
                 // instead of being clipped.
-                var carat = new TextBlock
+                var legenda = new TextBlock
                 {
                     Text = rotulo,
                     TextWrapping = TextWrapping.Wrap,
@@ -153,7 +153,7 @@ public sealed partial class JanelaEditorLayout
                 };
                 var botao = new Button
                 {
-                    Content = carat,
+                    Content = legenda,
                     Margin = new Thickness(0, 2, 3, 2),
                     Padding = new Thickness(1, 6, 1, 6),
                     HorizontalContentAlignment = HorizontalAlignment.Stretch,

@@ -326,8 +326,8 @@ public partial class JanelaOperador
             var nome = Path.GetFileNameWithoutExtension(arquivo);
             var posicao = nome.LastIndexOf('_');
             if (posicao <= 0 || !int.TryParse(nome[(posicao + 1)..], out var pose) || pose < 1 || pose > poses) continue;
-            if (!sessoes.TryGetValue(nome[..posicao], out var poseASeqüência)) sessoes[nome[..posicao]] = poseASeqüência = new Dictionary<int, string>();
-            poseASeqüência.TryAdd(pose, arquivo);
+            if (!sessoes.TryGetValue(nome[..posicao], out var arquivosPorPose)) sessoes[nome[..posicao]] = arquivosPorPose = new Dictionary<int, string>();
+            arquivosPorPose.TryAdd(pose, arquivo);
         }
         // Só sessões com todas as poses; fica a de maior nome.
         var completa = sessoes.Where(s => s.Value.Count == poses).OrderByDescending(s => s.Key, StringComparer.Ordinal)

@@ -244,8 +244,8 @@ public partial class JanelaOperador
             }
             // Rebuilds a PrintTicket from the string just saved and reads its cut value. A null
             // ticket gives a null cut, which counts as missing for the strip.
-            PrintTicket? dm = Cabine.App.Impressao.PerfisDnp.Ticket(fila, Config.PerfisDnp[chave]);
-            string? corte = dm is null ? null : Cabine.App.Impressao.PerfisDnp.Corte(dm);
+            PrintTicket? ticket = Cabine.App.Impressao.PerfisDnp.Ticket(fila, Config.PerfisDnp[chave]);
+            string? corte = ticket is null ? null : Cabine.App.Impressao.PerfisDnp.Corte(ticket);
             // The strip must have "CUT_2INCH" and the standard profile must not. The profile is
             // kept either way; the operator is only warned to reopen the dialog.
             if (tirinha && corte != "CUT_2INCH")

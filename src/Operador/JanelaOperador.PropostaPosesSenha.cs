@@ -350,13 +350,13 @@ public partial class JanelaOperador : Window
         // holding a used a.png, an unused b.png and "Molduras do cliente\m.png", and comMolduras
         // false, only b.png is deleted.
         var emUso = ArquivosEmUso(evento);
-        var lixo = ServicoMarcaCliente.ApagarArquivos(
+        var apagados = ServicoMarcaCliente.ApagarArquivos(
             criados.Where(c => !emUso.Contains(Path.GetFileName(c))
                                && (comMolduras || !string.Equals(Path.GetFileName(Path.GetDirectoryName(c)),
                                        "Molduras do cliente", StringComparison.OrdinalIgnoreCase))).ToList());
         // ApagarArquivos returns the number of files it removed, and a log line is written only
         // when at least one was deleted.
-        if (lixo > 0) Log.Info($"Link do cliente: {lixo} arquivo(s) baixado(s) e sem uso apagado(s) da pasta do evento.");
+        if (apagados > 0) Log.Info($"Link do cliente: {apagados} arquivo(s) baixado(s) e sem uso apagado(s) da pasta do evento.");
     }
 
     /// <summary>Abre no explorador a pasta das molduras que o cliente mandou.</summary>

@@ -222,10 +222,10 @@ public partial class JanelaOperador : Window
             var contexto = _contexto;
 
             // Lê, reduz e aplica a tela verde em background; a resposta já sai reduzida, pronta pra imagem.
-            var (redutor, imagemAntes, imagemDepois, achouCor, faltouRuido) = await Task.Run(() =>
+            var (imagemReduzida, imagemAntes, imagemDepois, achouCor, faltouIa) = await Task.Run(() =>
             {
                 // People cleanup is requested only when enabled, and is skipped when no
-                // `IaPessoas` is available, which is reported as `faltouRuido`.
+                // `IaPessoas` is available, which is reported as `faltouIa`.
                 var usadoAgora = ajustes.LimparComIa ? contexto.IaPessoas : null;
                 var reduzida = antes;
                 // The cached shrunk image is reused; only a new photo is opened and shrunk to 900.
@@ -252,17 +252,17 @@ public partial class JanelaOperador : Window
             // cache, then stops without touching the controls.
             if (versao != _versaoPreviaTelaVerde || !ReferenceEquals(foto, _fotoTesteTelaVerde))
             {
-                if (antes == null && !ReferenceEquals(redutor, _antesTelaVerde)) redutor.Dispose();
+                if (antes == null && !ReferenceEquals(imagemReduzida, _antesTelaVerde)) imagemReduzida.Dispose();
                 return;
             }
-            _antesTelaVerde = redutor;
+            _antesTelaVerde = imagemReduzida;
             if (imagemAntes != null) ImgTelaVerdeAntes.Source = imagemAntes;
             ImgTelaVerdeDepois.Source = imagemDepois;
             // A missing key colour takes priority over the missing people-recognition notice; with
             // neither, the status is cleared.
             TxtStatusTelaVerde.Text = !achouCor
                 ? "A cor da tela não apareceu nesta foto: confira a cor escolhida ou use uma foto com a tela atrás das pessoas."
-                : faltouRuido
+                : faltouIa
                     ? "O reconhecimento de pessoas não está instalado: a prévia saiu só com a tela verde."
                     : "";
         }
