@@ -229,11 +229,10 @@ public partial class JanelaOperador
         var evento = _contexto.Evento;
         // With no active event the card simply keeps no preview.
         if (evento == null) return;
-        var itemArte = item;
         // Rendering runs on the thread pool so a long list of templates does not freeze the
         // window. Previa is set after the await, back on the calling UI thread.
         var folha = await Task.Run(() => GerarPreviaFolha(evento, item.Arte, null));
-        itemArte.Previa = folha;
+        item.Previa = folha;
     }
 
     // Prévia ESTÁTICA da folha do modelo — a MESMA renderização final da impressão, com o ajuste

@@ -540,10 +540,9 @@ public partial class JanelaOperador : Window
             // When `Caminho` returns null, the card still shows, but with no image.
             var caminho = BibliotecaFundos.Caminho(nome, pasta);
             var tirar = new Button { Content = "Tirar", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 3, 10, 3), HorizontalAlignment = HorizontalAlignment.Center };
-            var este = nome;
             // Each Tirar button removes its own name through `AlterarFundos`, which saves the list
             // and rebuilds these cards.
-            tirar.Click += (_, _) => AlterarFundos(l => l.Remove(este));
+            tirar.Click += (_, _) => AlterarFundos(l => l.Remove(nome));
             ListaFundosEvento.Children.Add(new StackPanel
             {
                 Margin = new Thickness(0, 0, 12, 8),
