@@ -456,9 +456,9 @@ public partial class JanelaOperador : Window
         TxtSemPin.Visibility = aviso is null ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    // ---------------------------------------------------------------- fechar (VISUD-09: modo bloqueio)
+    // ---------------------------------------------------------------- fechar (modo bloqueio)
 
-    /// <summary>"Fechar" sai do evento e fecha o programa: pergunta antes (VISUD-09).</summary>
+    /// <summary>"Fechar" sai do evento e fecha o programa: pergunta antes.</summary>
     private void FecharPrograma()
     {
         // Nothing is saved or closed unless the operator confirms.

@@ -488,7 +488,7 @@ public partial class JanelaOperador : Window
             new() { Content = "Normal (recomendado: 10 segundos)" },
             new() { Content = "Calmo (15 segundos antes da 1ª foto)" },
         };
-        CmbTemposNovo.SelectedIndex = origem is not null ? 0 : 2;
+        CmbTemposNovo.SelectedIndex = origem is not null ? TemposIguais : 2;
 
         // Impressão final.
         CmbImpressaoNovo.ItemsSource = new List<ComboBoxItem>
@@ -500,7 +500,7 @@ public partial class JanelaOperador : Window
         };
         // Printing uses the same scheme, defaulting to the on-screen print button (index 1)
         // without a source.
-        CmbImpressaoNovo.SelectedIndex = origem is null ? 1 : 0;
+        CmbImpressaoNovo.SelectedIndex = origem is null ? 1 : ImpressaoIgual;
 
         // Compartilhamento.
         var online = Config.QrPeloSite;

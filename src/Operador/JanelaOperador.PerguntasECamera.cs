@@ -583,10 +583,10 @@ public partial class JanelaOperador
                 itens.Add(camera.Estado == EstadoCamera.Pronta
                     ? Ok("Câmera conectada", camera.Nome)
                     : Erro("Câmera conectada", camera.Aviso ?? "Ligue a câmera e conecte o cabo USB. Feche outros programas da câmera (inclusive o da própria Canon)."));
-                // The mode row reads the _ajustes entry with property 0x400u. 3u gives the
-                // manual-mode row, 20u an error, and any other value an attention row described by
+                // The mode row reads the _ajustes entry with property Edsdk.PropAeMode. 3u gives the
+                // manual-mode row, Edsdk.ModoVideo an error, and any other value an attention row described by
                 // ValoresCanon.ModoCamera.
-                AjusteCamera? modo = _ajustes.FirstOrDefault(a => a.Propriedade == 0x400u);
+                AjusteCamera? modo = _ajustes.FirstOrDefault(a => a.Propriedade == Edsdk.PropAeMode);
                 if (camera.Estado != EstadoCamera.Pronta || modo is null)
                 {
                     itens.Add(Neutro("Seletor de modos em M", "Conecte a câmera para conferir."));
@@ -595,7 +595,7 @@ public partial class JanelaOperador
                 {
                     itens.Add(Ok("Seletor de modos em M", "Modo manual: ISO, abertura e velocidade podem ser ajustados aqui."));
                 }
-                else if (modo.Atual == 20u)
+                else if (modo.Atual == Edsdk.ModoVideo)
                 {
                     itens.Add(Erro("Seletor de modos em M", "A câmera está no modo VÍDEO e não tira fotos. Gire o seletor para M."));
                 }

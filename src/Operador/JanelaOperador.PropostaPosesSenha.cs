@@ -251,7 +251,7 @@ public partial class JanelaOperador : Window
             // a change and nothing is applied.
             if (!ReferenceEquals(evento, _contexto.Evento))
             {
-                // RN-13.8: o evento da cabine mudou durante a busca; não grava no acervo errado. Mas apaga
+                // O evento da cabine mudou durante a busca; não grava no acervo errado. Mas apaga
                 // o que acabou de baixar e nunca foi a resposta para esta consulta, para não acumular lixo.
                 ApagarBaixadosSemUso(evento, criados, comMolduras: true);
                 TxtStatusGeral.Text = "O evento mudou enquanto os arquivos do cliente baixavam. Nada foi aplicado: toque de novo no botão para ver o que o cliente fez.";
@@ -662,9 +662,9 @@ public partial class JanelaOperador : Window
         // A zero width seen during layout is ignored.
         if (largura <= 0) return;
         // The test depends on the current mode: side by side it stacks below 820, while stacked it
-        // compares against AlturaIdeal. The early return skips relayout when the mode does not
+        // compares against 860. The early return skips relayout when the mode does not
         // change.
-        bool empilhar = _gradeCameraEmpilhada ? largura < AlturaIdeal : largura < 820;
+        bool empilhar = _gradeCameraEmpilhada ? largura < 860 : largura < 820;
         if (empilhar == _gradeCameraEmpilhada) return;
         _gradeCameraEmpilhada = empilhar;
         // Stacked: the settings panel moves to row 1 and spans both columns, and the settings

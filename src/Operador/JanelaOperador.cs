@@ -88,21 +88,21 @@ public partial class JanelaOperador : Window
 
             // Property 1024 gets no row and is only reported in TxtModoCamera; if it is absent,
             // that text is empty.
-            AjusteCamera? modo = _ajustes.FirstOrDefault(a => a.Propriedade == 1024u);
+            AjusteCamera? modo = _ajustes.FirstOrDefault(a => a.Propriedade == Edsdk.PropAeMode);
             // For example, Atual 20 appends the prompt to turn to M, Atual 3 appends nothing, and
             // any other value appends the note about ISO, aperture and speed.
             TxtModoCamera.Text = modo == null
                 ? ""
                 : "Seletor da câmera: " + ValoresCanon.ModoCamera(modo.Atual)
                   + (modo.Atual == 3u ? ""
-                     : modo.Atual == 20u ? ". Gire para M para fotografar."
+                     : modo.Atual == Edsdk.ModoVideo ? ". Gire para M para fotografar."
                      : ". Em M dá para ajustar ISO, abertura e velocidade.");
 
             // Looked up once, so the 263 row below can be locked according to its value.
-            AjusteCamera? balancoBranco = _ajustes.FirstOrDefault(a => a.Propriedade == 262u);
+            AjusteCamera? balancoBranco = _ajustes.FirstOrDefault(a => a.Propriedade == Edsdk.PropWhiteBalance);
 
             int linha = 0;
-            foreach (AjusteCamera ajuste in _ajustes.Where(a => a.Propriedade != 1024u))
+            foreach (AjusteCamera ajuste in _ajustes.Where(a => a.Propriedade != Edsdk.PropAeMode))
             {
                 GradeAjustes.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
@@ -147,7 +147,7 @@ public partial class JanelaOperador : Window
 
                 // Overrides the enabling above: the 263 row stays disabled unless property 262
                 // holds 9, as the tooltip says; if 262 is missing, the row is left as built.
-                if (ajuste.Propriedade == 263u && balancoBranco != null && balancoBranco.Atual != 9u)
+                if (ajuste.Propriedade == Edsdk.PropColorTemperature && balancoBranco != null && balancoBranco.Atual != 9u)
                 {
                     lista.IsEnabled = false;
                     lista.ToolTip = "Para escolher os graus Kelvin, selecione 'Temperatura de cor (K)' no balanço de branco.";
