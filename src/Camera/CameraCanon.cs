@@ -779,9 +779,9 @@ public sealed class CameraCanon : ICamera, IDisposable
                 _timerConexao?.Stop();
                 _timerLiveView?.Stop();
                 _timerManutencao?.Stop();
-                // sdkEncerrado: true makes Desconectar terminate the SDK even when no session is
+                // encerrarSdk: true makes Desconectar terminate the SDK even when no session is
                 // open.
-                Desconectar("Programa encerrado.", sdkEncerrado: true);
+                Desconectar("Programa encerrado.", encerrarSdk: true);
             }, TimeSpan.FromSeconds(5));
         }
         catch (Exception ex)
@@ -1148,7 +1148,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         return sucesso;
     }
 
-    private void Desconectar(string motivo, bool sdkEncerrado)
+    private void Desconectar(string motivo, bool encerrarSdk)
     {
         // Captured before the state is cleared, to decide below whether to terminate the SDK and
         // log.
@@ -1197,7 +1197,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         // The SDK is terminated when a live session ended or on shutdown; a failed attempt that
         // never opened a session keeps it running. TentarConectar initializes it again when
         // needed.
-        if (_sdkIniciado && (sdkEncerrado || estavaConectada))
+        if (_sdkIniciado && (encerrarSdk || estavaConectada))
         {
             try
             {
@@ -1233,7 +1233,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         var erroKeepAlive = Edsdk.EdsSendCommand(_camera, Edsdk.CmdExtendShutDownTimer, 0);
         if (Edsdk.ErroDeConexao(erroKeepAlive))
         {
-            Desconectar("A câmera parou de responder.", sdkEncerrado: false);
+            Desconectar("A câmera parou de responder.", encerrarSdk: false);
             return;
         }
         if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropBatteryLevel, 0, 4, out uint bateria) == Edsdk.ErrOk)
@@ -1591,7 +1591,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             {
                 if (Edsdk.ErroDeConexao(erro))
                 {
-                    Desconectar("A câmera foi desconectada.", sdkEncerrado: false);
+                    Desconectar("A câmera foi desconectada.", encerrarSdk: false);
                     return;
                 }
                 // A cada 60 falhas seguidas o live view é religado; um quadro bom zera a conta.
@@ -1720,7 +1720,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         }
         else if (Edsdk.ErroDeConexao(erro))
         {
-            Desconectar("A câmera foi desconectada.", sdkEncerrado: false);
+            Desconectar("A câmera foi desconectada.", encerrarSdk: false);
         }
     }
 
@@ -2135,7 +2135,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         }
         if (Edsdk.ErroDeConexao(resultado))
         {
-            Desconectar("A câmera foi desconectada.", sdkEncerrado: false);
+            Desconectar("A câmera foi desconectada.", encerrarSdk: false);
             // A connection error disconnects and is not retryable, so the capture loop stops.
             throw new FalhaCameraException("A câmera foi desconectada.") { CodigoErro = resultado };
         }
@@ -2282,7 +2282,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                 case Edsdk.StateEventShutdown:
                     // Disconnection is sent to the camera thread, since this callback runs on an
                     // SDK thread.
-                    _dispatcher.BeginInvoke(() => Desconectar("A câmera foi desligada ou desconectada.", sdkEncerrado: false));
+                    _dispatcher.BeginInvoke(() => Desconectar("A câmera foi desligada ou desconectada.", encerrarSdk: false));
                     break;
                 case Edsdk.StateEventWillSoonShutDown:
                     if (_sessaoAberta)

@@ -218,11 +218,11 @@ public sealed class CameraNikon : CameraPtp
             var formato = Ptp.U16(info.Dados, 4);
             if (formato != PtpProtocolo.FormatoJpeg) { Log.Info($"Nikon: objeto 0x{h:X8} não é JPEG (formato 0x{formato:X4})."); continue; }
 
-            var bytes = d.Ler(PtpProtocolo.GetObject, h);
-            // Data of 1000 bytes or less is skipped. Data not starting with FF D8 has its JPEG
+            var resposta = d.Ler(PtpProtocolo.GetObject, h);
+            // Data of 1000 resposta or less is skipped. Data not starting with FF D8 has its JPEG
             // searched from offset 0.
-            if (!bytes.Ok || bytes.Dados.Length <= 1000) continue;
-            return bytes.Dados[0] == 0xFF && bytes.Dados[1] == 0xD8 ? bytes.Dados : Ptp.AcharJpeg(bytes.Dados, 0);
+            if (!resposta.Ok || resposta.Dados.Length <= 1000) continue;
+            return resposta.Dados[0] == 0xFF && resposta.Dados[1] == 0xD8 ? resposta.Dados : Ptp.AcharJpeg(resposta.Dados, 0);
         }
         return null;
     }

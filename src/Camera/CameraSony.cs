@@ -160,7 +160,7 @@ public sealed class CameraSony(ConfigCabine config) : CameraPtp(config, "Sony")
         if (alvo is null) { Log.Aviso($"Sony: {ValoresPtp.Nome(codigo, sony: true)} não aceitou {ValoresPtp.Descrever(codigo, valor, sony: true)}."); return false; }
         // dir goes out as a single byte through the control, so -1 is sent as 0xFF. The flag
         // allows only one reversal.
-        sbyte dir = 1; bool breakeven = false;
+        sbyte dir = 1; bool jaInverteu = false;
         for (int tentativa = 0; tentativa < 40; tentativa++)
         {
             var antes = ValoresPtp.Grandeza(codigo, depois.Atual, sony: true);
@@ -178,8 +178,8 @@ public sealed class CameraSony(ConfigCabine config) : CameraPtp(config, "Sony")
             // steps go 8, 9, 10. A second move away ends the loop.
             if (Math.Abs(agora.Value - alvo.Value) > Math.Abs(antes.Value - alvo.Value))
             {   // afastou-se do alvo: inverte a direção, uma vez só
-                if (breakeven) break;
-                breakeven = true; dir = (sbyte)-dir; continue;
+                if (jaInverteu) break;
+                jaInverteu = true; dir = (sbyte)-dir; continue;
             }
         }
         // Reached after 40 steps, a stall, or a second move away. It logs where the setting ended

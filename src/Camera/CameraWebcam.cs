@@ -503,7 +503,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
             // True when the configuration names any device, by ID or by name, even one that is not
             // plugged in now.
             var escolheu = !string.IsNullOrWhiteSpace(nomeEscolhido) || !string.IsNullOrWhiteSpace(_config.WebcamId);
-            var candidatas = Candidatas(dispositivos, out var fixada);
+            var candidatas = Candidatas(dispositivos, out var escolhida);
 
             // Depois de suspensão, o Windows pode publicar o mesmo aparelho com outro
             // endereço. Só aceitamos a escolhida e o mesmo aparelho (pelo ID ou pelo
@@ -516,7 +516,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
                 var mesmoAparelho = dispositivos.FirstOrDefault(d => d.Id == fixadaId)
                     ?? dispositivos.FirstOrDefault(d => d.Name == fixadaNome);
                 candidatas = [];
-                if (fixada is not null) candidatas.Add(fixada);
+                if (escolhida is not null) candidatas.Add(escolhida);
                 if (mesmoAparelho is not null && !candidatas.Any(c => c.Id == mesmoAparelho.Id))
                     candidatas.Add(mesmoAparelho);
 
@@ -549,7 +549,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
                     {
                         // Fixa o aparelho aberto, salvo quando é uma reserva: aí a fixada
                         // anterior continua valendo.
-                        if (_fixadaId is null || dispositivo == fixada)
+                        if (_fixadaId is null || dispositivo == escolhida)
                         {
                             _fixadaId = dispositivo.Id;
                             _fixadaNome = dispositivo.Name;
@@ -557,10 +557,10 @@ public sealed class CameraWebcam : ICamera, IDisposable
 
                         // Reserva: a cabine tinha uma webcam escolhida e abriu outra.
                         string? avisoPronta = null;
-                        var reserva = escolheu && dispositivo != fixada;
+                        var reserva = escolheu && dispositivo != escolhida;
                         if (reserva)
                         {
-                            avisoPronta = fixada is null
+                            avisoPronta = escolhida is null
                                 ? $"Usando a webcam {dispositivo.Name}; a escolhida não está ligada."
                                 : $"Usando a webcam {dispositivo.Name}; a escolhida não abriu.";
                             Log.Aviso(avisoPronta);
@@ -568,7 +568,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
                         // Marked for switching back only when the configured device was absent; if
                         // it was present but failed to open, the watcher does not keep trying to
                         // return to it.
-                        _usandoReserva = reserva && fixada is null;
+                        _usandoReserva = reserva && escolhida is null;
                         MudarEstado(EstadoCamera.Pronta, avisoPronta);
                         return;
                     }
@@ -620,13 +620,13 @@ public sealed class CameraWebcam : ICamera, IDisposable
             catch (Exception ex) { Log.Aviso("Não foi possível procurar a webcam escolhida.", ex); return; }
 
             // Only the out value is used here: whether the configured device is present now.
-            Candidatas(dispositivos, out var fixada);
+            Candidatas(dispositivos, out var escolhida);
             // Só volta sem live view nem foto pedida.
-            voltar = fixada is not null && _usandoReserva && _podeTrocarDeWebcam && !_descartada
+            voltar = escolhida is not null && _usandoReserva && _podeTrocarDeWebcam && !_descartada
                 && !_liveView && Volatile.Read(ref _fotoPedida) == 0;
             if (voltar)
             {
-                Log.Info($"A webcam escolhida ({fixada!.Name}) foi ligada; voltando para ela.");
+                Log.Info($"A webcam escolhida ({escolhida!.Name}) foi ligada; voltando para ela.");
                 _usandoReserva = false;
                 // The fallback is closed first; ConectarAsync then puts the configured device at
                 // the head of its list.

@@ -694,7 +694,7 @@ internal sealed partial class ServicoNuvem : IDisposable
     {
         // Recomputes the event's JSON and compares it with the last accepted text, so any change
         // in name, date, gallery or password makes it count as not sent.
-        return _eventoEnviado.TryGetValue(idNuvem, out var de) && de == DadosEvento(evento);
+        return _eventoEnviado.TryGetValue(idNuvem, out var aceito) && aceito == DadosEvento(evento);
     }
 
     /// <summary>
@@ -840,8 +840,8 @@ internal sealed partial class ServicoNuvem : IDisposable
             if (pedido == null && ilegivel)
             {
                 // Não deu para ler o pedido agora: espera crescente (até 5 min) e tenta de novo.
-                int atras = _espera.TryGetValue(arquivo, out var esperaIlegivel) ? esperaIlegivel.anteriores + 1 : 1;
-                _espera[arquivo] = (atras, DateTime.Now.AddSeconds(Math.Min(300, 5 * Math.Pow(2, atras))));
+                int anteriores = _espera.TryGetValue(arquivo, out var esperaIlegivel) ? esperaIlegivel.anteriores + 1 : 1;
+                _espera[arquivo] = (anteriores, DateTime.Now.AddSeconds(Math.Min(300, 5 * Math.Pow(2, anteriores))));
                 continue;
             }
             if (pedido == null || Cabine.Core.Compartilhar.FilaEmails.Vencido(pedido, DateTime.Now))

@@ -373,8 +373,8 @@ internal static class VerificacaoCorte
             using Stream? xmlAtual = conferir.UserPrintTicket?.GetXmlStream();
             // A missing ticket also counts as failure, so the warning appears whenever the
             // standard cut cannot be confirmed.
-            bool cincoPol = xmlAtual is null || new StreamReader(xmlAtual).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);
-            anotar(cincoPol
+            bool com2Polegadas = xmlAtual is null || new StreamReader(xmlAtual).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);
+            anotar(com2Polegadas
                 ? "ATENÇÃO: a DNP ficou com corte de 2 polegadas, volte ao corte padrão no Windows."
                 : "Padrão restaurado e conferido (sem corte de 2 polegadas).");
         }

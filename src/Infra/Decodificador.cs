@@ -48,8 +48,8 @@ internal static class Decodificador
             // para gravar, volta em PNG e o resto do caminho é o de sempre.
             if (EhWebp(dados))
             {
-                var pelaLupa = AbrirWebp(dados, larguraMaxima);
-                if (pelaLupa != null) return pelaLupa;
+                var webp = AbrirWebp(dados, larguraMaxima);
+                if (webp != null) return webp;
             }
             Log.Aviso("Não foi possível abrir uma imagem para a tela.", ex);
             return null;
