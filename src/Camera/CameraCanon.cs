@@ -2105,21 +2105,21 @@ public sealed class CameraCanon : ICamera, IDisposable
                 case MetodoDisparo.MeioBotaoDepoisInteiro:
                     // Half press, 250 ms, full press, 80 ms; the release at the end is always
                     // sent, even when the half press failed.
-                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterHalfway);
+                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, Edsdk.ShutterHalfway);
                     if (resultado == Edsdk.ErrOk)
                     {
                         await Task.Delay(250);
-                        resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterCompletely);
+                        resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, Edsdk.ShutterCompletely);
                         await Task.Delay(80);
                     }
-                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterOff);
+                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, Edsdk.ShutterOff);
                     break;
                 default:
                     // BotaoComFoco sends the full press with autofocus, the other default case the
                     // full press without it; the button is released right after.
                     var botao = metodo == MetodoDisparo.BotaoComFoco ? Edsdk.ShutterCompletely : Edsdk.ShutterCompletelyNonAf;
-                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)botao);
-                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, (int)Edsdk.ShutterOff);
+                    resultado = Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, botao);
+                    Edsdk.EdsSendCommand(_camera, Edsdk.CmdPressShutterButton, Edsdk.ShutterOff);
                     break;
             }
             if (resultado == Edsdk.ErrOk)

@@ -82,7 +82,7 @@ public sealed class CameraSimulada : ICamera
                 // The value before the increment picks the file, and the mask keeps the index
                 // non-negative after the counter wraps. With three files, the first shot uses
                 // index 0, and the fourth gets 4 - 1 = 3, 3 % 3 = 0, starting over.
-                var i = (int)((Interlocked.Increment(ref _fotosTiradas) - 1) & int.MaxValue) % arquivos.Length;
+                var i = ((Interlocked.Increment(ref _fotosTiradas) - 1) & int.MaxValue) % arquivos.Length;
                 return await File.ReadAllBytesAsync(arquivos[i], cancelamento);
             }
         }

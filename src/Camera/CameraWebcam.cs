@@ -733,8 +733,7 @@ public sealed class CameraWebcam : ICamera, IDisposable
             }
 
             // Começa sem quadro antigo: a foto só sai de quadros desta captura.
-            object trava = _trava;
-            lock (trava)
+            lock (_trava)
             {
                 _quadro = null;
                 _reserva = null;
