@@ -1035,7 +1035,7 @@ public sealed class CameraCanon : ICamera, IDisposable
             {
                 // Only a successful command sets _modoRemotoAtivo, and only then does Desconectar
                 // turn the mode off again.
-                var erroRemoto = Edsdk.EdsSendCommand(camera, Edsdk.CmdSetRemoteShootingMode, 1);
+                var erroRemoto = Edsdk.EdsSendCommand(camera, Edsdk.CmdSetRemoteShootingMode, Edsdk.RemoteShootingModeStart);
                 _modoRemotoAtivo = erroRemoto == Edsdk.ErrOk;
                 Log.Info(_modoRemotoAtivo ? "Modo de disparo remoto ligado." : "Modo remoto não usado por esta câmera: " + Edsdk.DescreverErro(erroRemoto) + ".");
             }
@@ -1167,7 +1167,7 @@ public sealed class CameraCanon : ICamera, IDisposable
                     DesativarEvf();
                     if (_modoRemotoAtivo)
                     {
-                        Edsdk.EdsSendCommand(_camera, Edsdk.CmdSetRemoteShootingMode, 0);
+                        Edsdk.EdsSendCommand(_camera, Edsdk.CmdSetRemoteShootingMode, Edsdk.RemoteShootingModeStop);
                     }
                     Edsdk.EdsCloseSession(_camera);
                 }
@@ -1239,7 +1239,7 @@ public sealed class CameraCanon : ICamera, IDisposable
         if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropBatteryLevel, 0, 4, out uint bateria) == Edsdk.ErrOk)
         {
             // Levels up to 20 warn, e.g. 15 gives "(15%)"; the all-ones value never warns.
-            _avisoBateria = bateria != 0xFFFFFFFF && bateria <= 20 ? $"Bateria da câmera fraca ({bateria}%)." : null;
+            _avisoBateria = bateria != Edsdk.BateriaNaTomada && bateria <= 20 ? $"Bateria da câmera fraca ({bateria}%)." : null;
         }
         if (Edsdk.EdsGetPropertyData(_camera, Edsdk.PropLensStatus, 0, 4, out uint lente) == Edsdk.ErrOk)
         {
@@ -1879,7 +1879,7 @@ public sealed class CameraCanon : ICamera, IDisposable
     private static bool UsaFoco(MetodoDisparo metodo) => metodo is MetodoDisparo.BotaoComFoco or MetodoDisparo.MeioBotaoDepoisInteiro;
 
     /// <summary>Erros que a câmera devolve quando não conseguiu usar o cartão de memória.</summary>
-    private static bool ProblemaNoCartao(uint? codigo) => codigo is 132 or (>= 36102 and <= 36104);
+    private static bool ProblemaNoCartao(uint? codigo) => codigo is Edsdk.ErrDeviceMemoryFull or (>= Edsdk.ErrTakePictureNoCardNg and <= Edsdk.ErrTakePictureCardProtectNg);
 
     /// <summary>
     /// Maps the last skipped file type to its message; no skip gives null.

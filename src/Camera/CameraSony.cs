@@ -75,7 +75,7 @@ public sealed class CameraSony(ConfigCabine config) : CameraPtp(config, "Sony")
     {
         // A failed read returns null so the caller can skip this frame. PtpSony.QuadroAoVivo
         // extracts the frame from the returned data.
-        var r = d.Ler(0x1009, ObjetoImagemAoVivo);
+        var r = d.Ler(PtpProtocolo.GetObject, ObjetoImagemAoVivo);
         return r.Ok ? PtpSony.QuadroAoVivo(r.Dados) : null;
     }
 
@@ -197,8 +197,8 @@ public sealed class CameraSony(ConfigCabine config) : CameraPtp(config, "Sony")
         // Checks the flag in the bulk settings first, so no object read is tried while the camera
         // has nothing ready.
         if (!TemFotoNaMemoria(d)) return null;
-        if (!d.Ler(0x1008, ObjetoFoto).Ok) return null;
-        var r = d.Ler(0x1009, ObjetoFoto);   // descarrega a foto
+        if (!d.Ler(PtpProtocolo.GetObjectInfo, ObjetoFoto).Ok) return null;
+        var r = d.Ler(PtpProtocolo.GetObject, ObjetoFoto);   // descarrega a foto
         // Data under 1000 bytes counts as not ready rather than as a photo. A JPEG starts with the
         // bytes FF D8; otherwise Ptp.AcharJpeg searches inside the data.
         if (!r.Ok || r.Dados.Length < 1000) return null;
@@ -223,8 +223,8 @@ public sealed class CameraSony(ConfigCabine config) : CameraPtp(config, "Sony")
         for (int i = 0; i < 4 && TemFotoNaMemoria(d); i++)
         {
             Log.Info("Sony: descartando uma foto antiga que estava esperando na câmera.");
-            d.Ler(0x1008, ObjetoFoto);
-            d.Ler(0x1009, ObjetoFoto);
+            d.Ler(PtpProtocolo.GetObjectInfo, ObjetoFoto);
+            d.Ler(PtpProtocolo.GetObject, ObjetoFoto);
         }
     }
 

@@ -84,13 +84,13 @@ public static class TesteCamera
 
             // Each raw read is text; Interpretar turns a numeric read into "number (meaning)" and
             // passes any other text through unchanged.
-            AnotarLido(() => "Onde salva as fotos (SaveTo): " + Interpretar(camera.LerPropriedadeBruta(0x0Bu), ValoresCanon.DescreverDestino));
-            AnotarLido(() => "Qualidade da imagem: " + Interpretar(camera.LerPropriedadeBruta(0x100u), ValoresCanon.DescreverQualidade));
-            AnotarLido(() => "Modo de disparo (DriveMode): " + Interpretar(camera.LerPropriedadeBruta(0x401u), ValoresCanon.DescreverModoDisparo));
+            AnotarLido(() => "Onde salva as fotos (SaveTo): " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropSaveTo), ValoresCanon.DescreverDestino));
+            AnotarLido(() => "Qualidade da imagem: " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropImageQuality), ValoresCanon.DescreverQualidade));
+            AnotarLido(() => "Modo de disparo (DriveMode): " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropDriveMode), ValoresCanon.DescreverModoDisparo));
             // Example: a read of "80" is reported as "80 (80%)", and uint.MaxValue as "4294967295
             // (na tomada)".
-            AnotarLido(() => "Bateria: " + Interpretar(camera.LerPropriedadeBruta(0x08u),
-                v => v == uint.MaxValue ? "na tomada" : $"{v}%"));
+            AnotarLido(() => "Bateria: " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropBatteryLevel),
+                v => v == Edsdk.BateriaNaTomada ? "na tomada" : $"{v}%"));
 
             // Each line shows the current value and at most 40 described options, but the count in
             // parentheses is the full list, so a setting with 60 options shows "(60)" and 40
@@ -103,12 +103,12 @@ public static class TesteCamera
 
             // Modelos mais novos usam estas propriedades: com a chave foto/vídeo ou o seletor de modos em vídeo,
             // a câmera não tira fotos.
-            AnotarLido(() => "Chave foto/vídeo (FixedMovie): " + Interpretar(camera.LerPropriedadeBruta(0x01000422u),
+            AnotarLido(() => "Chave foto/vídeo (FixedMovie): " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropFixedMovie),
                 v => v == 1u ? "VÍDEO (a câmera não tira fotos)" : "foto"));
             // The code marks value 20 as the video position; every other value is described by
             // ModoCamera alone.
-            AnotarLido(() => "Seletor de modos (AEModeSelect): " + Interpretar(camera.LerPropriedadeBruta(0x436u),
-                v => ValoresCanon.ModoCamera(v) + (v == 20u ? " — VÍDEO (a câmera não tira fotos)" : "")));
+            AnotarLido(() => "Seletor de modos (AEModeSelect): " + Interpretar(camera.LerPropriedadeBruta(Edsdk.PropAeModeSelect),
+                v => ValoresCanon.ModoCamera(v) + (v == Edsdk.ModoVideo ? " — VÍDEO (a câmera não tira fotos)" : "")));
 
             // Foto SEM live view primeiro, para ver se a câmera dispara sem depender dele; a foto depois do live view
             // abaixo mostra a diferença.
@@ -142,7 +142,7 @@ public static class TesteCamera
             Anotar($"Live view: {quadros} quadros em 5 s (~{quadros / 5.0:0.#} por segundo).");
             // Read while live view is on, so it shows where the image is being sent at that
             // moment; the legend for 1, 2 and 3 is fixed text.
-            AnotarLido(() => "Saída do live view (EvfOutputDevice): " + camera.LerPropriedadeBruta(0x500u) + " (2 = computador, 1 = tela da câmera, 3 = os dois)");
+            AnotarLido(() => "Saída do live view (EvfOutputDevice): " + camera.LerPropriedadeBruta(Edsdk.PropEvfOutputDevice) + " (2 = computador, 1 = tela da câmera, 3 = os dois)");
             if (ultimoQuadro is not null)
                 await File.WriteAllBytesAsync(Path.Combine(pasta, "liveview.jpg"), ultimoQuadro);
 
@@ -376,7 +376,7 @@ public static class TesteCamera
                 using var d = new DispositivoPtp(aparelho.Id);
                 anotar("Aberto: " + aparelho.Nome);
 
-                var info = d.Ler(0x1001); // GetDeviceInfo
+                var info = d.Ler(PtpOperacao.GetDeviceInfo);
                 // InfoPtp.Ler parses the returned bytes into manufacturer, model, version, command
                 // list and extension.
                 var descricao = InfoPtp.Ler(info.Dados);
