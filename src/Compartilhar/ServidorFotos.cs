@@ -106,7 +106,7 @@ internal sealed partial class ServidorFotos : IDisposable
 			if (TentarLigar())
 				return;
 			// Se nenhuma porta está livre agora, tenta de novo em silêncio num timer — sem ele, o servidor
-			// morreria na hora e só voltaria com o programa reaberto (bug 4, 2026-05-08).
+			// morreria na hora e só voltaria com o programa reaberto.
 			lock (_travaEscuta)
 				if (_tentarDeNovo == null && !_parar.IsCancellationRequested)
 					_tentarDeNovo = new System.Threading.Timer(_ => TentarDeNovo(),
@@ -214,7 +214,7 @@ internal sealed partial class ServidorFotos : IDisposable
 				if (ni.OperationalStatus != OperationalStatus.Up) continue;
 				if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
 				// VPN corporativa (Cisco, etc.) intercepta a sub-rede inteira: o celular na Wi-Fi do
-				// evento não a alcança e a foto não abre (bug 3, 2026-05-08).
+				// evento não a alcança e a foto não abre.
 				if (ni.Description.Contains("VPN", StringComparison.OrdinalIgnoreCase)) continue;
 				// Virtual and Hyper-V adapters are skipped below, except for the hotspot address.
 				bool virtual_ = ni.Description.Contains("Virtual", StringComparison.OrdinalIgnoreCase)
@@ -256,7 +256,7 @@ internal sealed partial class ServidorFotos : IDisposable
 			catch (Exception ex)
 			{
 				// Listener já trocado (porta ocupada) ou travado: encerra esta volta em vez de girar
-				// em erro o dia inteiro (bug 6, 2026-05-08).
+				// em erro o dia inteiro.
 				if (_parar.IsCancellationRequested || _escuta != escuta) break;
 				// Other accept errors are logged and retried after a 500 ms pause, so the loop
 				// does not spin.
@@ -265,7 +265,7 @@ internal sealed partial class ServidorFotos : IDisposable
 				continue;
 			}
 
-			// Teto de conexões simultâneas (bug 5, 2026-05-08): sem ele, alguém na rede enche o computador de threads.
+			// Teto de conexões simultâneas: sem ele, alguém na rede enche o computador de threads.
 			if (!_conexoes.Wait(0))
 			{
 				// Wait(0) never blocks. The over-limit warning is logged once for the server's
@@ -347,8 +347,8 @@ internal sealed partial class ServidorFotos : IDisposable
 			}
 			catch (Exception ex)
 			{
-				// Bug que derrubava o download no iPhone (2026-05-09): a conexão era fechada sem a menor
-				// pista. Agora o erro vai pro log em vez de socket mudo.
+				// Sem isto a conexão fechava sem a menor pista (o download no iPhone caía): o erro vai
+				// pro log em vez de socket mudo.
 				Core.Infra.Log.Aviso("Servidor de fotos: falha ao atender um pedido.", ex);
 				return;
 			}
@@ -454,7 +454,7 @@ internal sealed partial class ServidorFotos : IDisposable
 				{ await EnviarAsync(fluxo, 404, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Foto não encontrada."), soCabecalho, ct); return; }
 			await using (fotoStream)
 			{
-				// Se o arquivo muda de tamanho entre o ls e o stream (bug 2, 2026-05-08), o cabeçalho
+				// Se o arquivo muda de tamanho entre o ls e o stream, o cabeçalho
 				// sai com o tamanho REAL do stream.
 				await EnviarCabecalhoAsync(fluxo, 200, "image/jpeg", fotoStream.Length,
 					baixar ? $"attachment; filename=\"foto-{codigo}.jpg\"" : null, ct);
