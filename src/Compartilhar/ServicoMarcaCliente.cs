@@ -241,26 +241,35 @@ internal static class ServicoMarcaCliente
         // returns only that error.
         var porVaga = new Dictionary<string, string>();
         var criados = new List<string>();
-        foreach (var (vaga, arquivo) in proposta.Arquivos)
+        try
         {
-            var (bytes, erro) = await BaixarUmAsync(config, proposta, vaga, ct);
-            if (erro != null) return new(null, erro);
-            // Preparation runs on the thread pool so that image work stays off the caller's
-            // thread; bytes is non-null here because erro was null.
-            var pronto = await Task.Run(() => MarcaCliente.PrepararArquivo(bytes!, arquivo.Tipo));
-            if (pronto == null) continue; // tipo que não é de arquivo (ou grande demais): fica de fora
-            var (imagem, aviso) = pronto.Value;
-            if (aviso != null) Log.Aviso($"Link do cliente: {aviso}");
-            var nome = MarcaCliente.NomeDoArquivo(proposta.Codigo, proposta.Versao, vaga, arquivo.Tipo);
-            // The name comes from the version and the slot, so downloading the same version again
-            // overwrites the same file.
-            var caminhoEvento = Path.GetFullPath(Path.Combine(pastaEvento, nome));
-            Directory.CreateDirectory(Path.GetDirectoryName(caminhoEvento)!);
-            await File.WriteAllBytesAsync(caminhoEvento, imagem, ct);
-            porVaga[vaga] = caminhoEvento;
-            criados.Add(caminhoEvento);
+            foreach (var (vaga, arquivo) in proposta.Arquivos)
+            {
+                var (bytes, erro) = await BaixarUmAsync(config, proposta, vaga, ct);
+                if (erro != null) return new(null, erro);
+                // Preparation runs on the thread pool so that image work stays off the caller's
+                // thread; bytes is non-null here because erro was null.
+                var pronto = await Task.Run(() => MarcaCliente.PrepararArquivo(bytes!, arquivo.Tipo));
+                if (pronto == null) continue; // tipo que não é de arquivo (ou grande demais): fica de fora
+                var (imagem, aviso) = pronto.Value;
+                if (aviso != null) Log.Aviso($"Link do cliente: {aviso}");
+                var nome = MarcaCliente.NomeDoArquivo(proposta.Codigo, proposta.Versao, vaga, arquivo.Tipo);
+                // The name comes from the version and the slot, so downloading the same version again
+                // overwrites the same file.
+                var caminhoEvento = Path.GetFullPath(Path.Combine(pastaEvento, nome));
+                Directory.CreateDirectory(Path.GetDirectoryName(caminhoEvento)!);
+                await File.WriteAllBytesAsync(caminhoEvento, imagem, ct);
+                porVaga[vaga] = caminhoEvento;
+                criados.Add(caminhoEvento);
+            }
+            return new(new ArquivosDoCliente(porVaga, criados), null);
         }
-        return new(new ArquivosDoCliente(porVaga, criados), null);
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+                                   or IOException or UnauthorizedAccessException)
+        {
+            Log.Aviso("Link do cliente: não foi possível baixar os arquivos.", ex);
+            return new(null, "Não deu para baixar os arquivos do cliente. Confira a internet e tente de novo.");
+        }
     }
 
     /// <summary>Baixa um arquivo do cliente, primeiro pela rota do dono e, se ela falhar,

@@ -321,7 +321,7 @@ public sealed partial class JanelaEditorLayout
             ? "Abre a foto desta sessão (o mesmo link do QR da tela final)."
             : "Abre a galeria com todas as fotos do evento."));
 
-        // Avisos do que não vai sair impresso; voltam a ser atualizados quando as medidas mudam.
+        // Avisos do que não vai sair impresso; voltam a ser atualizados quando as medidas ou as cores mudam.
         var naoSai = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Laranja, Margin = new Thickness(2, 2, 0, 6) };
         var pequeno = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Laranja, Margin = new Thickness(2, 2, 0, 6) };
         var contraste = new TextBlock
@@ -355,9 +355,9 @@ public sealed partial class JanelaEditorLayout
         _propriedades.Children.Add(Rotulo("Cor da letra"));
         _propriedades.Children.Add(EscolhaCor(e.Cor, v => { e.Cor = v; Desenhar(); Agendar(); }, "qr-letra"));
         _propriedades.Children.Add(Rotulo("Cor dos quadradinhos"));
-        _propriedades.Children.Add(EscolhaCor(e.CorQuadradinhos, v => { e.CorQuadradinhos = v; Desenhar(); Agendar(); }, "qr-quadradinhos"));
+        _propriedades.Children.Add(EscolhaCor(e.CorQuadradinhos, v => { e.CorQuadradinhos = v; Desenhar(); AtualizarAvisosDoQr(); Agendar(); }, "qr-quadradinhos"));
         _propriedades.Children.Add(Rotulo("Cor do fundo do QR"));
-        _propriedades.Children.Add(EscolhaCor(e.CorFundoQr, v => { e.CorFundoQr = v; Desenhar(); Agendar(); }, "qr-fundo"));
+        _propriedades.Children.Add(EscolhaCor(e.CorFundoQr, v => { e.CorFundoQr = v; Desenhar(); AtualizarAvisosDoQr(); Agendar(); }, "qr-fundo"));
         // Writes fixed values for the module colour and the background string without calling
         // Preparar. It then rebuilds the panel so the colour pickers show the new values.
         _propriedades.Children.Add(BotaoLargo("Voltar para preto no branco", () => { e.CorQuadradinhos = "#FF101010"; e.CorFundoQr = ""; Desenhar(); Agendar(); MontarPropriedades(); }));

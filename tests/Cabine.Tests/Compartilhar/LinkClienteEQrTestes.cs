@@ -64,6 +64,11 @@ public class LinkClienteEQrTestes
             // Um arquivo que a nuvem não tem para a versão: o download para com o motivo.
             proposta.Arquivos["fundo"] = new ArquivoMarca { Tipo = "png" };
             Assert.StartsWith("Não deu para baixar um arquivo do cliente (fundo)", (await ServicoMarcaCliente.BaixarAsync(config, proposta, pasta)).Erro);
+
+            // Com a nuvem fora do ar, o download volta com o motivo em vez de uma exceção.
+            var foraDoAr = new ConfigCabine { LicencaToken = "token-do-dono", EnderecoSite = $"http://127.0.0.1:{ServidorTeste.PortaLivre()}" };
+            Assert.Equal("Não deu para baixar os arquivos do cliente. Confira a internet e tente de novo.",
+                (await ServicoMarcaCliente.BaixarAsync(foraDoAr, proposta, pasta)).Erro);
         }
         finally { Directory.Delete(repo.PastaRaiz, true); }
     }
